@@ -3,16 +3,12 @@ using Celeste.Mod;
 using Celeste.Mod.AbandonedFactoryHelper;
 using Celeste.Mod.AbandonedFactoryHelper.Entities;
 using Celeste.Mod.Entities;
-using Celeste.Mod.Helpers;
 using FMOD.Studio;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Audio;
 using Mono.Cecil;
 using Mono.Cecil.Cil;
 using Monocle;
-using MonoMod;
-using MonoMod.Cil;
-using MonoMod.RuntimeDetour;
 using System.Collections;
 using System.Collections.Generic;
 
@@ -88,7 +84,7 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities {
 					player.Y -= 1f;
 				}
 				player.DummyAutoAnimate = false;
-				player.DummyGravity = false;
+				player.DummyGravity = true;
 				player.ForceCameraUpdate = false;
 				player.Visible = true;
 

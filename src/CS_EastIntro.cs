@@ -50,9 +50,8 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities
             }
             while (cmb == null)
             {
-                // First() throws if the tracker has no ConnectedMoveBlock, so the room must
-                // contain one before this runs.
-                cmb = (ConnectedMoveBlock)level.Tracker.GetEntities<ConnectedMoveBlock>().First();
+                // FirstOrDefault() stays null until the tracker has a ConnectedMoveBlock.
+                cmb = (ConnectedMoveBlock)level.Tracker.GetEntities<ConnectedMoveBlock>().FirstOrDefault();
                 yield return null;
             }
 

@@ -49,8 +49,8 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities
             }
             while (cmb == null)
             {
-                // Same as in the intro: First() throws when no ConnectedMoveBlock is tracked.
-                cmb = (ConnectedMoveBlock)level.Tracker.GetEntities<ConnectedMoveBlock>().First();
+                // Same as in the intro: waits until a ConnectedMoveBlock is tracked.
+                cmb = (ConnectedMoveBlock)level.Tracker.GetEntities<ConnectedMoveBlock>().FirstOrDefault();
                 yield return null;
             }
 

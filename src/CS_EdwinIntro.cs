@@ -271,7 +271,7 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities
             // Flipping Scale.X turns the sprite around; each flip must be paired or the NPC ends
             // up facing the wrong way.
             edwin.Sprite.Scale.X *= -1;
-            yield return 0.5;
+            yield return 0.5f;
         }
 
         IEnumerator turnAround2()

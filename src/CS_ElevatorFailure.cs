@@ -113,7 +113,7 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities
                     player.Y--;
 
                 player.DummyAutoAnimate = false;
-                player.DummyGravity = false;
+                player.DummyGravity = true;
                 player.ForceCameraUpdate = false;
                 // Visibility and gravity are reset here in case the elevator sequence changed
                 // them.

@@ -107,10 +107,10 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities {
                 player.ForceCameraUpdate = false;
                 player.DummyAutoAnimate = false;
                 if(WasSkipped) {
-                    level.Camera.Position = player.CameraTarget;
-                    // On skip, puts the player where the scripted run would have ended. The camera
-                    // is snapped first, from the target before this move.
+                    // On skip, puts the player where the scripted run would have ended, then
+                    // snaps the camera to the target after this move.
                     player.Position.X = (int) origPosition.X - 120;
+                    level.Camera.Position = player.CameraTarget;
                 }
                 // The NPC is removed whether the scene finished or was skipped.
                 if(oshiro != null)

@@ -211,7 +211,7 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities {
                 }
 
                 player.DummyAutoAnimate = false;
-                player.DummyGravity = false;
+                player.DummyGravity = true;
                 player.ForceCameraUpdate = false;
                 player.Visible = true;
 

@@ -43,9 +43,8 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities {
 
             while (cmb == null)
             {
-                // Uses the first tracked block; First() throws while none are tracked, so one must
-                // exist when the scene runs.
-                cmb = ((Scene) level).Tracker.GetEntities<ConnectedMoveBlock>().First() as ConnectedMoveBlock;
+                // Uses the first tracked block, once one is tracked.
+                cmb = ((Scene) level).Tracker.GetEntities<ConnectedMoveBlock>().FirstOrDefault() as ConnectedMoveBlock;
                 yield return null;
             }
 

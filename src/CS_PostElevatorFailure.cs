@@ -131,7 +131,7 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities
                     player.Y--;
                 }
                 player.DummyAutoAnimate = false;
-                player.DummyGravity = false;
+                player.DummyGravity = true;
                 player.ForceCameraUpdate = false;
                 player.Visible = true;
             }

@@ -1,6 +1,5 @@
 using Microsoft.Xna.Framework;
 using Monocle;
-using MonoMod.Cil;
 using System.Collections;
 using System.Collections.Generic;
 
@@ -156,9 +155,9 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities
 				yield return 0.7f;
 				lf.FakeExplode();
 				lf.RemoveSelf();
-				// The break origin is this entity's position, not the bulb's, and only the first
-				// DashBlock found is broken.
-				level.Entities.FindFirst<DashBlock>()?.Break(Position, Vector2.UnitX);
+				// The break origin is the bulb's position, and only the first DashBlock found is
+				// broken.
+				level.Entities.FindFirst<DashBlock>()?.Break(lf.Position, Vector2.UnitX);
 				Input.Rumble(RumbleStrength.Medium, RumbleLength.Medium);
 				level.DirectionalShake(Vector2.UnitX, 0.3f);
 			}
@@ -599,7 +598,7 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities
 				}
 				player.ForceCameraUpdate = false;
 				player.DummyAutoAnimate = false;
-				// A skip goes to a different room than a finished cutscene, and without the mask
+				// A skip goes to a different room than a finished cutscene, and without the fadeIn
 				// option.
 				if (WasSkipped)
 				{
@@ -616,7 +615,7 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities
 				}
                 else
                 {
-					AbandonedFactoryHelperModule.TeleportLevel("h-11-in-mask-collapse", level, player, mask: true);
+					AbandonedFactoryHelperModule.TeleportLevel("h-11-in-mask-collapse", level, player, fadeIn: true);
                 }
 			}
 		}

@@ -23,7 +23,7 @@ public class CinematicIntroTrigger : Trigger {
 
     public override void OnEnter(Player player) {
         base.OnEnter(player);
-        if (!((!SceneAs<Level>().Session.GetFlag(flag) && !SceneAs<Level>().Session.GrabbedGolden)                  // Check for the flag and a golden. If any are true...
+        if (!((SceneAs<Level>().Session.GetFlag(flag) || SceneAs<Level>().Session.GrabbedGolden)                  // Check for the flag and a golden. If any are true...
         || FollowersContainSpeedBerry(player.Leader.Followers))) {
             SceneAs<Level>().Session.SetFlag(flag);                                                   // Set the flag from the trigger
             SceneAs<Level>().Add(blackbars = new BlackBars(title, showTime, alpha));                  // Add the blackbars

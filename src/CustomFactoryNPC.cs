@@ -878,9 +878,9 @@ public class CustomFactoryNPC : NPC
         yield return MoveTo(Position + new Vector2(300, -150), false, null, true);
     }
 
-    public void oshiroMovesSomewhere(Vector2 pos, int turnAtEndTo, bool removeSelf = false)
+    public void oshiroMovesSomewhere(Vector2 pos, int turnAtEndTo = 1, bool rightDirection = false)
     {
-        Add(new Coroutine(movesSomewhere(pos, turnAtEndTo, removeSelf)));
+        Add(new Coroutine(movesSomewhere(pos, turnAtEndTo, rightDirection)));
     }
 
     private IEnumerator movesSomewhere(Vector2 pos, int turnAtEndTo, bool removeSelf)

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Reflection;
 using Microsoft.Xna.Framework;
 using Monocle;
-using MonoMod.Cil;
 using Celeste.Mod.Entities;
 
 namespace Celeste.Mod.AbandonedFactoryHelper.Entities;

@@ -324,7 +324,7 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities
             yield return 0.5f;
 
             player.DummyAutoAnimate = true;
-            yield return player.DummyWalkToExact((int)CenterX, keepWalkingIntoWalls: true, 0.2f);
+            yield return player.DummyWalkToExact((int)CenterX, false, 0.2f, keepWalkingIntoWalls: true);
             player.DummyAutoAnimate = false;
 
             player.Sprite.Play("shaking");

@@ -294,7 +294,7 @@ public class FactoryVignette : Scene
         
         // Players who have finished the prologue return to the map; otherwise, or in event play
         // mode, to the title screen.
-        bool toAreaQuit = SaveData.Instance.Areas_Safe[0].Modes[0].Completed && Celeste.Celeste.PlayMode != Celeste.Celeste.PlayModes.Event;
+        bool toAreaQuit = SaveData.Instance.Areas_Safe[0].Modes[0].Completed && Celeste.PlayMode != Celeste.PlayModes.Event;
         new FadeWipe(this, false, () =>
         {
             if (toAreaQuit)

@@ -33,7 +33,7 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities
 
             Level level = SceneAs<Level>();
 
-            // The player is frozen in the dummy state, and this trigger never sets it back.
+            // The player is frozen in the dummy state until the fade-in ends.
             player.StateMachine.State = Player.StDummy;
             player.ForceCameraUpdate = true;
 
@@ -49,7 +49,11 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities
                 // swapped the level contents.
                 level.OnEndOfFrame += () =>
                 {
-                    new FadeWipe(level, true, () => ScreenWipe.WipeColor = previousWipeColor)
+                    new FadeWipe(level, true, () =>
+                    {
+                        ScreenWipe.WipeColor = previousWipeColor;
+                        player.StateMachine.State = Player.StNormal;
+                    })
                     {
                         Duration = 3f,
                     };

@@ -70,6 +70,7 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities
         private PlayerCollider playerCollider;
         private string flag;
         private Level level;
+        private bool turning;
 
         // Shifted by 8 and 12 pixels to center the 16x24 solid on the placed point.
         public HugeMessPipe(EntityData data, Vector2 offset) : base(data.Position + offset + new Vector2(-8, -12), 16f, 24f, true)
@@ -89,11 +90,11 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities
         public override void Awake(Scene scene)
         {
             base.Awake(scene);
-            // Already-activated valves start 16 pixels lower, while the animated activation moves
-            // them by 12.
+            // Already-activated valves start 12 pixels lower, where the animated activation leaves
+            // them.
             if (level.Session.GetFlag(flag))
             {
-                Position.Y += 16;
+                Position.Y += 12;
             }
         }
         public override void Update()
@@ -104,11 +105,12 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities
         }
         private DashCollisionResults OnDashed(Player player, Vector2 direction)
         {
-            // Only a downward dash while the flag is off activates the valve; any other dash is
-            // overridden.
-            if (level.Session.GetFlag(flag)) return DashCollisionResults.NormalOverride;
+            // Only a downward dash while the flag is off and no turn runs activates the valve; any
+            // other dash is overridden.
+            if (level.Session.GetFlag(flag) || turning) return DashCollisionResults.NormalOverride;
             else if (direction == Vector2.UnitY)
             {
+                turning = true;
                 Add(new Coroutine(Activate()));
 
                 return DashCollisionResults.NormalCollision;
@@ -153,8 +155,8 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities
             level.Shake();
             Input.Rumble(RumbleStrength.Medium, RumbleLength.Medium);
 
-            // The flag is set only after the move ends, so a dash during the motion can start a
-            // second run.
+            // The flag is set only after the move ends; turning keeps a dash during the motion
+            // from starting a second run.
             level.Session.SetFlag(flag, true);
             yield break;
         }

@@ -270,7 +270,7 @@ public class LightbulbFollower : Entity {
             return player.StartDash();
         }
         // Pickup is reached by reflection; a missing method means no grab ever ends the launch.
-        MethodInfo pickMethod = player.GetType().GetMethod("Pickup", new Type[] { typeof(Holdable) });
+        MethodInfo pickMethod = player.GetType().GetMethod("Pickup", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, new Type[] { typeof(Holdable) }, null);
         if (Input.GrabCheck && !playerData.Get<bool>("IsTired") && !player.Ducking) {
             foreach (Holdable item in player.Scene.Tracker.GetComponents<Holdable>()) {
                 bool didAnimThing = false;

@@ -23,7 +23,9 @@ public class LightbulbLightningEffect : Entity {
     public override void Awake(Scene scene) {
         base.Awake(scene);
         level = SceneAs<Level>();
-        lightbulb = level.Tracker.GetEntity<LightbulbFollower>();
+        // The bulb it was sent to is the one nearest the target it was given.
+        foreach (LightbulbFollower bulb in level.Tracker.GetEntities<LightbulbFollower>())
+            if (lightbulb == null || Vector2.Distance(bulb.Center, target) < Vector2.Distance(lightbulb.Center, target)) lightbulb = bulb;
     }
 
     public override void Update() {
@@ -31,7 +33,7 @@ public class LightbulbLightningEffect : Entity {
         if (Vector2.Distance(Position, target) < 8) {
             RemoveSelf();
         }
-        // Retargets the first tracked bulb every frame, so a moving bulb is followed.
+        // Retargets its bulb every frame, so a moving bulb is followed.
         target = lightbulb.Center;
         sprite.Rotation = Calc.Angle(Position, target);
         Vector2 prev = Position;

@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using Celeste.Mod.Helpers;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Monocle;
@@ -43,10 +42,10 @@ public class AbandonedFactoryHelperModule : EverestModule {
     public static readonly HashSet<string> MusicPausedByPauseMenu = new HashSet<string>(
         StringComparer.OrdinalIgnoreCase) {
         "event:/LANTEVO/OST/RustyOmen",
-        "event:/LANTEVO/OST/CorrodedAbsolution_Intro",
-        "event:/LANTEVO/SFX/variationsFinal",
-        "event:/LANTEVO/OST/HalogenIntro",
-        "event:/LANTEVO/OST/SoftenedFilaments_Credits"
+        "event:/BZFR/OST/CorrodedAbsolution_Intro",
+        "event:/BZFR/SFX/variationsFinal",
+        "event:/BZFR/OST/HalogenIntro",
+        "event:/BZFR/OST/SoftenedFilaments_Credits"
     };
 
     /// <summary>
@@ -113,7 +112,7 @@ public class AbandonedFactoryHelperModule : EverestModule {
                 level.LoadLevel(Player.IntroTypes.Transition);
 
                 LevelData newLevel = level.Session.LevelData;
-                Vector2 spawn = ((List<Vector2>)level.Session.LevelData.Spawns).ClosestTo(player.Position);
+                Vector2 spawn = ((List<Vector2>)level.Session.LevelData.Spawns).ClosestTo(player.Position + newLevel.Position);
                 if (nearestSpawn) {
                     player.Position = spawn;
                     level.Camera.Position = player.CameraTarget;
@@ -225,10 +224,8 @@ public static class Extensions {
         Func<IEnumerator>[] coroutines = machine2.Get<Func<IEnumerator>[]>("coroutines");
         int length = begins.Length;
         Array.Resize(ref begins, begins.Length + 1);
-        // begins has already been resized on the line before, so these lengths come from the grown
-        // array.
-        Array.Resize(ref updates, begins.Length + 1);
-        Array.Resize(ref ends, begins.Length + 1);
+        Array.Resize(ref updates, updates.Length + 1);
+        Array.Resize(ref ends, ends.Length + 1);
         Array.Resize(ref coroutines, coroutines.Length + 1);
         machine2.Set("begins", begins);
         machine2.Set("updates", updates);

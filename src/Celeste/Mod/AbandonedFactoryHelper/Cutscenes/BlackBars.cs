@@ -74,6 +74,7 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Cutscenes
             alpha = 1;
 
             float charSpeed = 0.05f;
+            int typed = 0;
 
             for (int i = 0; i < text.Count; i++)
             {
@@ -82,9 +83,8 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Cutscenes
                 {
                     Audio.Play("event:/BZFR/SFX/water_drip 2");
                     charNode.Fade = 1;
-                    // Substring uses the node index i, so it lines up with the title only while
-                    // every node before i is a Char.
-                    visibleString = textString.Substring(0, i + 1);
+                    // Substring uses the count of typed characters, so line breaks do not shift it.
+                    visibleString = textString.Substring(0, ++typed);
                     yield return charSpeed;
                 }
                 else if (node is FancyText.NewPage)
