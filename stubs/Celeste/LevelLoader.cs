@@ -1,0 +1,93 @@
+// Stand-in for Celeste's scene changes around a level: LevelEnter.Go, LevelLoader, LevelExit, OverworldLoader, Overworld, HiresSnow.
+using Monocle;
+
+namespace Celeste {
+    public class LevelEnter : Scene {
+        public static void Go(Session session, bool fromSaveData) {
+            On.Celeste.LevelEnter.Chain(GoBody)(session, fromSaveData);
+        }
+
+        private static void GoBody(Session session, bool fromSaveData) {
+            Engine.Scene = new LevelLoader(session);
+        }
+    }
+
+    // Builds the Level for the session on its first frame and hands over to it.
+    public class LevelLoader : Scene {
+        public Session Session;
+        public Level Level;
+        public Player.IntroTypes PlayerIntro = Player.IntroTypes.Respawn;
+
+        public LevelLoader(Session session) {
+            Session = session;
+        }
+
+        public override void Update() {
+            base.Update();
+            if (Level != null)
+                return;
+            Level = new Level { Session = Session };
+            Level.LoadLevel(PlayerIntro, true);
+            Engine.Scene = Level;
+        }
+    }
+
+    public class LevelExit : Scene {
+        public enum Mode { SaveAndQuit, GiveUp, Restart, Completed }
+
+        public Mode ExitMode;
+        public Session Session;
+        private bool done;
+
+        public LevelExit(Mode mode, Session session) {
+            ExitMode = mode;
+            Session = session;
+        }
+
+        public override void Update() {
+            base.Update();
+            if (done)
+                return;
+            done = true;
+            if (ExitMode == Mode.Restart)
+                Engine.Scene = new LevelLoader(Session);
+            else
+                Engine.Scene = new OverworldLoader(ExitMode == Mode.Completed ? Overworld.StartMode.AreaComplete : Overworld.StartMode.AreaQuit);
+        }
+    }
+
+    public class OverworldLoader : Scene {
+        public Overworld.StartMode StartMode;
+        public HiresSnow Snow;
+        private bool done;
+
+        public OverworldLoader(Overworld.StartMode startMode, HiresSnow snow = null) {
+            StartMode = startMode;
+            Snow = snow;
+        }
+
+        public override void Update() {
+            base.Update();
+            if (done)
+                return;
+            done = true;
+            Engine.Scene = new Overworld(StartMode, Snow ?? new HiresSnow());
+        }
+    }
+
+    public class Overworld : Scene {
+        public enum StartMode { Titlescreen, ReturnFromOptions, AreaComplete, AreaQuit, ReturnFromDebug, MainMenu }
+
+        public StartMode Mode;
+        public HiresSnow Snow;
+
+        public Overworld(StartMode mode, HiresSnow snow) {
+            Mode = mode;
+            Snow = snow;
+        }
+    }
+
+    public class HiresSnow {
+        public float Alpha = 1f;
+    }
+}
