@@ -74,7 +74,6 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Cutscenes
             alpha = 1;
 
             float charSpeed = 0.05f;
-            int typed = 0;
 
             for (int i = 0; i < text.Count; i++)
             {
@@ -83,9 +82,13 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Cutscenes
                 {
                     Audio.Play("event:/BZFR/SFX/water_drip 2");
                     charNode.Fade = 1;
-                    // Substring uses the count of typed characters, so line breaks do not shift it.
-                    visibleString = textString.Substring(0, ++typed);
+                    // Built from the typed characters, so line breaks and markup do not shift it.
+                    visibleString += (char) charNode.Character;
                     yield return charSpeed;
+                }
+                else if (node is FancyText.NewLine)
+                {
+                    visibleString += "\n";
                 }
                 else if (node is FancyText.NewPage)
                 {
