@@ -46,6 +46,12 @@ namespace Celeste {
 
         // Loads the mod (once per process) and enters the scenario's area; returns once the first scene after the loader is on.
         public static void Start(string scenarioText, string modRoot = null) {
+            // A previous scenario's scene ends without another update, so it is never stepped with this scenario's map.
+            if (Engine.Scene != null) {
+                Engine.Scene = null;
+                Engine.FreezeTimer = 1f;
+                Engine.Step();
+            }
             Trace.Lines.Clear();
             if (Mod.Everest.Modules.Count == 0)
                 Mod.Everest.LoadMod(FindModRoot(modRoot));

@@ -74,7 +74,9 @@ namespace Celeste {
             Trace.Log("room " + data.Name);
             if (isFromLoader)
                 LoadBackdrops();
-            Lighting.Alpha = BaseLightingAlpha + Session.LightingAlphaAdd;
+            // A transition keeps the lighting it has (the game's transition routine eases it).
+            if (playerIntro != Player.IntroTypes.Transition)
+                Lighting.Alpha = BaseLightingAlpha + Session.LightingAlphaAdd;
             Vector2 offset = data.Position;
             Add(SolidTiles = new SolidTiles(offset, data));
 
