@@ -31,7 +31,6 @@ namespace Celeste {
 
         public int ID;
         public string SID;
-        public string Name;
         public float DarknessAlpha = 0.05f;
         public ModeProperties[] Mode = { new ModeProperties(), new ModeProperties(), new ModeProperties() };
 
@@ -44,7 +43,7 @@ namespace Celeste {
         public static AreaData Register(string sid) {
             AreaData data = Get(sid);
             if (data == null) {
-                data = new AreaData { ID = Areas.Count, SID = sid, Name = sid };
+                data = new AreaData { ID = Areas.Count, SID = sid };
                 Areas.Add(data);
             }
             return data;
@@ -59,15 +58,11 @@ namespace Celeste {
 
     public class AreaModeStats {
         public bool Completed;
-        public int Deaths;
     }
 
     public class AreaStats {
-        public int ID;
         public AreaModeStats[] Modes = { new AreaModeStats(), new AreaModeStats(), new AreaModeStats() };
 
-        public AreaStats(int id) {
-            ID = id;
-        }
+        public AreaStats(int id) { }
     }
 }

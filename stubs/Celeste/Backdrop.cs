@@ -9,7 +9,6 @@ namespace Celeste {
         public Vector2 Position;
         public Vector2 Scroll = Vector2.One;
         public float FadeAlphaMultiplier = 1f;
-        public bool Visible = true;
 
         public virtual void Update(Scene scene) { }
         public virtual void Render(Scene scene) { }

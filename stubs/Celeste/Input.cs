@@ -1,4 +1,4 @@
-// Stand-in for Celeste's Input: virtual buttons and axes built on Settings.Instance's bindings; rumble is only recorded.
+// Stand-in for Celeste's Input: virtual buttons and axes built on Settings.Instance's bindings; rumble does nothing.
 using Monocle;
 
 namespace Celeste {
@@ -9,12 +9,10 @@ namespace Celeste {
         public enum PrefixMode { Latest, Attached }
 
         public static int Gamepad = 0;
-        public static VirtualButton Jump, Dash, Grab, Talk, MenuConfirm, MenuCancel, Pause, ESC, QuickRestart;
+        public static VirtualButton Jump, Dash, Grab, Talk, MenuConfirm, MenuCancel, Pause, ESC;
         public static VirtualButton MenuUp, MenuDown;
         public static VirtualIntegerAxis MoveX, MoveY;
         public static VirtualJoystick Aim;
-        public static int Rumbles;
-        public static float LastRumble;
 
         public static void Initialize() {
             Settings s = Settings.Instance;
@@ -26,7 +24,6 @@ namespace Celeste {
             MenuCancel = new VirtualButton(s.Cancel, Gamepad, 0f, 0f);
             Pause = new VirtualButton(s.Pause, Gamepad, 0f, 0f);
             ESC = new VirtualButton(s.ESC, Gamepad, 0.1f, 0f);
-            QuickRestart = new VirtualButton(s.QuickRestart, Gamepad, 0f, 0f);
             MenuUp = new VirtualButton(s.Up, Gamepad, 0f, 0.4f);
             MenuDown = new VirtualButton(s.Down, Gamepad, 0f, 0.4f);
             MoveX = new VirtualIntegerAxis();
@@ -36,15 +33,9 @@ namespace Celeste {
 
         public static bool GrabCheck => Grab.Check;
 
-        public static void Rumble(RumbleStrength strength, RumbleLength length) {
-            Rumbles++;
-            LastRumble = (int)strength;
-        }
+        public static void Rumble(RumbleStrength strength, RumbleLength length) { }
 
-        public static void RumbleSpecific(float strength, float time) {
-            Rumbles++;
-            LastRumble = strength;
-        }
+        public static void RumbleSpecific(float strength, float time) { }
 
         public static MTexture GuiButton(VirtualButton button, PrefixMode mode = PrefixMode.Latest, string fallback = "controls/keyboard/oemquestion") {
             return GFX.Gui[fallback];

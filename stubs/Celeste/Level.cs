@@ -8,14 +8,13 @@ using Monocle;
 namespace Celeste {
     public class Level : Scene {
         public Session Session;
-        public Camera Camera = new Camera(320, 180);
+        public Camera Camera = new Camera();
         public LightingRenderer Lighting = new LightingRenderer();
         public DisplacementRenderer Displacement = new DisplacementRenderer();
         public BackdropRenderer Background = new BackdropRenderer();
         public BackdropRenderer Foreground = new BackdropRenderer();
         public FormationBackdrop FormationBackdrop = new FormationBackdrop();
         public ParticleSystem Particles, ParticlesFG, ParticlesBG;
-        public SolidTiles SolidTiles;
         public TextMenu PauseMenu;
 
         public float Zoom = 1f, ZoomTarget = 1f;
@@ -44,7 +43,6 @@ namespace Celeste {
         public float BaseLightingAlpha => AreaData.Get(Session.Area)?.DarknessAlpha ?? 0.05f;
         public Vector2 DefaultSpawnPoint => GetSpawnPoint(new Vector2(Bounds.Left, Bounds.Bottom));
         public bool CanPause => !Paused && !PauseLock && !SkippingCutscene && !Completed;
-        public bool Shaking => shakeTimer > 0f;
 
         public Vector2 GetSpawnPoint(Vector2 from) {
             List<Vector2> spawns = Session.LevelData.Spawns;
@@ -78,7 +76,7 @@ namespace Celeste {
             if (playerIntro != Player.IntroTypes.Transition)
                 Lighting.Alpha = BaseLightingAlpha + Session.LightingAlphaAdd;
             Vector2 offset = data.Position;
-            Add(SolidTiles = new SolidTiles(offset, data));
+            Add(new SolidTiles(offset, data));
 
             if (playerIntro != Player.IntroTypes.Transition) {
                 if (Session.RespawnPoint == null || !data.Bounds.Contains((int)Session.RespawnPoint.Value.X, (int)Session.RespawnPoint.Value.Y))
@@ -150,7 +148,8 @@ namespace Celeste {
         // Frame
 
         public override void Update() {
-            if (!Paused && !Completed) {
+            // An ending cutscene registers the completion first and can still be skipped.
+            if (!Paused) {
                 if (InCutscene && !SkippingCutscene && Input.ESC.Pressed) {
                     Input.ESC.ConsumeBuffer();
                     SkipCutscene();

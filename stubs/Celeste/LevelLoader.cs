@@ -78,16 +78,13 @@ namespace Celeste {
     public class Overworld : Scene {
         public enum StartMode { Titlescreen, ReturnFromOptions, AreaComplete, AreaQuit, ReturnFromDebug, MainMenu }
 
-        public StartMode Mode;
         public HiresSnow Snow;
 
         public Overworld(StartMode mode, HiresSnow snow) {
-            Mode = mode;
             Snow = snow;
         }
     }
 
     public class HiresSnow {
-        public float Alpha = 1f;
     }
 }

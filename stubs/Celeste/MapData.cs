@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using Microsoft.Xna.Framework;
-using Monocle;
 
 namespace Celeste {
     public struct EntityID : IEquatable<EntityID> {
@@ -30,8 +29,6 @@ namespace Celeste {
         public int Width, Height;
         public Dictionary<string, object> Values = new Dictionary<string, object>();
 
-        public bool Has(string key) => Values.ContainsKey(key);
-
         public string Attr(string key, string defaultValue = "") =>
             Values.TryGetValue(key, out object v) && v != null ? v.ToString() : defaultValue;
 
@@ -43,15 +40,6 @@ namespace Celeste {
 
         public int Int(string key, int defaultValue = 0) =>
             Values.TryGetValue(key, out object v) && int.TryParse(v.ToString(), NumberStyles.Integer, CultureInfo.InvariantCulture, out int i) ? i : defaultValue;
-
-        public char Char(string key, char defaultValue = '\0') =>
-            Values.TryGetValue(key, out object v) && v.ToString().Length > 0 ? v.ToString()[0] : defaultValue;
-
-        public T Enum<T>(string key, T defaultValue = default) where T : struct =>
-            Values.TryGetValue(key, out object v) && System.Enum.TryParse(v.ToString(), true, out T e) ? e : defaultValue;
-
-        public Color HexColor(string key, Color defaultValue = default) =>
-            Values.TryGetValue(key, out object v) && v.ToString().Length >= 6 ? Calc.HexToColor(v.ToString().TrimStart('#')) : defaultValue;
 
         public Vector2[] NodesOffset(Vector2 offset) {
             Vector2[] nodes = new Vector2[Nodes.Length];
@@ -78,13 +66,10 @@ namespace Celeste {
     }
 
     public class MapData {
-        public AreaKey Area;
         public List<LevelData> Levels = new List<LevelData>();
         public List<BackdropData> Backdrops = new List<BackdropData>();
 
-        public MapData(AreaKey area) {
-            Area = area;
-        }
+        public MapData(AreaKey area) { }
 
         public LevelData Get(string name) => Levels.Find(l => l.Name == name);
     }

@@ -3,8 +3,7 @@ using System.Collections.Generic;
 
 namespace Celeste {
     public struct Assists {
-        public bool DashAssist, Invincible, InfiniteStamina;
-        public int DashMode;
+        public bool DashAssist;
     }
 
     public class SaveData {

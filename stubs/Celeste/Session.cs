@@ -17,23 +17,7 @@ namespace Celeste {
         public string Event;
         public List<MEP> Parameters = new List<MEP>();
 
-        public AudioTrackState() { }
-
-        public AudioTrackState(string ev) {
-            Event = ev;
-        }
-
-        public int Progress {
-            get => (int)GetParam("progress");
-            set => Param("progress", value);
-        }
-
         public void SetProgress(int value) => Param("progress", value);
-
-        public float GetParam(string key) {
-            MEP p = Parameters.Find(m => m.Key == key);
-            return p == null ? 0f : p.Value;
-        }
 
         public AudioTrackState Param(string key, float value) {
             MEP p = Parameters.Find(m => m.Key == key);
@@ -64,7 +48,6 @@ namespace Celeste {
     public class PlayerInventory {
         public int Dashes = 1;
         public bool DreamDash = true;
-        public bool NoRefills;
     }
 
     public class Session {
@@ -77,14 +60,8 @@ namespace Celeste {
         public bool StartedFromBeginning;
         public AudioState Audio = new AudioState();
         public PlayerInventory Inventory = new PlayerInventory();
-        public bool Dreaming;
         public bool GrabbedGolden;
         public float LightingAlphaAdd;
-        public float BloomBaseAdd;
-        public string ColorGrade;
-        public int Dashes;
-        public int DashesAtLevelStart;
-        public int Deaths;
 
         public Session(AreaKey area) {
             Area = area;
@@ -104,8 +81,6 @@ namespace Celeste {
                 Trace.Log("flag " + flag + "=" + (value ? "true" : "false"));
         }
 
-        public void UpdateLevelStartDashes() {
-            DashesAtLevelStart = Dashes;
-        }
+        public void UpdateLevelStartDashes() { }
     }
 }

@@ -8,9 +8,8 @@ namespace Celeste {
         public Binding Left = new Binding(), Right = new Binding(), Up = new Binding(), Down = new Binding();
         public Binding Jump = new Binding(), Dash = new Binding(), Grab = new Binding(), Talk = new Binding();
         public Binding Confirm = new Binding(), Cancel = new Binding(), Pause = new Binding(), ESC = new Binding();
-        public Binding QuickRestart = new Binding();
         public bool DisableFlashes;
 
-        public Binding[] All => new[] { Left, Right, Up, Down, Jump, Dash, Grab, Talk, Confirm, Cancel, Pause, ESC, QuickRestart };
+        public Binding[] All => new[] { Left, Right, Up, Down, Jump, Dash, Grab, Talk, Confirm, Cancel, Pause, ESC };
     }
 }

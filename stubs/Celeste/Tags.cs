@@ -3,11 +3,10 @@ using Monocle;
 
 namespace Celeste {
     public static class Tags {
-        public static BitTag PauseUpdate, FrozenUpdate, TransitionUpdate, HUD, Persistent, Global;
+        public static BitTag PauseUpdate, TransitionUpdate, HUD, Persistent, Global;
 
         static Tags() {
             PauseUpdate = new BitTag("pauseUpdate");
-            FrozenUpdate = new BitTag("frozenUpdate");
             TransitionUpdate = new BitTag("transitionUpdate");
             HUD = new BitTag("hud");
             Persistent = new BitTag("persistent");

@@ -31,10 +31,8 @@ namespace Celeste.Mod {
     public class EverestModuleSession { }
 
     public abstract class EverestModule {
-        public EverestModuleMetadata Metadata;
         public virtual Type SettingsType => null;
         public virtual Type SessionType => null;
-        public EverestModuleSettings _Settings;
         public EverestModuleSession _Session;
 
         public abstract void Load();
@@ -67,9 +65,6 @@ namespace Celeste.Mod {
             Type moduleType = types.FirstOrDefault(t => typeof(EverestModule).IsAssignableFrom(t) && !t.IsAbstract)
                 ?? throw new Exception("Everest: no EverestModule in " + asm.GetName().Name);
             EverestModule module = (EverestModule)Activator.CreateInstance(moduleType);
-            module.Metadata = meta;
-            if (module.SettingsType != null)
-                module._Settings = (EverestModuleSettings)Activator.CreateInstance(module.SettingsType);
             NewSession(module);
             foreach (Type t in types)
                 RegisterCustomEntities(t);

@@ -18,11 +18,6 @@ namespace MonoMod.Utils {
             data = extra.GetValue(obj, _ => new Dictionary<string, object>());
         }
 
-        public object this[string name] {
-            get => Get(name);
-            set => Set(name, value);
-        }
-
         public T Get<T>(string name) {
             object v = Get(name);
             return v == null ? default : (T)v;

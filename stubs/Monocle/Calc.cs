@@ -7,37 +7,14 @@ namespace Monocle {
     public static class Calc {
         public static Random Random = new Random();
         public const float Circle = (float)(Math.PI * 2.0);
-        public const float HalfCircle = (float)Math.PI;
-        public const float QuarterCircle = (float)(Math.PI / 2.0);
-
-        // Random
-
-        private static readonly Stack<Random> randomStack = new Stack<Random>();
-
-        public static void PushRandom(int seed) {
-            randomStack.Push(Random);
-            Random = new Random(seed);
-        }
-
-        public static void PushRandom(Random random) {
-            randomStack.Push(Random);
-            Random = random;
-        }
-
-        public static void PushRandom() => PushRandom(new Random());
-
-        public static void PopRandom() => Random = randomStack.Pop();
 
         public static float NextFloat(this Random random) => (float)random.NextDouble();
         public static float NextFloat(this Random random, float max) => random.NextFloat() * max;
         public static float NextAngle(this Random random) => random.NextFloat() * Circle;
         public static int Range(this Random random, int min, int max) => min + random.Next(max - min);
         public static float Range(this Random random, float min, float max) => min + random.NextFloat(max - min);
-        public static Vector2 Range(this Random random, Vector2 min, Vector2 max) => min + new Vector2(random.NextFloat(max.X - min.X), random.NextFloat(max.Y - min.Y));
         public static bool Chance(this Random random, float chance) => random.NextFloat() < chance;
-        public static int Facing(this Random random) => random.NextFloat() < 0.5f ? -1 : 1;
         public static T Choose<T>(this Random random, T a, T b) => random.Next(2) == 0 ? a : b;
-        public static T Choose<T>(this Random random, T a, T b, T c) => Choose(random, new[] { a, b, c });
         public static T Choose<T>(this Random random, params T[] choices) => choices[random.Next(choices.Length)];
         public static T Choose<T>(this Random random, List<T> choices) => choices[random.Next(choices.Count)];
         public static Vector2 ShakeVector(this Random random) => new Vector2(random.Next(-1, 2), random.Next(-1, 2));
@@ -69,23 +46,14 @@ namespace Monocle {
         }
 
         public static float Clamp(float value, float min, float max) => Math.Min(Math.Max(value, min), max);
-        public static int Clamp(int value, int min, int max) => Math.Min(Math.Max(value, min), max);
         public static float Max(params float[] values) {
             float max = values[0];
             foreach (float v in values) max = Math.Max(max, v);
             return max;
         }
-        public static float Min(params float[] values) {
-            float min = values[0];
-            foreach (float v in values) min = Math.Min(min, v);
-            return min;
-        }
         public static float Map(float val, float min, float max, float newMin = 0f, float newMax = 1f) => (val - min) / (max - min) * (newMax - newMin) + newMin;
         public static float ClampedMap(float val, float min, float max, float newMin = 0f, float newMax = 1f) =>
             MathHelper.Clamp((val - min) / (max - min), 0f, 1f) * (newMax - newMin) + newMin;
-        public static float YoYo(float value) => value <= 0.5f ? value * 2f : 1f - (value - 0.5f) * 2f;
-        public static int Sign(float value) => Math.Sign(value);
-        public static Vector2 Sign(this Vector2 vec) => new Vector2(Math.Sign(vec.X), Math.Sign(vec.Y));
 
         // Vectors and angles
 
@@ -94,7 +62,6 @@ namespace Monocle {
         public static Vector2 AngleToVector(float angleRadians, float length) =>
             new Vector2((float)Math.Cos(angleRadians) * length, (float)Math.Sin(angleRadians) * length);
         public static Vector2 SafeNormalize(this Vector2 vec) => SafeNormalize(vec, Vector2.Zero);
-        public static Vector2 SafeNormalize(this Vector2 vec, float length) => SafeNormalize(vec, Vector2.Zero, length);
         public static Vector2 SafeNormalize(this Vector2 vec, Vector2 ifZero) => SafeNormalize(vec, ifZero, 1f);
         public static Vector2 SafeNormalize(this Vector2 vec, Vector2 ifZero, float length) {
             if (vec == Vector2.Zero)
@@ -102,12 +69,7 @@ namespace Monocle {
             vec.Normalize();
             return vec * length;
         }
-        public static Vector2 Perpendicular(this Vector2 vector) => new Vector2(-vector.Y, vector.X);
-        public static Vector2 Rotate(this Vector2 vec, float angleRadians) => AngleToVector(vec.Angle() + angleRadians, vec.Length());
         public static Vector2 Floor(this Vector2 val) => new Vector2((float)Math.Floor(val.X), (float)Math.Floor(val.Y));
-        public static Vector2 Round(this Vector2 val) => new Vector2((float)Math.Round(val.X), (float)Math.Round(val.Y));
-        public static Vector2 Ceiling(this Vector2 val) => new Vector2((float)Math.Ceiling(val.X), (float)Math.Ceiling(val.Y));
-        public static Vector2 Abs(this Vector2 val) => new Vector2(Math.Abs(val.X), Math.Abs(val.Y));
 
         public static Vector2 ClosestTo(this List<Vector2> list, Vector2 to) {
             Vector2 best = list[0];
@@ -135,59 +97,20 @@ namespace Monocle {
             }
             return Color.White;
         }
-
-        public static Color HexToColor(int hex) => new Color((byte)(hex >> 16), (byte)(hex >> 8), (byte)hex);
     }
 
     public static class Ease {
         public delegate float Easer(float t);
-
-        public static readonly Easer Linear = t => t;
         public static readonly Easer SineIn = t => -(float)Math.Cos(MathHelper.PiOver2 * t) + 1f;
         public static readonly Easer SineOut = t => (float)Math.Sin(MathHelper.PiOver2 * t);
         public static readonly Easer SineInOut = t => -(float)Math.Cos(MathHelper.Pi * t) / 2f + 0.5f;
-        public static readonly Easer QuadIn = t => t * t;
-        public static readonly Easer QuadOut = Invert(QuadIn);
-        public static readonly Easer QuadInOut = Follow(QuadIn, QuadOut);
         public static readonly Easer CubeIn = t => t * t * t;
         public static readonly Easer CubeOut = Invert(CubeIn);
         public static readonly Easer CubeInOut = Follow(CubeIn, CubeOut);
-        public static readonly Easer QuintIn = t => t * t * t * t * t;
-        public static readonly Easer QuintOut = Invert(QuintIn);
-        public static readonly Easer QuintInOut = Follow(QuintIn, QuintOut);
         public static readonly Easer ExpoIn = t => (float)Math.Pow(2.0, 10.0 * (t - 1f));
-        public static readonly Easer ExpoOut = Invert(ExpoIn);
-        public static readonly Easer ExpoInOut = Follow(ExpoIn, ExpoOut);
-        public static readonly Easer BackIn = t => t * t * (2.70158f * t - 1.70158f);
-        public static readonly Easer BackOut = Invert(BackIn);
-        public static readonly Easer BackInOut = Follow(BackIn, BackOut);
-        public static readonly Easer BigBackIn = t => t * t * (4f * t - 3f);
-        public static readonly Easer BigBackOut = Invert(BigBackIn);
-        public static readonly Easer BigBackInOut = Follow(BigBackIn, BigBackOut);
-        public static readonly Easer ElasticIn = t => {
-            float ts = t * t, tc = ts * t;
-            return 33f * tc * ts - 59f * ts * ts + 32f * tc - 5f * ts;
-        };
-        public static readonly Easer ElasticOut = t => {
-            float ts = t * t, tc = ts * t;
-            return 33f * tc * ts - 106f * ts * ts + 126f * tc - 67f * ts + 15f * t;
-        };
-        public static readonly Easer ElasticInOut = Follow(ElasticIn, ElasticOut);
-        public static readonly Easer BounceIn = t => 1f - BounceCurve(1f - t);
-        public static readonly Easer BounceOut = BounceCurve;
-        public static readonly Easer BounceInOut = t => t < 0.5f ? (1f - BounceCurve(1f - t * 2f)) / 2f : BounceCurve(t * 2f - 1f) / 2f + 0.5f;
-
-        private static float BounceCurve(float t) {
-            if (t < 1f / 2.75f) return 7.5625f * t * t;
-            if (t < 2f / 2.75f) { t -= 1.5f / 2.75f; return 7.5625f * t * t + 0.75f; }
-            if (t < 2.5f / 2.75f) { t -= 2.25f / 2.75f; return 7.5625f * t * t + 0.9375f; }
-            t -= 2.625f / 2.75f;
-            return 7.5625f * t * t + 0.984375f;
-        }
 
         public static Easer Invert(Easer easer) => t => 1f - easer(1f - t);
         public static Easer Follow(Easer first, Easer second) => t => t <= 0.5f ? first(t * 2f) / 2f : second(t * 2f - 1f) / 2f + 0.5f;
-        public static float UpDown(float eased) => eased <= 0.5f ? eased * 2f : 1f - (eased - 0.5f) * 2f;
     }
 
     public struct SimpleCurve {
@@ -202,17 +125,6 @@ namespace Monocle {
         public Vector2 GetPoint(float percent) {
             float reverse = 1f - percent;
             return reverse * reverse * Begin + 2f * reverse * percent * Control + percent * percent * End;
-        }
-
-        public float GetLengthParametric(int resolution) {
-            Vector2 last = Begin;
-            float length = 0f;
-            for (int i = 1; i <= resolution; i++) {
-                Vector2 at = GetPoint(i / (float)resolution);
-                length += (at - last).Length();
-                last = at;
-            }
-            return length;
         }
     }
 }

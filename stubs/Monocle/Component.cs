@@ -15,8 +15,6 @@ namespace Monocle {
         }
 
         public Scene Scene => Entity?.Scene;
-        public T SceneAs<T>() where T : Scene => Scene as T;
-        public T EntityAs<T>() where T : Entity => Entity as T;
 
         public virtual void Added(Entity entity) {
             Entity = entity;
@@ -34,7 +32,6 @@ namespace Monocle {
         public virtual void EntityAwake() { }
         public virtual void Update() { }
         public virtual void Render() { }
-        public virtual void DebugRender(Camera camera) { }
 
         public void RemoveSelf() => Entity?.Remove(this);
     }
@@ -107,18 +104,6 @@ namespace Monocle {
             }
         }
 
-        public void Add(IEnumerable<Component> components) {
-            foreach (Component c in components)
-                Add(c);
-        }
-
-        public void Remove(IEnumerable<Component> components) {
-            foreach (Component c in components)
-                Remove(c);
-        }
-
-        public void RemoveAll<T>() where T : Component => Remove(GetAll<T>());
-
         public void Update() {
             LockMode = LockModes.Locked;
             foreach (Component c in components.ToArray())
@@ -134,10 +119,6 @@ namespace Monocle {
                     c.Render();
             LockMode = LockModes.Open;
         }
-
-        public int Count => components.Count;
-        public Component this[int index] => components[index];
-        public bool Contains(Component component) => components.Contains(component);
         public Component[] ToArray() => components.ToArray();
 
         public T Get<T>() where T : Component {

@@ -1,4 +1,4 @@
-// Stand-in for Monocle's logic components: Coroutine, Tween, Alarm, SineWave, Wiggler, Shaker and StateMachine.
+// Stand-in for Monocle's logic components: Coroutine, Tween, SineWave and StateMachine.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -8,7 +8,6 @@ namespace Monocle {
     // Runs an IEnumerator one step per frame: a yielded float or int waits that many seconds, a yielded
     // IEnumerator runs nested to its end first, anything else waits one frame.
     public class Coroutine : Component {
-        public bool Finished { get; private set; }
         public bool RemoveOnComplete = true;
         public bool UseRawDeltaTime;
         private readonly Stack<IEnumerator> enumerators = new Stack<IEnumerator>();
@@ -40,7 +39,6 @@ namespace Monocle {
                 } else if (!ended) {
                     enumerators.Pop();
                     if (enumerators.Count == 0) {
-                        Finished = true;
                         Active = false;
                         if (RemoveOnComplete)
                             RemoveSelf();
@@ -51,7 +49,6 @@ namespace Monocle {
 
         public void Cancel() {
             Active = false;
-            Finished = true;
             waitTimer = 0f;
             enumerators.Clear();
             ended = true;
@@ -59,7 +56,6 @@ namespace Monocle {
 
         public void Replace(IEnumerator functionCall) {
             Active = true;
-            Finished = false;
             waitTimer = 0f;
             enumerators.Clear();
             enumerators.Push(functionCall);
@@ -87,19 +83,6 @@ namespace Monocle {
             Tween tween = new Tween();
             tween.Init(mode, easer, duration, start);
             return tween;
-        }
-
-        public static Tween Set(Entity entity, TweenMode tweenMode, float duration, Ease.Easer easer, Action<Tween> onUpdate, Action<Tween> onComplete = null) {
-            Tween tween = Create(tweenMode, easer, duration, true);
-            tween.OnUpdate += onUpdate;
-            tween.OnComplete += onComplete;
-            entity.Add(tween);
-            return tween;
-        }
-
-        public static Tween Position(Entity entity, Vector2 targetPosition, float duration, Ease.Easer easer, TweenMode tweenMode = TweenMode.Oneshot) {
-            Vector2 start = entity.Position;
-            return Set(entity, tweenMode, duration, easer, t => entity.Position = Vector2.Lerp(start, targetPosition, t.Eased));
         }
 
         private void Init(TweenMode mode, Ease.Easer easer, float duration, bool start) {
@@ -163,74 +146,11 @@ namespace Monocle {
             OnStart?.Invoke(this);
         }
 
-        public void Start(float duration, bool reverse = false) {
-            Duration = duration;
-            Start(reverse);
-        }
-
-        public void Stop() => Active = false;
-
-        public void Reset() {
-            TimeLeft = Duration;
-            Eased = Percent = Reverse ? 1f : 0f;
-        }
-
         // Everest's helper: waits (as a coroutine) while the tween runs.
         public IEnumerator Wait() {
             while (Active)
                 yield return null;
         }
-    }
-
-    public class Alarm : Component {
-        public enum AlarmMode { Persist, Oneshot, Looping }
-
-        public Action OnComplete;
-        public AlarmMode Mode { get; private set; }
-        public float Duration { get; private set; }
-        public float TimeLeft { get; private set; }
-        public bool UseRawDeltaTime;
-
-        public Alarm() : base(false, false) { }
-
-        public static Alarm Create(AlarmMode mode, Action onComplete, float duration = 1f, bool start = false) {
-            Alarm alarm = new Alarm { Mode = mode, OnComplete = onComplete, Duration = duration };
-            if (start)
-                alarm.Start();
-            return alarm;
-        }
-
-        public static Alarm Set(Entity entity, float duration, Action onComplete, AlarmMode alarmMode = AlarmMode.Oneshot) {
-            Alarm alarm = Create(alarmMode, onComplete, duration, true);
-            entity.Add(alarm);
-            return alarm;
-        }
-
-        public override void Update() {
-            TimeLeft -= UseRawDeltaTime ? Engine.RawDeltaTime : Engine.DeltaTime;
-            if (TimeLeft <= 0f) {
-                TimeLeft = 0f;
-                OnComplete?.Invoke();
-                if (Mode == AlarmMode.Looping)
-                    Start();
-                else if (Mode == AlarmMode.Oneshot)
-                    RemoveSelf();
-                else if (TimeLeft <= 0f)
-                    Active = false;
-            }
-        }
-
-        public void Start() {
-            Active = true;
-            TimeLeft = Duration;
-        }
-
-        public void Start(float duration) {
-            Duration = duration;
-            Start();
-        }
-
-        public void Stop() => Active = false;
     }
 
     public class SineWave : Component {
@@ -239,8 +159,6 @@ namespace Monocle {
         public Action<float> OnUpdate;
         public bool UseRawDeltaTime;
         public float Value { get; private set; }
-        public float ValueOverTwo { get; private set; }
-        public float TwoValue { get; private set; }
         private float counter;
 
         public SineWave() : base(true, false) { }
@@ -255,8 +173,6 @@ namespace Monocle {
             set {
                 counter = (value + MathHelper.TwoPi * 4f) % (MathHelper.TwoPi * 4f);
                 Value = (float)Math.Sin(counter);
-                ValueOverTwo = (float)Math.Sin(counter / 2f);
-                TwoValue = (float)Math.Sin(counter * 2f);
             }
         }
 
@@ -265,140 +181,9 @@ namespace Monocle {
             OnUpdate?.Invoke(Value);
         }
 
-        public float ValueOffset(float offset) => (float)Math.Sin(counter + offset);
-
         public SineWave Randomize() {
             Counter = Calc.Random.NextFloat() * MathHelper.TwoPi * 2f;
             return this;
-        }
-
-        public void Reset() => Counter = 0f;
-        public void StartUp() => Counter = MathHelper.PiOver2;
-        public void StartDown() => Counter = MathHelper.PiOver2 * 3f;
-    }
-
-    public class Wiggler : Component {
-        public float Counter { get; private set; }
-        public float Value { get; private set; }
-        public bool StartZero;
-        public bool UseRawDeltaTime;
-        private float sineCounter, increment, sineAdd;
-        private Action<float> onChange;
-        private bool removeSelfOnFinish;
-
-        public Wiggler() : base(false, false) { }
-
-        public static Wiggler Create(float duration, float frequency, Action<float> onChange = null, bool start = false, bool removeSelfOnFinish = false) {
-            Wiggler wiggler = new Wiggler {
-                increment = 1f / duration,
-                sineAdd = MathHelper.TwoPi * frequency,
-                onChange = onChange,
-                removeSelfOnFinish = removeSelfOnFinish
-            };
-            if (start)
-                wiggler.Start();
-            else
-                wiggler.Active = false;
-            return wiggler;
-        }
-
-        public void Start() {
-            Counter = sineCounter = 0f;
-            if (StartZero) {
-                Value = 0f;
-                onChange?.Invoke(0f);
-            } else {
-                Value = 1f;
-                onChange?.Invoke(1f);
-            }
-            Counter = 1f;
-            Active = true;
-        }
-
-        public void Start(float duration, float frequency) {
-            increment = 1f / duration;
-            sineAdd = MathHelper.TwoPi * frequency;
-            Start();
-        }
-
-        public void Stop() => Active = false;
-
-        public void StopAndClear() {
-            Stop();
-            Value = 0f;
-        }
-
-        public override void Update() {
-            float dt = UseRawDeltaTime ? Engine.RawDeltaTime : Engine.DeltaTime;
-            if (StartZero)
-                sineCounter += sineAdd * dt;
-            Counter -= increment * dt;
-            if (Counter <= 0f) {
-                Counter = 0f;
-                Active = false;
-                if (removeSelfOnFinish)
-                    RemoveSelf();
-            }
-            if (!StartZero)
-                sineCounter += sineAdd * dt;
-            Value = (float)Math.Cos(sineCounter) * Counter;
-            onChange?.Invoke(Value);
-        }
-    }
-
-    public class Shaker : Component {
-        public Vector2 Value;
-        public float Interval = 0.05f;
-        public float Timer;
-        public bool RemoveOnFinish;
-        public Action<Vector2> OnShake;
-        private bool on;
-
-        public Shaker(bool on = true, Action<Vector2> onShake = null) : base(true, false) {
-            this.on = on;
-            OnShake = onShake;
-        }
-
-        public Shaker(float time, bool removeOnFinish, Action<Vector2> onShake = null) : this(true, onShake) {
-            Timer = time;
-            RemoveOnFinish = removeOnFinish;
-        }
-
-        public bool On {
-            get => on;
-            set {
-                on = value;
-                if (!on) {
-                    Timer = 0f;
-                    if (Value != Vector2.Zero) {
-                        Value = Vector2.Zero;
-                        OnShake?.Invoke(Vector2.Zero);
-                    }
-                }
-            }
-        }
-
-        public Shaker ShakeFor(float seconds, bool removeOnFinish) {
-            on = true;
-            Timer = seconds;
-            RemoveOnFinish = removeOnFinish;
-            return this;
-        }
-
-        public override void Update() {
-            if (on && Timer > 0f) {
-                Timer -= Engine.DeltaTime;
-                if (Timer <= 0f) {
-                    On = false;
-                    if (RemoveOnFinish)
-                        RemoveSelf();
-                    return;
-                }
-            }
-            if (on && Scene != null && Scene.OnInterval(Interval)) {
-                Value = Calc.Random.ShakeVector();
-                OnShake?.Invoke(Value);
-            }
         }
     }
 
@@ -411,7 +196,6 @@ namespace Monocle {
         private Func<IEnumerator>[] coroutines;
         private readonly Coroutine currentCoroutine;
 
-        public bool ChangedStates;
         public bool Locked;
         public int PreviousState { get; private set; }
 
@@ -445,17 +229,9 @@ namespace Monocle {
             }
         }
 
-        public void ForceState(int toState) {
-            if (state != toState)
-                State = toState;
-            else
-                ChangeTo(toState);
-        }
-
         private void ChangeTo(int value) {
             if (value < 0 || value >= updates.Length)
                 throw new Exception("StateMachine state out of range: " + value);
-            ChangedStates = true;
             PreviousState = state;
             state = value;
             if (PreviousState != -1 && PreviousState < ends.Length)
@@ -475,21 +251,11 @@ namespace Monocle {
             coroutines[state] = coroutine;
         }
 
-        public void ReflectState(Entity from, int index, string name) {
-            updates[index] = (Func<int>)Delegate.CreateDelegate(typeof(Func<int>), from, name + "Update", false, false);
-            begins[index] = (Action)Delegate.CreateDelegate(typeof(Action), from, name + "Begin", false, false);
-            ends[index] = (Action)Delegate.CreateDelegate(typeof(Action), from, name + "End", false, false);
-            coroutines[index] = (Func<IEnumerator>)Delegate.CreateDelegate(typeof(Func<IEnumerator>), from, name + "Coroutine", false, false);
-        }
-
         public override void Update() {
-            ChangedStates = false;
             if (state >= 0 && state < updates.Length && updates[state] != null)
                 State = updates[state]();
             if (currentCoroutine.Active)
                 currentCoroutine.Update();
         }
-
-        public static implicit operator int(StateMachine s) => s.state;
     }
 }

@@ -5,9 +5,7 @@ using Microsoft.Xna.Framework;
 
 namespace Monocle {
     public class Engine {
-        private static Engine instance;
         public static int Width = 320, Height = 180;
-        public static int ViewWidth = 1920, ViewHeight = 1080;
         public static Matrix ScreenMatrix = Matrix.Identity;
         public static Pooler Pooler = new Pooler();
         public static float RawDeltaTime { get; private set; } = 1f / 60f;
@@ -18,18 +16,10 @@ namespace Monocle {
 
         private static Scene scene, nextScene;
 
-        public Engine() {
-            instance = this;
-        }
-
-        public static Engine Instance => instance ?? new Engine();
-
         public static Scene Scene {
             get => scene;
             set => nextScene = value;
         }
-
-        public static Scene NextScene => nextScene;
 
         public static event Action<Scene, Scene> OnSceneTransition;
 
@@ -77,7 +67,5 @@ namespace Monocle {
                 pools[type] = queue = new Queue<Entity>();
             queue.Enqueue(entity);
         }
-
-        public void Clear() => pools.Clear();
     }
 }

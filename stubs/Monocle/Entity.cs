@@ -1,5 +1,4 @@
 // Stand-in for Monocle's Entity: position, collider, components, tags, depth, scene membership and collide checks.
-using System;
 using System.Collections.Generic;
 using Microsoft.Xna.Framework;
 
@@ -50,7 +49,6 @@ namespace Monocle {
 
         public virtual void Update() => Components.Update();
         public virtual void Render() => Components.Render();
-        public virtual void DebugRender(Camera camera) => collider?.Render(camera, Collidable ? Color.Red : Color.DarkRed);
 
         public void RemoveSelf() => Scene?.Entities.Remove(this);
 
@@ -72,9 +70,6 @@ namespace Monocle {
             get => tag;
             set => tag = value;
         }
-
-        public bool TagFullCheck(int tag) => (this.tag & tag) == tag;
-        public bool TagCheck(int tag) => (this.tag & tag) != 0;
         public void AddTag(int tag) => Tag = this.tag | tag;
         public void RemoveTag(int tag) => Tag = this.tag & ~tag;
 
@@ -82,8 +77,6 @@ namespace Monocle {
 
         public void Add(Component component) => Components.Add(component);
         public void Remove(Component component) => Components.Remove(component);
-        public void Add(params Component[] components) => Components.Add(components);
-        public void Remove(params Component[] components) => Components.Remove(components);
         public T Get<T>() where T : Component => Components.Get<T>();
 
         // Collider and position helpers
@@ -136,10 +129,8 @@ namespace Monocle {
 
         public Vector2 Center { get => new Vector2(CenterX, CenterY); set { CenterX = value.X; CenterY = value.Y; } }
         public Vector2 TopLeft { get => new Vector2(Left, Top); set { Left = value.X; Top = value.Y; } }
-        public Vector2 TopRight { get => new Vector2(Right, Top); set { Right = value.X; Top = value.Y; } }
         public Vector2 BottomLeft { get => new Vector2(Left, Bottom); set { Left = value.X; Bottom = value.Y; } }
         public Vector2 BottomRight { get => new Vector2(Right, Bottom); set { Right = value.X; Bottom = value.Y; } }
-        public Vector2 TopCenter { get => new Vector2(CenterX, Top); set { CenterX = value.X; Top = value.Y; } }
         public Vector2 BottomCenter { get => new Vector2(CenterX, Bottom); set { CenterX = value.X; Bottom = value.Y; } }
         public Vector2 CenterLeft { get => new Vector2(Left, CenterY); set { Left = value.X; CenterY = value.Y; } }
         public Vector2 CenterRight { get => new Vector2(Right, CenterY); set { Right = value.X; CenterY = value.Y; } }
@@ -156,40 +147,9 @@ namespace Monocle {
 
         public bool CollideCheck<T>(Vector2 at) where T : Entity => Collide.Check(this, Tracked<T>(), at);
 
-        public bool CollideCheck<T, Exclude>() where T : Entity where Exclude : Entity {
-            foreach (Entity e in Tracked<T>())
-                if (!(e is Exclude) && Collide.Check(this, e))
-                    return true;
-            return false;
-        }
-
-        public bool CollideCheck<T, Exclude>(Vector2 at) where T : Entity where Exclude : Entity {
-            Vector2 was = Position;
-            Position = at;
-            bool result = CollideCheck<T, Exclude>();
-            Position = was;
-            return result;
-        }
-
-        public bool CollideCheckOutside(Entity other, Vector2 at) => !Collide.Check(this, other) && Collide.Check(this, other, at);
-
-        public bool CollideCheckOutside<T>(Vector2 at) where T : Entity {
-            foreach (Entity e in Tracked<T>())
-                if (!Collide.Check(this, e) && Collide.Check(this, e, at))
-                    return true;
-            return false;
-        }
-
         public T CollideFirst<T>() where T : Entity => Collide.First(this, Tracked<T>()) as T;
 
         public T CollideFirst<T>(Vector2 at) where T : Entity => Collide.First(this, Tracked<T>(), at) as T;
-
-        public T CollideFirstOutside<T>(Vector2 at) where T : Entity {
-            foreach (Entity e in Tracked<T>())
-                if (!Collide.Check(this, e) && Collide.Check(this, e, at))
-                    return e as T;
-            return null;
-        }
 
         public List<Entity> CollideAll<T>() where T : Entity => Collide.All(this, Tracked<T>());
 
@@ -200,24 +160,6 @@ namespace Monocle {
             Position = was;
             return list;
         }
-
-        public bool CollideCheckByComponent<T>() where T : Component {
-            foreach (Component c in Scene.Tracker.GetComponents<T>())
-                if (c.Entity != null && Collide.Check(this, c.Entity))
-                    return true;
-            return false;
-        }
-
-        public bool CollideCheckByComponent<T>(Vector2 at) where T : Component {
-            Vector2 was = Position;
-            Position = at;
-            bool result = CollideCheckByComponent<T>();
-            Position = was;
-            return result;
-        }
-
-        public bool CollidePoint(Vector2 point) => collider != null && collider.Collide(point);
         public bool CollideRect(Rectangle rect) => collider != null && collider.Collide(rect);
-        public bool CollideLine(Vector2 from, Vector2 to) => collider != null && collider.Collide(from, to);
     }
 }

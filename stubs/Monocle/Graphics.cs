@@ -12,8 +12,7 @@ namespace Monocle {
         public string Path;
         public int Width, Height;
         public object Metadata;
-        public Texture2D Texture => null;
-        public Texture2D Texture_Safe => null;
+        public Texture2D Texture_Safe => throw new NotSupportedException("no GPU texture in the stand-in: " + Path);
 
         public VirtualTexture(string path, int width, int height, object metadata) {
             Path = path;
@@ -27,11 +26,8 @@ namespace Monocle {
         public VirtualTexture Texture;
         public Rectangle ClipRect;
         public string AtlasPath;
-        public Vector2 DrawOffset;
         public int Width, Height;
         public bool IsPlaceholder;
-
-        public MTexture() { }
 
         public MTexture(VirtualTexture texture) {
             Texture = texture;
@@ -48,43 +44,13 @@ namespace Monocle {
             Width = width;
             Height = height;
         }
-
-        public MTexture(MTexture parent, Rectangle clipRect) : this(parent, clipRect.X, clipRect.Y, clipRect.Width, clipRect.Height) { }
-
-        public Vector2 Center => new Vector2(Width / 2f, Height / 2f);
         public MTexture GetSubtexture(int x, int y, int width, int height, MTexture applyTo = null) => new MTexture(this, x, y, width, height);
-        public MTexture GetSubtexture(Rectangle rect) => new MTexture(this, rect);
 
         public override string ToString() => AtlasPath ?? Texture?.Path ?? "MTexture";
-
-        // Drawing does nothing here.
-        public void Draw(Vector2 position) { }
-        public void Draw(Vector2 position, Vector2 origin) { }
-        public void Draw(Vector2 position, Vector2 origin, Color color) { }
-        public void Draw(Vector2 position, Vector2 origin, Color color, float scale, float rotation = 0f, SpriteEffects flip = SpriteEffects.None) { }
-        public void Draw(Vector2 position, Vector2 origin, Color color, Vector2 scale, float rotation = 0f, SpriteEffects flip = SpriteEffects.None) { }
-        public void Draw(Vector2 position, Vector2 origin, Color color, Vector2 scale, float rotation, Rectangle clip) { }
-        public void DrawCentered(Vector2 position) { }
         public void DrawCentered(Vector2 position, Color color) { }
         public void DrawCentered(Vector2 position, Color color, float scale, float rotation = 0f, SpriteEffects flip = SpriteEffects.None) { }
         public void DrawCentered(Vector2 position, Color color, Vector2 scale, float rotation = 0f, SpriteEffects flip = SpriteEffects.None) { }
-        public void DrawJustified(Vector2 position, Vector2 justify) { }
         public void DrawJustified(Vector2 position, Vector2 justify, Color color) { }
-        public void DrawJustified(Vector2 position, Vector2 justify, Color color, float scale, float rotation = 0f, SpriteEffects flip = SpriteEffects.None) { }
-        public void DrawJustified(Vector2 position, Vector2 justify, Color color, Vector2 scale, float rotation = 0f, SpriteEffects flip = SpriteEffects.None) { }
-        public void DrawOutline(Vector2 position) { }
-        public void DrawOutline(Vector2 position, Vector2 origin) { }
-        public void DrawOutline(Vector2 position, Vector2 origin, Color color) { }
-        public void DrawOutline(Vector2 position, Vector2 origin, Color color, float scale, float rotation = 0f, SpriteEffects flip = SpriteEffects.None) { }
-        public void DrawOutline(Vector2 position, Vector2 origin, Color color, Vector2 scale, float rotation = 0f, SpriteEffects flip = SpriteEffects.None) { }
-        public void DrawOutlineCentered(Vector2 position) { }
-        public void DrawOutlineCentered(Vector2 position, Color color) { }
-        public void DrawOutlineCentered(Vector2 position, Color color, float scale, float rotation = 0f) { }
-        public void DrawOutlineCentered(Vector2 position, Color color, Vector2 scale, float rotation = 0f) { }
-        public void DrawOutlineJustified(Vector2 position, Vector2 justify) { }
-        public void DrawOutlineJustified(Vector2 position, Vector2 justify, Color color) { }
-        public void DrawOutlineJustified(Vector2 position, Vector2 justify, Color color, float scale, float rotation = 0f) { }
-        public void DrawOutlineJustified(Vector2 position, Vector2 justify, Color color, Vector2 scale, float rotation = 0f) { }
     }
 
     // An atlas is the folder <Everest.ModRoot>/Graphics/Atlases/<Name>/; a texture's path is its file path there
@@ -153,8 +119,6 @@ namespace Monocle {
             set => Textures[Key(path)] = value;
         }
 
-        public MTexture GetOrDefault(string path, MTexture defaultValue) => Has(path) ? this[path] : defaultValue;
-
         // Textures named <key><number>, in number order (e.g. "idle00", "idle01").
         public List<MTexture> GetAtlasSubtextures(string key) {
             key = Key(key);
@@ -168,35 +132,12 @@ namespace Monocle {
             found.Sort((a, b) => a.Key != b.Key ? a.Key.CompareTo(b.Key) : string.CompareOrdinal(a.Value.AtlasPath, b.Value.AtlasPath));
             return found.ConvertAll(p => p.Value);
         }
-
-        public MTexture GetAtlasSubtexturesAt(string key, int index) {
-            List<MTexture> list = GetAtlasSubtextures(key);
-            return index >= 0 && index < list.Count ? list[index] : null;
-        }
     }
 
     public static class Draw {
         public static SpriteBatch SpriteBatch;
         public static MTexture Pixel = new MTexture(new VirtualTexture(null, 1, 1, "pixel")) { AtlasPath = "util/pixel" };
-        public static MTexture Particle = new MTexture(new VirtualTexture(null, 1, 1, "particle")) { AtlasPath = "util/particle" };
-
-        public static void Point(Vector2 at, Color color) { }
-        public static void Line(Vector2 start, Vector2 end, Color color) { }
-        public static void Line(Vector2 start, Vector2 end, Color color, float thickness) { }
-        public static void Line(float x1, float y1, float x2, float y2, Color color) { }
-        public static void LineAngle(Vector2 start, float angle, float length, Color color) { }
         public static void Rect(float x, float y, float width, float height, Color color) { }
-        public static void Rect(Vector2 position, float width, float height, Color color) { }
-        public static void Rect(Rectangle rect, Color color) { }
-        public static void Rect(Collider collider, Color color) { }
-        public static void HollowRect(float x, float y, float width, float height, Color color) { }
-        public static void HollowRect(Vector2 position, float width, float height, Color color) { }
-        public static void HollowRect(Rectangle rect, Color color) { }
-        public static void HollowRect(Collider collider, Color color) { }
         public static void Circle(Vector2 position, float radius, Color color, int resolution) { }
-        public static void Circle(Vector2 position, float radius, Color color, float thickness, int resolution) { }
-        public static void Circle(float x, float y, float radius, Color color, int resolution) { }
-        public static void Text(SpriteFont font, string text, Vector2 position, Color color) { }
-        public static void SineTextureH(MTexture tex, Vector2 position, Vector2 origin, Vector2 scale, float rotation, Color color, SpriteEffects effects, float sineCounter, float amplitude = 2f, int sliceSize = 2, float sliceAdd = MathHelper.TwoPi / 8f) { }
     }
 }

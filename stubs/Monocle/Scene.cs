@@ -3,14 +3,11 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
-using Microsoft.Xna.Framework;
 
 namespace Monocle {
     public class Scene : IEnumerable<Entity> {
         public bool Paused;
-        public bool Focused;
         public float TimeActive;
-        public float RawTimeActive;
         public EntityList Entities { get; private set; }
         public Tracker Tracker { get; private set; }
         public RendererList RendererList { get; private set; }
@@ -23,13 +20,11 @@ namespace Monocle {
         }
 
         public virtual void Begin() {
-            Focused = true;
             foreach (Entity entity in Entities.ToArray())
                 entity.SceneBegin(this);
         }
 
         public virtual void End() {
-            Focused = false;
             foreach (Entity entity in Entities.ToArray())
                 entity.SceneEnd(this);
         }
@@ -37,7 +32,6 @@ namespace Monocle {
         public virtual void BeforeUpdate() {
             if (!Paused)
                 TimeActive += Engine.DeltaTime;
-            RawTimeActive += Engine.RawDeltaTime;
             Entities.UpdateLists();
             RendererList.UpdateLists();
         }
@@ -56,96 +50,18 @@ namespace Monocle {
                 action();
             }
         }
-
-        public virtual void BeforeRender() => RendererList.BeforeRender();
         public virtual void Render() => RendererList.Render();
-        public virtual void AfterRender() => RendererList.AfterRender();
 
         public bool OnInterval(float interval) {
             return (int)((TimeActive - Engine.DeltaTime) / interval) < (int)(TimeActive / interval);
         }
 
-        public bool OnInterval(float interval, float offset) {
-            return Math.Floor((TimeActive - offset - Engine.DeltaTime) / interval) < Math.Floor((TimeActive - offset) / interval);
-        }
-
-        public bool OnRawInterval(float interval) {
-            return (int)((RawTimeActive - Engine.RawDeltaTime) / interval) < (int)(RawTimeActive / interval);
-        }
-
         public void Add(Entity entity) => Entities.Add(entity);
         public void Remove(Entity entity) => Entities.Remove(entity);
-        public void Add(IEnumerable<Entity> entities) => Entities.Add(entities);
-        public void Remove(IEnumerable<Entity> entities) => Entities.Remove(entities);
-        public void Add(params Entity[] entities) => Entities.Add(entities);
-        public void Remove(params Entity[] entities) => Entities.Remove(entities);
         public void Add(Renderer renderer) => RendererList.Add(renderer);
         public void Remove(Renderer renderer) => RendererList.Remove(renderer);
 
-        public List<Entity> this[BitTag tag] => GetEntitiesByTagMask(tag.Value);
-
-        public List<Entity> GetEntitiesByTagMask(int mask) {
-            List<Entity> list = new List<Entity>();
-            foreach (Entity entity in Entities)
-                if ((entity.Tag & mask) != 0)
-                    list.Add(entity);
-            return list;
-        }
-
-        public List<Entity> GetEntitiesExcludingTagMask(int mask) {
-            List<Entity> list = new List<Entity>();
-            foreach (Entity entity in Entities)
-                if ((entity.Tag & mask) == 0)
-                    list.Add(entity);
-            return list;
-        }
-
         internal void SetActualDepth(Entity entity) => Entities.MarkUnsorted();
-
-        // Collision queries against tracked entity types.
-
-        public bool CollideCheck<T>(Vector2 point) where T : Entity {
-            foreach (Entity e in Tracker.GetEntities<T>())
-                if (e.Collidable && e.CollidePoint(point))
-                    return true;
-            return false;
-        }
-
-        public bool CollideCheck<T>(Vector2 from, Vector2 to) where T : Entity {
-            foreach (Entity e in Tracker.GetEntities<T>())
-                if (e.Collidable && e.CollideLine(from, to))
-                    return true;
-            return false;
-        }
-
-        public bool CollideCheck<T>(Rectangle rect) where T : Entity {
-            foreach (Entity e in Tracker.GetEntities<T>())
-                if (e.Collidable && e.CollideRect(rect))
-                    return true;
-            return false;
-        }
-
-        public T CollideFirst<T>(Vector2 point) where T : Entity {
-            foreach (Entity e in Tracker.GetEntities<T>())
-                if (e.Collidable && e.CollidePoint(point))
-                    return (T)e;
-            return null;
-        }
-
-        public T CollideFirst<T>(Rectangle rect) where T : Entity {
-            foreach (Entity e in Tracker.GetEntities<T>())
-                if (e.Collidable && e.CollideRect(rect))
-                    return (T)e;
-            return null;
-        }
-
-        public List<Entity> CollideAll<T>(Rectangle rect) where T : Entity {
-            List<Entity> list = new List<Entity>();
-            foreach (Entity e in Tracker.GetEntities<T>())
-                if (e.Collidable && e.CollideRect(rect))
-                    list.Add(e);
-            return list;
-        }
 
         public IEnumerator<Entity> GetEnumerator() => Entities.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -167,11 +83,6 @@ namespace Monocle {
             Scene = scene;
         }
 
-        public int Count => entities.Count;
-        public Entity this[int index] => entities[index];
-        public List<Entity> ToAdd => toAdd;
-        public List<Entity> ToRemove => toRemove;
-
         internal void MarkUnsorted() => unsorted = true;
 
         public void Add(Entity entity) {
@@ -186,16 +97,6 @@ namespace Monocle {
                 removing.Add(entity);
                 toRemove.Add(entity);
             }
-        }
-
-        public void Add(IEnumerable<Entity> entities) {
-            foreach (Entity entity in entities)
-                Add(entity);
-        }
-
-        public void Remove(IEnumerable<Entity> entities) {
-            foreach (Entity entity in entities)
-                Remove(entity);
         }
 
         public void UpdateLists() {
@@ -263,12 +164,6 @@ namespace Monocle {
                     entity.Update();
         }
 
-        public void Render() {
-            foreach (Entity entity in entities.ToArray())
-                if (entity.Visible)
-                    entity.Render();
-        }
-
         public T FindFirst<T>() where T : Entity {
             foreach (Entity entity in entities)
                 if (entity is T t)
@@ -283,8 +178,6 @@ namespace Monocle {
                     list.Add(t);
             return list;
         }
-
-        public bool Contains(Entity entity) => current.Contains(entity);
         public Entity[] ToArray() => entities.ToArray();
         public IEnumerator<Entity> GetEnumerator() => entities.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -293,9 +186,7 @@ namespace Monocle {
     public class Renderer {
         public bool Visible = true;
         public virtual void Update(Scene scene) { }
-        public virtual void BeforeRender(Scene scene) { }
         public virtual void Render(Scene scene) { }
-        public virtual void AfterRender(Scene scene) { }
     }
 
     public class RendererList {
@@ -330,22 +221,10 @@ namespace Monocle {
                 renderer.Update(scene);
         }
 
-        public void BeforeRender() {
-            foreach (Renderer renderer in Renderers.ToArray())
-                if (renderer.Visible)
-                    renderer.BeforeRender(scene);
-        }
-
         public void Render() {
             foreach (Renderer renderer in Renderers.ToArray())
                 if (renderer.Visible)
                     renderer.Render(scene);
-        }
-
-        public void AfterRender() {
-            foreach (Renderer renderer in Renderers.ToArray())
-                if (renderer.Visible)
-                    renderer.AfterRender(scene);
         }
     }
 
@@ -355,7 +234,6 @@ namespace Monocle {
 
         public int ID;
         public int Value;
-        public string Name;
 
         public BitTag(string name) {
             if (TotalTags >= 32)
@@ -364,11 +242,8 @@ namespace Monocle {
                 throw new Exception("Two tags defined with the same name: '" + name + "'!");
             ID = TotalTags++;
             Value = 1 << ID;
-            Name = name;
             byName[name] = this;
         }
-
-        public static BitTag Get(string name) => byName[name];
 
         public static implicit operator int(BitTag tag) => tag.Value;
     }

@@ -2,7 +2,6 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.IO;
 using System.Xml;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
@@ -17,8 +16,6 @@ namespace Monocle {
         public SpriteEffects Effects;
 
         public GraphicsComponent(bool active) : base(active, true) { }
-
-        public float X { get => Position.X; set => Position.X = value; }
         public float Y { get => Position.Y; set => Position.Y = value; }
 
         public bool FlipX {
@@ -26,19 +23,10 @@ namespace Monocle {
             set => Effects = value ? Effects | SpriteEffects.FlipHorizontally : Effects & ~SpriteEffects.FlipHorizontally;
         }
 
-        public bool FlipY {
-            get => (Effects & SpriteEffects.FlipVertically) != 0;
-            set => Effects = value ? Effects | SpriteEffects.FlipVertically : Effects & ~SpriteEffects.FlipVertically;
-        }
-
         public Vector2 RenderPosition {
             get => (Entity == null ? Vector2.Zero : Entity.Position) + Position;
             set => Position = value - (Entity == null ? Vector2.Zero : Entity.Position);
         }
-
-        public void DrawOutline(int offset = 1) { }
-        public void DrawOutline(Color color, int offset = 1) { }
-        public void DrawSimpleOutline() { }
     }
 
     public class Image : GraphicsComponent {
@@ -56,11 +44,6 @@ namespace Monocle {
         public virtual float Height => Texture?.Height ?? 0;
 
         public override void Render() { }
-
-        public Image SetOrigin(float x, float y) {
-            Origin = new Vector2(x, y);
-            return this;
-        }
 
         public Image CenterOrigin() {
             Origin = new Vector2(Width / 2f, Height / 2f);
@@ -111,7 +94,6 @@ namespace Monocle {
         public string CurrentAnimationID { get; private set; } = "";
         public string LastAnimationID { get; private set; } = "";
         public int CurrentAnimationFrame { get; private set; }
-        public Dictionary<string, Animation> Animations => animations;
         public string Path;
         private Atlas atlas;
         private readonly Dictionary<string, Animation> animations = new Dictionary<string, Animation>(StringComparer.OrdinalIgnoreCase);
@@ -124,13 +106,9 @@ namespace Monocle {
             Path = path ?? "";
         }
 
-        public Sprite() : this(null, "") { }
-
         public override float Width => width;
         public override float Height => height;
-        public int CurrentAnimationTotalFrames => currentAnimation?.Frames.Length ?? 0;
         public bool Has(string id) => id != null && animations.ContainsKey(id);
-        public bool IsPlaying(string id) => id != null && Animating && string.Equals(CurrentAnimationID, id, StringComparison.OrdinalIgnoreCase);
 
         public override void Update() {
             if (!Animating)
@@ -202,28 +180,6 @@ namespace Monocle {
             SetFrame(anim.Frames[CurrentAnimationFrame]);
         }
 
-        public void PlayOffset(string id, float offset, bool restart = false) {
-            Play(id, restart);
-            if (currentAnimation.Delay > 0f) {
-                float total = currentAnimation.Delay * currentAnimation.Frames.Length * offset;
-                CurrentAnimationFrame = Math.Min(currentAnimation.Frames.Length - 1, (int)(total / currentAnimation.Delay));
-                animationTimer = total - CurrentAnimationFrame * currentAnimation.Delay;
-                SetFrame(currentAnimation.Frames[CurrentAnimationFrame]);
-            }
-        }
-
-        public void Stop() {
-            Animating = false;
-            currentAnimation = null;
-            CurrentAnimationID = "";
-        }
-
-        public void SetAnimationFrame(int frame) {
-            animationTimer = 0f;
-            CurrentAnimationFrame = frame % currentAnimation.Frames.Length;
-            SetFrame(currentAnimation.Frames[CurrentAnimationFrame]);
-        }
-
         // Frames are indexes into the textures named <Path><path><number>; a missing texture becomes a placeholder.
         private MTexture[] GetFrames(string path, int[] frames) {
             List<MTexture> found = atlas == null ? new List<MTexture>() : atlas.GetAtlasSubtextures(Path + path);
@@ -268,14 +224,10 @@ namespace Monocle {
                 anim.GotoWeights[i] = pw.Length > 1 ? int.Parse(pw[1], CultureInfo.InvariantCulture) : 1;
             }
         }
-
-        public void ClearAnimations() => animations.Clear();
-        public Sprite SetAtlas(Atlas atlas) { this.atlas = atlas; return this; }
     }
 
     // One sprite's XML element in a sprite bank.
     public class SpriteData {
-        public string ID;
         public XmlElement Xml;
     }
 
@@ -294,7 +246,7 @@ namespace Monocle {
             XML.Load(file);
             foreach (XmlNode node in XML["Sprites"].ChildNodes)
                 if (node is XmlElement e)
-                    SpriteData[e.Name] = new SpriteData { ID = e.Name, Xml = e };
+                    SpriteData[e.Name] = new SpriteData { Xml = e };
         }
 
         public bool Has(string id) => SpriteData.ContainsKey(id);
@@ -303,16 +255,6 @@ namespace Monocle {
             if (!SpriteData.TryGetValue(id, out SpriteData data))
                 throw new Exception("Missing animation name in SpriteData: '" + id + "'!");
             Sprite sprite = new Sprite(Atlas, data.Xml.GetAttribute("path"));
-            Apply(sprite, data.Xml, true);
-            return sprite;
-        }
-
-        public Sprite CreateOn(Sprite sprite, string id) {
-            if (!SpriteData.TryGetValue(id, out SpriteData data))
-                throw new Exception("Missing animation name in SpriteData: '" + id + "'!");
-            sprite.SetAtlas(Atlas);
-            sprite.Path = data.Xml.GetAttribute("path");
-            sprite.ClearAnimations();
             Apply(sprite, data.Xml, true);
             return sprite;
         }

@@ -64,30 +64,6 @@ namespace Monocle {
             return list.Count == 0 ? null : (T)list[0];
         }
 
-        public T GetComponent<T>() where T : Component {
-            List<Component> list = GetComponents<T>();
-            return list.Count == 0 ? null : (T)list[0];
-        }
-
-        public List<T> GetEntitiesCopy<T>() where T : Entity => GetEntities<T>().ConvertAll(e => (T)e);
-        public List<T> GetComponentsCopy<T>() where T : Component => GetComponents<T>().ConvertAll(c => (T)c);
-
-        public int CountEntities<T>() where T : Entity => GetEntities<T>().Count;
-        public int CountComponents<T>() where T : Component => GetComponents<T>().Count;
-
-        public T GetNearestEntity<T>(Microsoft.Xna.Framework.Vector2 position) where T : Entity {
-            T nearest = null;
-            float best = float.MaxValue;
-            foreach (Entity e in GetEntities<T>()) {
-                float d = (e.Position - position).LengthSquared();
-                if (d < best) {
-                    best = d;
-                    nearest = (T)e;
-                }
-            }
-            return nearest;
-        }
-
         internal void EntityAdded(Entity entity) {
             foreach (Type key in KeysOf(entity.GetType())) {
                 if (!Entities.TryGetValue(key, out List<Entity> list))

@@ -1,6 +1,5 @@
 // Stand-in for Celeste's Actor: moves a pixel at a time with remainders and stops at solids, rides platforms, gets squished.
 using System;
-using System.Collections.Generic;
 using Microsoft.Xna.Framework;
 using Monocle;
 
@@ -31,11 +30,6 @@ namespace Celeste {
                     liftSpeedTimer = LiftSpeedGraceTime;
                 }
             }
-        }
-
-        public void ResetLiftSpeed() {
-            currentLiftSpeed = lastLiftSpeed = Vector2.Zero;
-            liftSpeedTimer = 0f;
         }
 
         public override void Update() {
@@ -90,13 +84,6 @@ namespace Celeste {
             return !IgnoreJumpThrus && FirstJumpThruOutside(below, at) != null;
         }
 
-        public bool OnSafeGround(int downCheck = 1) {
-            foreach (Entity e in Scene.Tracker.GetEntities<Solid>())
-                if (e.Collidable && ((Solid)e).Safe && CollideCheck(e, Position + Vector2.UnitY * downCheck))
-                    return true;
-            return false;
-        }
-
         protected bool CollideCheckOutsideOf(Entity e, Vector2 at) => e.Collidable && CollideCheck(e, at) && !CollideCheck(e);
 
         private JumpThru FirstJumpThruOutside(Vector2 at, Vector2 from) {
@@ -114,9 +101,6 @@ namespace Celeste {
             Position += new Vector2(x, y);
             movementCounter -= new Vector2(x, y);
         }
-
-        public void ZeroRemainderX() => movementCounter.X = 0f;
-        public void ZeroRemainderY() => movementCounter.Y = 0f;
 
         public bool MoveH(float moveH, Collision onCollide = null, Solid pusher = null) {
             movementCounter.X += moveH;
@@ -137,16 +121,14 @@ namespace Celeste {
         }
 
         public bool MoveHExact(int moveH, Collision onCollide = null, Solid pusher = null) {
-            Vector2 target = Position + Vector2.UnitX * moveH;
-            int sign = Math.Sign(moveH), moved = 0;
+            int sign = Math.Sign(moveH);
             while (moveH != 0) {
                 Solid solid = CollideFirst<Solid>(Position + Vector2.UnitX * sign);
                 if (solid != null) {
                     movementCounter.X = 0f;
-                    onCollide?.Invoke(new CollisionData { Direction = Vector2.UnitX * sign, Moved = Vector2.UnitX * moved, TargetPosition = target, Hit = solid, Pusher = pusher });
+                    onCollide?.Invoke(new CollisionData { Direction = Vector2.UnitX * sign, Hit = solid, Pusher = pusher });
                     return true;
                 }
-                moved += sign;
                 moveH -= sign;
                 X += sign;
             }
@@ -154,18 +136,16 @@ namespace Celeste {
         }
 
         public bool MoveVExact(int moveV, Collision onCollide = null, Solid pusher = null) {
-            Vector2 target = Position + Vector2.UnitY * moveV;
-            int sign = Math.Sign(moveV), moved = 0;
+            int sign = Math.Sign(moveV);
             while (moveV != 0) {
                 Platform hit = CollideFirst<Solid>(Position + Vector2.UnitY * sign);
                 if (hit == null && sign > 0 && !IgnoreJumpThrus)
                     hit = FirstJumpThruOutside(Position + Vector2.UnitY, Position);
                 if (hit != null) {
                     movementCounter.Y = 0f;
-                    onCollide?.Invoke(new CollisionData { Direction = Vector2.UnitY * sign, Moved = Vector2.UnitY * moved, TargetPosition = target, Hit = hit, Pusher = pusher });
+                    onCollide?.Invoke(new CollisionData { Direction = Vector2.UnitY * sign, Hit = hit, Pusher = pusher });
                     return true;
                 }
-                moved += sign;
                 moveV -= sign;
                 Y += sign;
             }
@@ -173,8 +153,6 @@ namespace Celeste {
         }
 
         public void MoveToX(float toX, Collision onCollide = null) => MoveH(toX - ExactPosition.X, onCollide);
-        public void MoveToY(float toY, Collision onCollide = null) => MoveV(toY - ExactPosition.Y, onCollide);
         public void MoveTowardsX(float targetX, float maxAmount, Collision onCollide = null) => MoveToX(Calc.Approach(ExactPosition.X, targetX, maxAmount), onCollide);
-        public void MoveTowardsY(float targetY, float maxAmount, Collision onCollide = null) => MoveToY(Calc.Approach(ExactPosition.Y, targetY, maxAmount), onCollide);
     }
 }

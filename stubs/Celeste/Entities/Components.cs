@@ -12,7 +12,6 @@ namespace Celeste {
         public Leader Leader;
         public Action OnGainLeader;
         public Action OnLoseLeader;
-        public bool PersistentFollow = true;
         public bool MoveTowardsLeader = true;
         public float FollowDelay = 0.5f;
         public float DelayTimer;
@@ -27,7 +26,6 @@ namespace Celeste {
         }
 
         public bool HasLeader => Leader != null;
-        public int FollowIndex => Leader == null ? -1 : Leader.Followers.IndexOf(this);
 
         public override void Update() {
             base.Update();
@@ -70,14 +68,6 @@ namespace Celeste {
             }
         }
 
-        public void LoseFollowers() {
-            foreach (Follower f in new List<Follower>(Followers)) {
-                f.Leader = null;
-                f.OnLoseLeader?.Invoke();
-            }
-            Followers.Clear();
-        }
-
         // After a room change: followers stay in the scene and start trailing again.
         public void TransferFollowers() {
             foreach (Follower f in Followers) {
@@ -116,8 +106,6 @@ namespace Celeste {
         public Player Holder;
 
         public Holdable() : base(true, false) { }
-
-        public bool IsHeld => Holder != null;
 
         public bool Check(Player player) {
             Collider was = Entity.Collider;
@@ -185,13 +173,11 @@ namespace Celeste {
         public static TalkComponent PlayerOver;
         public bool Enabled = true;
         public Rectangle Bounds;
-        public Vector2 DrawAt;
         public Action<Player> OnTalk;
         public bool PlayerMustBeFacing = true;
 
         public TalkComponent(Rectangle bounds, Vector2 drawAt, Action<Player> onTalk) : base(true, true) {
             Bounds = bounds;
-            DrawAt = drawAt;
             OnTalk = onTalk;
         }
 
@@ -222,14 +208,10 @@ namespace Celeste {
         }
     }
 
-    // Values the level's room transition would call; Level calls them when it changes rooms.
+    // Callbacks for a room transition; the stand-in Level has no room transitions, so nothing calls them yet.
     [Tracked]
     public class TransitionListener : Component {
-        public Action OnInBegin;
-        public Action OnInEnd;
-        public Action<float> OnIn;
         public Action OnOutBegin;
-        public Action<float> OnOut;
 
         public TransitionListener() : base(false, false) { }
     }
@@ -237,15 +219,9 @@ namespace Celeste {
     // A looping sound on an entity: Play/Stop go through Audio, so they show in the trace.
     public class SoundSource : Component {
         public Vector2 Position;
-        public string EventName;
-        public bool DisposeOnTransition = true;
         private FMOD.Studio.EventInstance instance;
 
         public SoundSource() : base(true, false) { }
-
-        public SoundSource(string path) : this() {
-            Play(path);
-        }
 
         public SoundSource(Vector2 offset, string path) : this() {
             Position = offset;
@@ -253,21 +229,13 @@ namespace Celeste {
         }
 
         public bool Playing => instance != null && instance.IsPlaying;
-        public bool InstancePlaying => Playing;
 
         private Vector2 At => (Entity?.Position ?? Vector2.Zero) + Position;
 
         public SoundSource Play(string path, string param = null, float value = 0f) {
             Stop();
-            EventName = path;
             instance = Audio.Loop(path, At);
             if (param != null && instance != null)
-                Audio.SetParameter(instance, param, value);
-            return this;
-        }
-
-        public SoundSource Param(string param, float value) {
-            if (instance != null)
                 Audio.SetParameter(instance, param, value);
             return this;
         }
@@ -294,43 +262,23 @@ namespace Celeste {
     [Tracked]
     public class VertexLight : Component {
         public Vector2 Position;
-        public Color Color;
-        public float Alpha;
-        public float StartRadius, EndRadius;
-        public bool Spotlight;
-        public float SpotlightDirection, SpotlightPush;
 
         public VertexLight(Color color, float alpha, int startFade, int endFade) : this(Vector2.Zero, color, alpha, startFade, endFade) { }
 
         public VertexLight(Vector2 position, Color color, float alpha, int startFade, int endFade) : base(true, true) {
             Position = position;
-            Color = color;
-            Alpha = alpha;
-            StartRadius = startFade;
-            EndRadius = endFade;
         }
-
-        public float X { get => Position.X; set => Position.X = value; }
-        public float Y { get => Position.Y; set => Position.Y = value; }
-        public Vector2 Center => (Entity?.Position ?? Vector2.Zero) + Position;
     }
 
     [Tracked]
     public class BloomPoint : Component {
-        public Vector2 Position;
         public float Alpha;
-        public float Radius;
 
         public BloomPoint(float alpha, float radius) : this(Vector2.Zero, alpha, radius) { }
 
         public BloomPoint(Vector2 position, float alpha, float radius) : base(false, true) {
-            Position = position;
             Alpha = alpha;
-            Radius = radius;
         }
-
-        public float X { get => Position.X; set => Position.X = value; }
-        public float Y { get => Position.Y; set => Position.Y = value; }
     }
 
     // A switch of a switch puzzle: Check(scene) is true once every Switch in the scene is on.

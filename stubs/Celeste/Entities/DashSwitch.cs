@@ -1,5 +1,4 @@
 // Stand-in for Celeste's DashSwitch: a solid button pressed by a dash in its press direction.
-using System;
 using Microsoft.Xna.Framework;
 using Monocle;
 
@@ -12,18 +11,14 @@ namespace Celeste {
         private Vector2 pressDirection;
         private Vector2 pressedTarget;
         private bool persistent;
-        private bool allGates;
         private EntityID id;
-        private string spriteName;
         private Image sprite;
 
         public DashSwitch(Vector2 position, Sides side, bool persistent, bool allGates, EntityID id, string spriteName)
             : base(position, 0f, 0f, true) {
             this.side = side;
             this.persistent = persistent;
-            this.allGates = allGates;
             this.id = id;
-            this.spriteName = spriteName;
             bool floor = side == Sides.Up || side == Sides.Down;
             Collider = floor ? new Hitbox(16f, 8f) : new Hitbox(8f, 16f);
             switch (side) {

@@ -5,11 +5,10 @@ using Monocle;
 
 namespace Celeste {
     public class SlashFx : Entity {
-        public Vector2 Direction;
         private float life = 0.2f;
 
         public static SlashFx Burst(Vector2 position, float direction) {
-            SlashFx fx = new SlashFx { Position = position, Direction = Calc.AngleToVector(direction, 1f), Depth = -1 };
+            SlashFx fx = new SlashFx { Position = position, Depth = -1 };
             Engine.Scene?.Add(fx);
             return fx;
         }
@@ -48,17 +47,9 @@ namespace Celeste {
         }
     }
 
-    // After-images of moving entities: only counted, nothing is drawn.
+    // After-images of moving entities: nothing is drawn.
     public class TrailManager : Entity {
-        public static int Count;
-
-        public static void Add(Entity entity, Color color, float duration = 1f, bool frozenUpdate = false, bool useRawDeltaTime = false) {
-            Count++;
-        }
-
-        public static void Add(Vector2 position, Image image, Color color, float duration = 1f) {
-            Count++;
-        }
+        public static void Add(Entity entity, Color color, float duration = 1f, bool frozenUpdate = false, bool useRawDeltaTime = false) { }
     }
 
     public static class Dust {
@@ -67,24 +58,13 @@ namespace Celeste {
                 for (int i = 0; i < count; i++)
                     level.Particles.Emit(particleType ?? ParticleTypes.Dust, position, direction);
         }
-
-        public static void BurstFG(Vector2 position, float direction, int count = 1, float range = 4f, ParticleType particleType = null) {
-            if (Engine.Scene is Level level)
-                for (int i = 0; i < count; i++)
-                    level.ParticlesFG.Emit(particleType ?? ParticleTypes.Dust, position, direction);
-        }
     }
 
     // A sound played at an entity (traced through Audio).
     public class SoundEmitter : Entity {
-        public SoundSource Source;
-
         private SoundEmitter(string sfx, Vector2 position) : base(position) {
-            Add(Source = new SoundSource());
             Audio.Play(sfx, position);
         }
-
-        public static SoundEmitter Play(string sfx) => Play(sfx, null, null);
 
         public static SoundEmitter Play(string sfx, Entity follow, Vector2? offset = null) {
             SoundEmitter emitter = new SoundEmitter(sfx, (follow?.Position ?? Vector2.Zero) + (offset ?? Vector2.Zero));
@@ -110,14 +90,10 @@ namespace Celeste {
 
     // A lightning bolt in the background: waits its delay, strikes, then goes.
     public class LightningStrike : Entity {
-        public int Seed;
-        public float BoltHeight;
         private float delay;
         private float life = 0.5f;
 
         public LightningStrike(Vector2 position, int seed, float height, float delay = 0f) : base(position) {
-            Seed = seed;
-            BoltHeight = height;
             this.delay = delay;
             Depth = 10010;
         }

@@ -9,8 +9,6 @@ namespace Celeste {
 
     public struct CollisionData {
         public Vector2 Direction;
-        public Vector2 Moved;
-        public Vector2 TargetPosition;
         public Platform Hit;
         public Solid Pusher;
     }
@@ -19,22 +17,17 @@ namespace Celeste {
 
     public abstract class Platform : Entity {
         public Vector2 LiftSpeed;
-        public bool Safe;
         public bool AllowStaticMovers = true;
         public int SurfaceSoundIndex = 8;
         public Func<Player, Vector2, DashCollisionResults> OnDashCollide;
-        public Action<Vector2> OnCollide;
         public Vector2 ExactPosition => Position + movementCounter;
-        public Vector2 Shake => shakeAmount;
         protected List<StaticMover> staticMovers = new List<StaticMover>();
         protected Vector2 movementCounter;
         private Vector2 shakeAmount;
         private bool shaking;
         private float shakeTimer;
 
-        public Platform(Vector2 position, bool safe) : base(position) {
-            Safe = safe;
-        }
+        public Platform(Vector2 position, bool safe) : base(position) { }
 
         public override void Update() {
             base.Update();
@@ -97,37 +90,11 @@ namespace Celeste {
                 sm.Move(amount);
         }
 
-        public void DestroyStaticMovers() {
-            foreach (StaticMover sm in staticMovers)
-                sm.Destroy();
-            staticMovers.Clear();
-        }
-
-        public void DisableStaticMovers() {
-            foreach (StaticMover sm in staticMovers)
-                sm.Disable();
-        }
-
-        public void EnableStaticMovers() {
-            foreach (StaticMover sm in staticMovers)
-                sm.Enable();
-        }
-
         public abstract void MoveHExact(int move);
         public abstract void MoveVExact(int move);
 
         public void MoveH(float moveH) {
             LiftSpeed.X = Engine.DeltaTime == 0f ? 0f : moveH / Engine.DeltaTime;
-            movementCounter.X += moveH;
-            int move = (int)Math.Round(movementCounter.X);
-            if (move != 0) {
-                movementCounter.X -= move;
-                MoveHExact(move);
-            }
-        }
-
-        public void MoveH(float moveH, float liftSpeedH) {
-            LiftSpeed.X = liftSpeedH;
             movementCounter.X += moveH;
             int move = (int)Math.Round(movementCounter.X);
             if (move != 0) {
@@ -146,30 +113,8 @@ namespace Celeste {
             }
         }
 
-        public void MoveV(float moveV, float liftSpeedV) {
-            LiftSpeed.Y = liftSpeedV;
-            movementCounter.Y += moveV;
-            int move = (int)Math.Round(movementCounter.Y);
-            if (move != 0) {
-                movementCounter.Y -= move;
-                MoveVExact(move);
-            }
-        }
-
-        public void MoveTo(Vector2 position) {
-            MoveH(position.X - ExactPosition.X);
-            MoveV(position.Y - ExactPosition.Y);
-        }
-
-        public void MoveTo(Vector2 position, Vector2 liftSpeed) {
-            MoveH(position.X - ExactPosition.X, liftSpeed.X);
-            MoveV(position.Y - ExactPosition.Y, liftSpeed.Y);
-        }
-
         public void MoveToX(float x) => MoveH(x - ExactPosition.X);
-        public void MoveToX(float x, float liftSpeedX) => MoveH(x - ExactPosition.X, liftSpeedX);
         public void MoveToY(float y) => MoveV(y - ExactPosition.Y);
-        public void MoveToY(float y, float liftSpeedY) => MoveV(y - ExactPosition.Y, liftSpeedY);
         public void MoveTowardsX(float x, float amount) => MoveToX(Calc.Approach(ExactPosition.X, x, amount));
         public void MoveTowardsY(float y, float amount) => MoveToY(Calc.Approach(ExactPosition.Y, y, amount));
 
@@ -200,12 +145,6 @@ namespace Celeste {
             MoveHNaive(position.X - ExactPosition.X);
             MoveVNaive(position.Y - ExactPosition.Y);
         }
-
-        public void MoveToXNaive(float x) => MoveHNaive(x - ExactPosition.X);
-        public void MoveToYNaive(float y) => MoveVNaive(y - ExactPosition.Y);
-
-        public void ZeroRemainderX() => movementCounter.X = 0f;
-        public void ZeroRemainderY() => movementCounter.Y = 0f;
     }
 
     [Tracked(true)]
@@ -227,13 +166,6 @@ namespace Celeste {
             }
         }
 
-        public bool HasRider() {
-            foreach (Entity e in Scene.Tracker.GetEntities<Actor>())
-                if (((Actor)e).IsRiding(this))
-                    return true;
-            return false;
-        }
-
         public Player GetPlayerRider() {
             foreach (Entity e in Scene.Tracker.GetEntities<Player>())
                 if (((Player)e).IsRiding(this))
@@ -242,13 +174,6 @@ namespace Celeste {
         }
 
         public bool HasPlayerRider() => GetPlayerRider() != null;
-
-        public Player GetPlayerOnTop() {
-            Player player = Scene?.Tracker.GetEntity<Player>();
-            return player != null && player.Collidable && CollideCheck(player, Position - Vector2.UnitY) && !CollideCheck(player) ? player : null;
-        }
-
-        public bool HasPlayerOnTop() => GetPlayerOnTop() != null;
 
         private void GetRiders() {
             riders.Clear();
@@ -332,13 +257,6 @@ namespace Celeste {
             }
         }
 
-        public bool HasPlayerRider() {
-            foreach (Entity e in Scene.Tracker.GetEntities<Player>())
-                if (((Player)e).IsRiding(this))
-                    return true;
-            return false;
-        }
-
         private List<Actor> Riders() {
             List<Actor> list = new List<Actor>();
             foreach (Entity e in Scene.Tracker.GetEntities<Actor>())
@@ -378,9 +296,6 @@ namespace Celeste {
         public Action<Vector2> OnMove;
         public Action<Vector2> OnShake;
         public Action<Platform> OnAttach;
-        public Action OnDestroy;
-        public Action OnDisable;
-        public Action OnEnable;
         public Platform Platform;
 
         public StaticMover() : base(false, false) { }
@@ -404,8 +319,6 @@ namespace Celeste {
                 || e.CollideCheck(platform, e.Position - Vector2.UnitX));
         }
 
-        public void TriggerPlatform() => Platform?.OnStaticMoverTrigger(this);
-
         public void Shake(Vector2 amount) => OnShake?.Invoke(amount);
 
         public void Move(Vector2 amount) {
@@ -413,27 +326,6 @@ namespace Celeste {
                 OnMove(amount);
             else
                 Entity.Position += amount;
-        }
-
-        public void Destroy() {
-            if (OnDestroy != null)
-                OnDestroy();
-            else
-                Entity.RemoveSelf();
-        }
-
-        public void Disable() {
-            if (OnDisable != null)
-                OnDisable();
-            else
-                Entity.Active = Entity.Visible = Entity.Collidable = false;
-        }
-
-        public void Enable() {
-            if (OnEnable != null)
-                OnEnable();
-            else
-                Entity.Active = Entity.Visible = Entity.Collidable = true;
         }
 
         public override void Removed(Entity entity) {

@@ -17,8 +17,7 @@ namespace Celeste {
         public const int StNormal = 0, StClimb = 1, StDash = 2, StSwim = 3, StBoost = 4, StRedDash = 5, StHitSquash = 6,
             StLaunch = 7, StPickup = 8, StDreamDash = 9, StSummitLaunch = 10, StDummy = 11, StIntroWalk = 12, StIntroJump = 13,
             StIntroRespawn = 14, StIntroWakeUp = 15, StBirdDashTutorial = 16, StFrozen = 17, StReflectionFall = 18,
-            StStarFly = 19, StTempleFall = 20, StCassetteFly = 21, StAttract = 22, StIntroMoonJump = 23, StFlingBird = 24,
-            StIntroThinkForABit = 25;
+            StCassetteFly = 21, StIntroMoonJump = 23, StIntroThinkForABit = 25;
 
         public const float MaxRun = 90f, RunAccel = 1000f, RunReduce = 400f, AirMult = 0.65f, Gravity = 900f,
             HalfGravThreshold = 40f, MaxFall = 160f, JumpSpeed = -105f, JumpHBoost = 40f, VarJumpTime = 0.2f,
@@ -38,7 +37,7 @@ namespace Celeste {
         public Vector2 DashDir;
         public Vector2? OverrideDashDirection;
         public Holdable Holding;
-        public bool Dead, AutoJump, JustRespawned, ForceCameraUpdate, DummyMoving;
+        public bool Dead, AutoJump, ForceCameraUpdate, DummyMoving;
         public bool DummyAutoAnimate = true, DummyGravity = true, DummyFriction = true, DummyMaxspeed = true;
         public float AutoJumpTimer;
 
@@ -48,7 +47,6 @@ namespace Celeste {
         private float dashCooldownTimer, dashTimer, dashAttackTimer, varJumpTimer, varJumpSpeed, jumpGraceTimer;
         private float explodeLaunchBoostTimer, dreamDashCanEndTimer;
         private Vector2 beforeDashSpeed;
-        private DreamBlock dreamBlock;
         private readonly Hitbox normalHitbox = new Hitbox(8f, 11f, -4f, -11f);
         private readonly Hitbox duckHitbox = new Hitbox(8f, 6f, -4f, -6f);
         private readonly HashSet<Trigger> triggersInside = new HashSet<Trigger>();
@@ -169,7 +167,6 @@ namespace Celeste {
             level = scene as Level;
             if (IntroType != IntroTypes.Transition) {
                 Dashes = MaxDashes;
-                JustRespawned = IntroType == IntroTypes.Respawn;
                 StateMachine.State = StNormal;
             }
             IntroType = IntroTypes.Transition;
@@ -178,7 +175,6 @@ namespace Celeste {
         public override void Removed(Scene scene) {
             foreach (Trigger t in triggersInside) {
                 t.Triggered = false;
-                t.PlayerIsInside = false;
                 t.OnLeave(this);
             }
             triggersInside.Clear();
@@ -223,8 +219,6 @@ namespace Celeste {
                 MoveH(Speed.X * dt, onCollideH);
                 MoveV(Speed.Y * dt, onCollideV);
             }
-            if (Speed != Vector2.Zero)
-                JustRespawned = false;
 
             if (Holding != null)
                 Holding.Carry(Position + new Vector2(0f, -12f));
@@ -269,14 +263,12 @@ namespace Celeste {
                 if (CollideCheck(t)) {
                     if (!t.Triggered) {
                         t.Triggered = true;
-                        t.PlayerIsInside = true;
                         triggersInside.Add(t);
                         t.OnEnter(this);
                     }
                     t.OnStay(this);
                 } else if (triggersInside.Contains(t)) {
                     t.Triggered = false;
-                    t.PlayerIsInside = false;
                     triggersInside.Remove(t);
                     t.OnLeave(this);
                 }
@@ -400,11 +392,7 @@ namespace Celeste {
             bool allowed = level?.Session?.Inventory.DreamDash ?? true;
             if (!allowed || !DashAttacking || (dir.X != Math.Sign(DashDir.X) && dir.Y != Math.Sign(DashDir.Y)))
                 return false;
-            DreamBlock block = CollideFirst<DreamBlock>(Position + dir);
-            if (block == null)
-                return false;
-            dreamBlock = block;
-            return true;
+            return CollideFirst<DreamBlock>(Position + dir) != null;
         }
 
         // Normal
@@ -531,7 +519,6 @@ namespace Celeste {
         }
 
         private void DreamDashEnd() {
-            dreamBlock = null;
             RefillDash();
             Play("event:/char/madeline/dreamblock_exit");
             PlayAnim("dreamDashOut");
@@ -545,11 +532,8 @@ namespace Celeste {
             NaiveMove(Speed * Engine.DeltaTime);
             if (dreamDashCanEndTimer > 0f)
                 dreamDashCanEndTimer -= Engine.DeltaTime;
-            DreamBlock block = CollideFirst<DreamBlock>();
-            if (block != null) {
-                dreamBlock = block;
+            if (CollideFirst<DreamBlock>() != null)
                 return StDreamDash;
-            }
             if (DreamDashedIntoSolid()) {
                 Die(Vector2.Zero);
                 return StNormal;
@@ -706,14 +690,11 @@ namespace Celeste {
         public PlayerDeadBody Die(Vector2 direction, bool evenIfInvincible = false, bool registerDeathInStats = true) {
             if (Dead || Scene == null)
                 return null;
-            Level lvl = Scene as Level;
             Dead = true;
             Collidable = false;
             Speed = Vector2.Zero;
             StateMachine.Locked = true;
             Trace.Log("death");
-            if (lvl != null && registerDeathInStats)
-                lvl.Session.Deaths++;
             Audio.Play("event:/char/madeline/death", Position);
             PlayerDeadBody body = new PlayerDeadBody(this, direction);
             Scene.Add(body);

@@ -1,7 +1,6 @@
 // Stand-in for another mod's switchable solid: a block with a public Switch(Vector2) that DreamBounceManager and the lightbulb blast find by reflection.
 using System;
 using Microsoft.Xna.Framework;
-using Monocle;
 
 namespace Celeste {
     public class SwitchBlock : Solid {

@@ -9,22 +9,17 @@ namespace Celeste {
         public enum PositionModes { NoEffect, HorizontalCenter, VerticalCenter, TopToBottom, BottomToTop, LeftToRight, RightToLeft }
 
         public bool Triggered;
-        public bool PlayerIsInside { get; set; }
 
         public Trigger(EntityData data, Vector2 offset) : base(data.Position + offset) {
             Collider = new Hitbox(data.Width, data.Height);
             Visible = false;
         }
 
-        public virtual void OnEnter(Player player) {
-            PlayerIsInside = true;
-        }
+        public virtual void OnEnter(Player player) { }
 
         public virtual void OnStay(Player player) { }
 
-        public virtual void OnLeave(Player player) {
-            PlayerIsInside = false;
-        }
+        public virtual void OnLeave(Player player) { }
 
         protected float GetPositionLerp(Player player, PositionModes mode) {
             switch (mode) {

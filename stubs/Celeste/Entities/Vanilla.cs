@@ -1,6 +1,5 @@
 // Stand-in for vanilla Celeste room entities: DashBlock, DreamBlock, HeartGem, Key, TouchSwitch, Decal, DustStaticSpinner, Lookout.
 using System;
-using System.Collections.Generic;
 using Microsoft.Xna.Framework;
 using Monocle;
 
@@ -44,12 +43,7 @@ namespace Celeste {
     // A dashing player passes through it in the dream dash state.
     [Tracked]
     public class DreamBlock : Solid {
-        public bool FastMoving, OneUse, Below;
-
         public DreamBlock(Vector2 position, float width, float height, bool fastMoving, bool oneUse, bool below) : base(position, width, height, true) {
-            FastMoving = fastMoving;
-            OneUse = oneUse;
-            Below = below;
             SurfaceSoundIndex = 11;
         }
 
@@ -59,7 +53,7 @@ namespace Celeste {
 
     // Collected when the player touches it.
     public class HeartGem : Entity {
-        public bool Collected, IsFake;
+        public bool Collected;
 
         public HeartGem(Vector2 position) : base(position) {
             Collider = new Hitbox(16f, 16f, -8f, -8f);
@@ -69,9 +63,7 @@ namespace Celeste {
             Depth = -2000000;
         }
 
-        public HeartGem(EntityData data, Vector2 offset) : this(data.Position + offset) {
-            IsFake = data.Bool("fake");
-        }
+        public HeartGem(EntityData data, Vector2 offset) : this(data.Position + offset) { }
 
         private void OnPlayer(Player player) {
             if (Collected)
@@ -90,7 +82,6 @@ namespace Celeste {
         public EntityID ID;
         private Follower follower;
         public bool StartedUsing;
-        public bool IsUsed;
 
         public Key(Vector2 position, EntityID id) : base(position) {
             ID = id;
@@ -109,8 +100,6 @@ namespace Celeste {
             Collidable = false;
         }
 
-        public bool Turning => false;
-
         private void OnPlayer(Player player) {
             if (follower.HasLeader)
                 return;
@@ -127,7 +116,6 @@ namespace Celeste {
     // Turns its Switch on when the player touches it.
     public class TouchSwitch : Entity {
         public static ParticleType P_Fire = new ParticleType { Color = Calc.HexToColor("f141df"), Color2 = Color.White, ColorMode = ParticleType.ColorModes.Fade, FadeMode = ParticleType.FadeModes.Late, LifeMin = 0.3f, LifeMax = 0.5f, Size = 1f, SpeedMin = 10f, SpeedMax = 20f, DirectionRange = 0.5f };
-        public static ParticleType P_FireWhite = new ParticleType(P_Fire) { Color = Color.White };
 
         public Switch Switch;
 
@@ -153,22 +141,15 @@ namespace Celeste {
     // A picture placed in the room; the fade triggers find decals by Name (the texture path without extension).
     public class Decal : Entity {
         public string Name;
-        public Vector2 Scale;
         public Color Color = Color.White;
-        public float Rotation;
-        public MTexture Texture;
 
         public Decal(string texture, Vector2 position, Vector2 scale, int depth) : base(position) {
             Name = NameOf(texture);
-            Scale = scale;
             Depth = depth;
-            Texture = GFX.Game["decals/" + Name];
         }
 
         public Decal(EntityData data, Vector2 offset)
-            : this(data.Attr("texture"), data.Position + offset, new Vector2(data.Float("scaleX", 1f), data.Float("scaleY", 1f)), data.Int("depth", 9000)) {
-            Rotation = data.Float("rotation");
-        }
+            : this(data.Attr("texture"), data.Position + offset, new Vector2(data.Float("scaleX", 1f), data.Float("scaleY", 1f)), data.Int("depth", 9000)) { }
 
         private static string NameOf(string texture) {
             string name = (texture ?? "").Replace('\\', '/');
@@ -185,7 +166,6 @@ namespace Celeste {
         public static ParticleType P_Move = new ParticleType { Color = Color.Black, Color2 = Color.Black, ColorMode = ParticleType.ColorModes.Static, Size = 1f, LifeMin = 0.4f, LifeMax = 0.6f, SpeedMin = 4f, SpeedMax = 8f, DirectionRange = (float)Math.PI * 2f };
 
         public DustGraphic Sprite;
-        private bool instantiated;
 
         public DustStaticSpinner(Vector2 position, bool attachToSolid, bool ignoreSolids = false) : base(position) {
             Add(Sprite = new DustGraphic());
@@ -198,12 +178,7 @@ namespace Celeste {
 
         public DustStaticSpinner(EntityData data, Vector2 offset) : this(data.Position + offset, data.Bool("attachToSolid")) { }
 
-        public override void Awake(Scene scene) {
-            base.Awake(scene);
-            ForceInstantiate();
-        }
-
-        public void ForceInstantiate() => instantiated = true;
+        public void ForceInstantiate() { }
 
         private void OnPlayer(Player player) {
             Vector2 dir = player.Position - Position;
@@ -213,9 +188,7 @@ namespace Celeste {
 
     // The dust bunny's look: values only.
     public class DustGraphic : Component {
-        public Vector2 Position;
         public float Scale = 1f;
-        public Color Color = Color.White;
 
         public DustGraphic(bool ignoreSolids = false, bool autoControlEyes = false, bool autoExpandDust = false) : base(true, true) { }
     }

@@ -11,21 +11,16 @@ namespace FMOD {
 
 namespace FMOD.Studio {
     public enum STOP_MODE { ALLOWFADEOUT, IMMEDIATE }
-    public enum PLAYBACK_STATE { PLAYING, SUSTAINING, STOPPED, STARTING, STOPPING }
 
     public class EventInstance {
         public readonly string Path;
-        public Vector2 Position;
-        public float Volume = 1f;
-        private readonly Dictionary<string, float> parameters = new Dictionary<string, float>();
-        private bool playing, paused, released;
+        private bool playing, released;
 
         public EventInstance(string path) {
             Path = path;
         }
 
         public bool IsPlaying => playing && !released;
-        public bool IsPaused => paused;
 
         public FMOD.RESULT start() {
             if (released)
@@ -46,38 +41,9 @@ namespace FMOD.Studio {
             return FMOD.RESULT.OK;
         }
 
-        public bool isValid() => !released;
+        public FMOD.RESULT setPaused(bool value) => released ? FMOD.RESULT.ERR_INVALID_HANDLE : FMOD.RESULT.OK;
 
-        public FMOD.RESULT setPaused(bool value) {
-            paused = value;
-            return FMOD.RESULT.OK;
-        }
-
-        public FMOD.RESULT getPaused(out bool value) {
-            value = paused;
-            return FMOD.RESULT.OK;
-        }
-
-        public FMOD.RESULT getPlaybackState(out PLAYBACK_STATE state) {
-            state = IsPlaying ? PLAYBACK_STATE.PLAYING : PLAYBACK_STATE.STOPPED;
-            return FMOD.RESULT.OK;
-        }
-
-        public FMOD.RESULT setParameterValue(string name, float value) {
-            parameters[name] = value;
-            return FMOD.RESULT.OK;
-        }
-
-        public FMOD.RESULT getParameterValue(string name, out float value, out float finalValue) {
-            parameters.TryGetValue(name, out value);
-            finalValue = value;
-            return FMOD.RESULT.OK;
-        }
-
-        public FMOD.RESULT setVolume(float volume) {
-            Volume = volume;
-            return FMOD.RESULT.OK;
-        }
+        public FMOD.RESULT setParameterValue(string name, float value) => released ? FMOD.RESULT.ERR_INVALID_HANDLE : FMOD.RESULT.OK;
     }
 }
 
@@ -108,41 +74,22 @@ namespace Celeste {
             pauseMusic = false;
         }
 
-        public static EventInstance Play(string path) => Start("play", path, null);
-        public static EventInstance Play(string path, Vector2 position) => Start("play", path, position);
-
-        public static EventInstance Play(string path, string param, float value) {
-            EventInstance instance = Start("play", path, null);
-            SetParameter(instance, param, value);
-            return instance;
-        }
+        public static EventInstance Play(string path) => Start("play", path);
+        public static EventInstance Play(string path, Vector2 position) => Start("play", path);
 
         public static EventInstance Play(string path, Vector2 position, string param, float value) {
-            EventInstance instance = Start("play", path, position);
+            EventInstance instance = Start("play", path);
             SetParameter(instance, param, value);
             return instance;
         }
+        public static EventInstance Loop(string path, Vector2 position) => Start("loop", path);
 
-        public static EventInstance Loop(string path) => Start("loop", path, null);
-        public static EventInstance Loop(string path, Vector2 position) => Start("loop", path, position);
-
-        private static EventInstance Start(string kind, string path, Vector2? position) {
+        private static EventInstance Start(string kind, string path) {
             if (string.IsNullOrEmpty(path))
                 return null;
             Trace.Log("audio " + kind + " " + path);
             EventInstance instance = new EventInstance(path);
-            if (position.HasValue)
-                instance.Position = position.Value;
             instance.start();
-            return instance;
-        }
-
-        public static EventInstance CreateInstance(string path, Vector2? position = null) {
-            if (string.IsNullOrEmpty(path))
-                return null;
-            EventInstance instance = new EventInstance(path);
-            if (position.HasValue)
-                instance.Position = position.Value;
             return instance;
         }
 
@@ -159,11 +106,6 @@ namespace Celeste {
 
         public static void Resume(EventInstance instance) {
             instance?.setPaused(false);
-        }
-
-        public static void Position(EventInstance instance, Vector2 position) {
-            if (instance != null)
-                instance.Position = position;
         }
 
         public static void SetParameter(EventInstance instance, string param, float value) {
@@ -219,18 +161,12 @@ namespace Celeste {
             Trace.Log("audio param " + param + "=" + value.ToString(CultureInfo.InvariantCulture));
         }
 
-        public static float GetMusicParam(string param) => musicParams.TryGetValue(param, out float v) ? v : 0f;
-
         public static EventInstance CreateSnapshot(string name, bool start = true) {
             Trace.Log("audio snapshot " + name);
             EventInstance snapshot = new EventInstance(name);
             if (start)
                 snapshot.start();
             return snapshot;
-        }
-
-        public static void EndSnapshot(EventInstance snapshot) {
-            snapshot?.stop(STOP_MODE.ALLOWFADEOUT);
         }
 
         public static void ReleaseSnapshot(EventInstance snapshot) {

@@ -21,10 +21,6 @@ namespace Celeste {
             return new Vector2(longest * CharWidth, lines.Length * LineHeight);
         }
 
-        public static Vector2 Measure(char c) => new Vector2(CharWidth, LineHeight);
-
-        public static void Draw(string text, Vector2 position, Vector2 justify, Vector2 scale, Color color) { }
-
         public static void DrawOutline(string text, Vector2 position, Vector2 justify, Vector2 scale, Color color, float stroke, Color strokeColor) { }
     }
 
@@ -32,20 +28,12 @@ namespace Celeste {
         public abstract class Node { }
 
         public class Char : Node {
-            public int Index;
             public int Character;
             public float Fade;
-            public Color Color;
         }
 
         public class NewLine : Node { }
         public class NewPage : Node { }
-
-        public class Portrait : Node {
-            public string Name;
-            public int Side;
-            public string Animation;
-        }
 
         public class Wait : Node {
             public float Duration;
@@ -54,19 +42,10 @@ namespace Celeste {
         public class Trigger : Node {
             public int Index;
             public bool Silent;
-            public string Raw;
-        }
-
-        public enum Anchors { Top, Middle, Bottom }
-
-        public class Anchor : Node {
-            public Anchors Position;
         }
 
         public class Text {
             public List<Node> Nodes = new List<Node>();
-            public int Lines;
-            public int Pages;
 
             public int Count => Nodes.Count;
             public Node this[int index] => Nodes[index];
@@ -109,16 +88,14 @@ namespace Celeste {
         private Text group = new Text();
         private int maxLineWidth, linesPerPage;
         private float startFade;
-        private Color color;
         private float lineWidth;
-        private int pageLines, charsOnPage, index;
+        private int pageLines, charsOnPage;
 
         public static Text Parse(string text, int maxLineWidth, int linesPerPage = -1, float startFade = 1f, Color? defaultColor = null) {
             FancyText parser = new FancyText {
                 maxLineWidth = maxLineWidth,
                 linesPerPage = linesPerPage < 0 ? int.MaxValue : linesPerPage,
-                startFade = startFade,
-                color = defaultColor ?? Color.White
+                startFade = startFade
             };
             return parser.Run(text ?? "");
         }
@@ -130,14 +107,12 @@ namespace Celeste {
                 if (part[0] == '{' && part.EndsWith("}"))
                     Command(part.Substring(1, part.Length - 2).Trim());
                 else if (part[0] == '[' && portrait.IsMatch(part))
-                    AddPortrait(portrait.Match(part));
+                    AddNewPage();
                 else
                     AddWords(part);
             }
             while (group.Nodes.Count > 0 && group.Nodes[group.Nodes.Count - 1] is NewPage)
                 group.Nodes.RemoveAt(group.Nodes.Count - 1);
-            group.Pages = 1 + group.Nodes.FindAll(n => n is NewPage).Count;
-            group.Lines = group.Pages + group.Nodes.FindAll(n => n is NewLine).Count;
             return group;
         }
 
@@ -149,20 +124,9 @@ namespace Celeste {
             else if (name == "break")
                 AddNewPage();
             else if ((name == "trigger" || name == "silent_trigger") && args.Length > 1 && int.TryParse(args[1], out int n))
-                group.Nodes.Add(new Trigger { Index = n, Silent = name == "silent_trigger", Raw = string.Join(" ", args, 2, args.Length - 2) });
-            else if (name == "anchor" && args.Length > 1 && Enum.TryParse(args[1], true, out Anchors a))
-                group.Nodes.Add(new Anchor { Position = a });
+                group.Nodes.Add(new Trigger { Index = n, Silent = name == "silent_trigger" });
             else if (float.TryParse(name, NumberStyles.Float, CultureInfo.InvariantCulture, out float wait))
                 group.Nodes.Add(new Wait { Duration = wait });
-        }
-
-        private void AddPortrait(Match m) {
-            AddNewPage();
-            group.Nodes.Add(new Portrait {
-                Name = m.Groups[1].Value,
-                Side = m.Groups[2].Value.ToLowerInvariant() == "left" ? -1 : 1,
-                Animation = m.Groups[3].Value.Trim().Split(' ')[0]
-            });
         }
 
         // A page break only counts once the page holds text, so pages are never empty.
@@ -203,7 +167,7 @@ namespace Celeste {
                 }
                 if (c == ' ' && lineWidth == 0)
                     continue;
-                group.Nodes.Add(new Char { Index = index++, Character = c, Fade = startFade, Color = color });
+                group.Nodes.Add(new Char { Character = c, Fade = startFade });
                 charsOnPage++;
                 lineWidth += ActiveFont.CharWidth;
             }

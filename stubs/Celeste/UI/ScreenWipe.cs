@@ -15,7 +15,6 @@ namespace Celeste {
         public Action OnComplete;
         public bool Completed;
         public float Duration = 0.5f;
-        public float EndTimer;
 
         protected ScreenWipe(Scene scene, bool wipeIn, Action onComplete = null) {
             Scene = scene;
@@ -35,8 +34,6 @@ namespace Celeste {
             if (Percent < 1f) {
                 Percent = Calc.Approach(Percent, 1f, Engine.RawDeltaTime / Duration);
                 OnProgress(Percent);
-            } else if (EndTimer > 0f) {
-                EndTimer -= Engine.RawDeltaTime;
             } else {
                 Completed = true;
                 if (WipeIn)

@@ -9,7 +9,6 @@ namespace Celeste {
             public bool Selectable;
             public bool Disabled;
             public Action OnPressed;
-            public TextMenu Container;
 
             public Item Pressed(Action onPressed) {
                 OnPressed = onPressed;
@@ -46,7 +45,6 @@ namespace Celeste {
 
         public TextMenu Add(Item item) {
             Items.Add(item);
-            item.Container = this;
             if (Selection < 0 && item.Selectable && !item.Disabled)
                 Selection = Items.Count - 1;
             return this;
