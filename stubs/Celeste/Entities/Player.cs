@@ -14,10 +14,8 @@ namespace Celeste {
     public class Player : Actor {
         public enum IntroTypes { Transition, Respawn, WalkInRight, WalkInLeft, Jump, WakeUp, Fall, TempleMirrorVoid, None, ThinkForABit }
 
-        public const int StNormal = 0, StClimb = 1, StDash = 2, StSwim = 3, StBoost = 4, StRedDash = 5, StHitSquash = 6,
-            StLaunch = 7, StPickup = 8, StDreamDash = 9, StSummitLaunch = 10, StDummy = 11, StIntroWalk = 12, StIntroJump = 13,
-            StIntroRespawn = 14, StIntroWakeUp = 15, StBirdDashTutorial = 16, StFrozen = 17, StReflectionFall = 18,
-            StCassetteFly = 21, StIntroMoonJump = 23, StIntroThinkForABit = 25;
+        public const int StNormal = 0, StDash = 2, StPickup = 8, StDreamDash = 9, StDummy = 11, StReflectionFall = 18,
+            StCassetteFly = 21;
 
         public const float MaxRun = 90f, RunAccel = 1000f, RunReduce = 400f, AirMult = 0.65f, Gravity = 900f,
             HalfGravThreshold = 40f, MaxFall = 160f, JumpSpeed = -105f, JumpHBoost = 40f, VarJumpTime = 0.2f,
@@ -72,20 +70,10 @@ namespace Celeste {
                 Add(Sprite = GFX.SpriteBank.Create("player"));
             StateMachine = new StateMachine(26);
             StateMachine.SetCallbacks(StNormal, NormalUpdate, null, NormalBegin, null);
-            StateMachine.SetCallbacks(StClimb, NormalUpdate);
             StateMachine.SetCallbacks(StDash, DashUpdate, null, DashBegin, DashEnd);
-            StateMachine.SetCallbacks(StSwim, NormalUpdate);
-            StateMachine.SetCallbacks(StBoost, NormalUpdate);
-            StateMachine.SetCallbacks(StRedDash, DashUpdate, null, DashBegin, DashEnd);
-            StateMachine.SetCallbacks(StHitSquash, NormalUpdate);
-            StateMachine.SetCallbacks(StLaunch, NormalUpdate);
             StateMachine.SetCallbacks(StPickup, PickupUpdate);
             StateMachine.SetCallbacks(StDreamDash, DreamDashUpdate, null, DreamDashBegin, DreamDashEnd);
-            StateMachine.SetCallbacks(StSummitLaunch, NormalUpdate);
             StateMachine.SetCallbacks(StDummy, DummyUpdate, null, DummyBegin, null);
-            for (int st = StIntroWalk; st <= StIntroThinkForABit; st++)
-                StateMachine.SetCallbacks(st, st <= StIntroWakeUp || st == StIntroMoonJump || st == StIntroThinkForABit ? (Func<int>)IntroUpdate : NormalUpdate);
-            StateMachine.SetCallbacks(StFrozen, FrozenUpdate);
             StateMachine.SetCallbacks(StReflectionFall, ReflectionFallUpdate, null, ReflectionFallBegin, null);
             StateMachine.SetCallbacks(StCassetteFly, FrozenUpdate);
             Add(StateMachine);
@@ -110,19 +98,9 @@ namespace Celeste {
                 return free;
             }
         }
-        public bool DashAttacking => dashAttackTimer > 0f || StateMachine.State == StRedDash;
+        public bool DashAttacking => dashAttackTimer > 0f;
         public bool CanDash => Input.Dash.Pressed && dashCooldownTimer <= 0f && Dashes > 0;
-        public bool InControl {
-            get {
-                switch (StateMachine.State) {
-                    case StDummy: case StIntroWalk: case StIntroJump: case StIntroRespawn: case StIntroWakeUp:
-                    case StBirdDashTutorial: case StFrozen: case StIntroMoonJump: case StIntroThinkForABit:
-                        return false;
-                    default:
-                        return true;
-                }
-            }
-        }
+        public bool InControl => StateMachine.State != StDummy;
         public Vector2 CameraTarget {
             get {
                 Vector2 at = Position + new Vector2(-160f, -90f);
@@ -215,7 +193,7 @@ namespace Celeste {
             if (Dead || Scene == null)
                 return;
 
-            if (StateMachine.State != StDreamDash && StateMachine.State != StFrozen && StateMachine.State != StCassetteFly) {
+            if (StateMachine.State != StDreamDash && StateMachine.State != StCassetteFly) {
                 MoveH(Speed.X * dt, onCollideH);
                 MoveV(Speed.Y * dt, onCollideV);
             }
@@ -245,7 +223,7 @@ namespace Celeste {
             }
             if (Top > b.Bottom) {
                 int st = StateMachine.State;
-                if (st == StDummy || st == StReflectionFall || (st >= StIntroWalk && st <= StIntroWakeUp)) {
+                if (st == StDummy || st == StReflectionFall) {
                     Top = b.Bottom;
                     Speed.Y = 0f;
                 } else
@@ -285,7 +263,7 @@ namespace Celeste {
             if (st == StDreamDash || st == StReflectionFall || (!InControl && st != StDummy))
                 return;
             string anim;
-            if (st == StDash || st == StRedDash)
+            if (st == StDash)
                 anim = "dash";
             else if (onGround || OnGround()) {
                 if (Ducking)
@@ -307,57 +285,34 @@ namespace Celeste {
         // Collisions
 
         private void OnCollideH(CollisionData data) {
-            if ((StateMachine.State == StDash || StateMachine.State == StRedDash) && DreamDashCheck(Vector2.UnitX * Math.Sign(Speed.X))) {
-                StateMachine.State = StDreamDash;
-                dashAttackTimer = 0f;
-                return;
-            }
-            if (DashAttacking && data.Hit != null && data.Hit.OnDashCollide != null && data.Direction.X == Math.Sign(DashDir.X)) {
-                DashCollisionResults result = data.Hit.OnDashCollide(this, data.Direction);
-                if (result == DashCollisionResults.NormalOverride)
-                    result = DashCollisionResults.NormalCollision;
-                else if (StateMachine.State == StRedDash)
-                    result = DashCollisionResults.Ignore;
-                if (result == DashCollisionResults.Rebound) {
-                    Rebound(-Math.Sign(Speed.X));
-                    return;
-                }
-                if (result == DashCollisionResults.Bounce) {
-                    ReflectBounce(new Vector2(-Math.Sign(Speed.X), 0f));
-                    return;
-                }
-                if (result == DashCollisionResults.Ignore)
-                    return;
-            }
-            Speed.X = 0f;
+            if (!DashCollide(data, Vector2.UnitX * Math.Sign(Speed.X), data.Direction.X == Math.Sign(DashDir.X)))
+                Speed.X = 0f;
         }
 
         private void OnCollideV(CollisionData data) {
-            if ((StateMachine.State == StDash || StateMachine.State == StRedDash) && DreamDashCheck(Vector2.UnitY * Math.Sign(Speed.Y))) {
-                StateMachine.State = StDreamDash;
-                dashAttackTimer = 0f;
+            if (DashCollide(data, Vector2.UnitY * Math.Sign(Speed.Y), data.Direction.Y == Math.Sign(DashDir.Y)))
                 return;
-            }
-            if (DashAttacking && data.Hit != null && data.Hit.OnDashCollide != null && data.Direction.Y == Math.Sign(DashDir.Y)) {
-                DashCollisionResults result = data.Hit.OnDashCollide(this, data.Direction);
-                if (result == DashCollisionResults.NormalOverride)
-                    result = DashCollisionResults.NormalCollision;
-                else if (StateMachine.State == StRedDash)
-                    result = DashCollisionResults.Ignore;
-                if (result == DashCollisionResults.Rebound) {
-                    Rebound(0);
-                    return;
-                }
-                if (result == DashCollisionResults.Bounce) {
-                    ReflectBounce(new Vector2(0f, -Math.Sign(Speed.Y)));
-                    return;
-                }
-                if (result == DashCollisionResults.Ignore)
-                    return;
-            }
             if (Speed.Y < 0f)
                 varJumpTimer = 0f;
             Speed.Y = 0f;
+        }
+
+        // A dash into a dream block starts a dream dash; a dash along its direction into a platform calls its
+        // OnDashCollide. True when the player is not stopped by the hit.
+        private bool DashCollide(CollisionData data, Vector2 dir, bool alongDash) {
+            if (StateMachine.State == StDash && DreamDashCheck(dir)) {
+                StateMachine.State = StDreamDash;
+                dashAttackTimer = 0f;
+                return true;
+            }
+            if (!DashAttacking || data.Hit?.OnDashCollide == null || !alongDash)
+                return false;
+            DashCollisionResults result = data.Hit.OnDashCollide(this, data.Direction);
+            if (result == DashCollisionResults.Rebound) {
+                Rebound(-(int)dir.X);
+                return true;
+            }
+            return result == DashCollisionResults.Ignore;
         }
 
         protected override void OnSquish(CollisionData data) {
@@ -373,18 +328,7 @@ namespace Celeste {
             AutoJump = true;
             AutoJumpTimer = 0f;
             dashAttackTimer = 0f;
-            if (StateMachine.State == StDash || StateMachine.State == StRedDash)
-                StateMachine.State = StNormal;
-        }
-
-        public void ReflectBounce(Vector2 direction) {
-            if (direction.X != 0f)
-                Speed.X = direction.X * 220f;
-            if (direction.Y != 0f)
-                Speed.Y = direction.Y * 220f;
-            AutoJumpTimer = 0f;
-            dashAttackTimer = 0f;
-            if (StateMachine.State == StDash || StateMachine.State == StRedDash)
+            if (StateMachine.State == StDash)
                 StateMachine.State = StNormal;
         }
 
@@ -568,7 +512,6 @@ namespace Celeste {
 
         private int FrozenUpdate() => StateMachine.State;
 
-        private int IntroUpdate() => StNormal;
 
         private void ReflectionFallBegin() {
             Speed.X = 0f;
