@@ -34,8 +34,8 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities
 			// Most later positions are offsets from this spot, so it has to be read before any
 			// MoveTo moves edwin.
 			edwinOriginalPos = edwin.Position;
-			tinkeringSfx = new SoundSource();
-			rumbleSfx = new SoundSource();
+			Add(tinkeringSfx = new SoundSource());
+			Add(rumbleSfx = new SoundSource());
 		}
 
 		public override void Added(Scene scene)

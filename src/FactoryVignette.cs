@@ -63,7 +63,7 @@ public class FactoryVignette : Scene
 
         // Lines are wrapped at 1300 pixels with at most 8 lines per page; each page is shown as
         // one story line.
-        text = FancyText.Parse(Dialog.Get("SiTM_factory_intro"), 1300, 8);
+        text = FancyText.Parse(Dialog.Get("SiTM_factory_intro"), 1300, 8, 0f);
         // Not added to the scene; Update ticks this coroutine by hand so it stops while the menu
         // is open or the scene is exiting.
         textCoroutine = new Coroutine(TextSequence());

@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Reflection;
 using Celeste;
 using Celeste.Mod.AbandonedFactoryHelper.Entities;
 using Microsoft.Xna.Framework;
@@ -49,7 +50,13 @@ namespace AbandonedFactoryHelper.Tests {
 
         [Fact]
         public void CinematicIntroTypesItsTitleOnceAndThenLeaves() {
-            Play.Run(Room + Title + "input\n40 right\n60 left\n40 right\n1000\n");
+            Play.Run(Room + Title + "input\n40 right\n60 left\n");
+            // Before typing starts, no character of the title is shown.
+            object bars = Host.Level.Entities.Single(e => e.GetType().Name == "BlackBars");
+            FancyText.Text text = (FancyText.Text)bars.GetType().GetField("text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(bars);
+            Assert.All(text.Nodes.OfType<FancyText.Char>(), c => Assert.Equal(0f, c.Fade));
+            Host.Step(40, "right");
+            Host.Step(1000);
             Assert.Equal(1, Play.Count("+ BlackBars"));
             Assert.Equal("The Abandoned Factory".Length, Play.Count("audio play event:/BZFR/SFX/water_drip 2"));
             Assert.Contains("- BlackBars", Trace.Lines);

@@ -203,6 +203,12 @@ namespace AbandonedFactoryHelper.Tests {
             Assert.Equal("i-00-collapse", Host.Level.Session.Level);
             Assert.Empty(Host.Level.Tracker.GetEntities<TextboxThatHaveNoPortraitButStillHasWorkingSoundSfx>());
             Assert.False(Flag("SiTM_HideScreen"));
+
+            Play.Run(Suite);
+            StepUntil("audio loop event:/BZFR/SFX/tinkeringLoop");
+            Host.Step(1, "esc");
+            Host.Step();
+            Assert.Contains("audio stop event:/BZFR/SFX/tinkeringLoop", Trace.Lines);
         }
 
         const string Collapse = Start + "room i-collapse 0 0 2400 184\nsolid 0 168 2400 16\nspawn 2250 168\n" +

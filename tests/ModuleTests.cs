@@ -125,8 +125,10 @@ namespace AbandonedFactoryHelper.Tests {
         [Fact]
         public void FreshStartShowsTheVignetteWhoseSkipLoadsTheLevel() {
             Play.Run("area factory/LANTEVO/factory normal fresh\n" + Room +
-                "input\n600\n1 pause\n5\n1 down\n5\n1 confirm\n120\n");
+                "input\n2900\n1 pause\n5\n1 down\n5\n1 confirm\n120\n");
             Assert.Contains("text page: The road ends at the edge of the valley.", Trace.Lines);
+            // Typed character by character: only the slow fifth page lasts long enough to flicker.
+            Assert.Contains("audio play event:/LANTEVO/SFX/lightFlicker", Trace.Lines);
             Assert.Contains("menu Skip", Trace.Lines);
             Assert.Contains("room a", Trace.Lines);
             Assert.NotNull(Host.Player);

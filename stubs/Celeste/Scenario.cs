@@ -120,7 +120,7 @@ namespace Celeste {
             _ => throw new FormatException("mode normal, bside or cside expected"),
         };
 
-        private static int Int(string s) => (int)Math.Round(Float(s));
+        private static int Int(string s) => int.Parse(s, NumberStyles.Integer, CultureInfo.InvariantCulture);
 
         private static float Float(string s) => float.Parse(s, NumberStyles.Float, CultureInfo.InvariantCulture);
 

@@ -43,7 +43,7 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Cutscenes
 
             // Wrapped at 1300 px; only the first page is typed, because a NewPage node stops the
             // loop.
-            text = FancyText.Parse(Dialog.Get(title), 1300, int.MaxValue);
+            text = FancyText.Parse(Dialog.Get(title), 1300, int.MaxValue, 0f);
 
             textString = Dialog.Get(title);
             Add(new Coroutine(MoveBlackBars()));
