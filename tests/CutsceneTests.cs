@@ -54,6 +54,8 @@ namespace AbandonedFactoryHelper.Tests {
             Assert.True(Flag("BZFR_factory_intro"));
             Assert.Equal(260f, Host.Player.X);
             Assert.Equal(new Vector2(280, 96), Npc.Position);
+            // Oshiro ends facing right.
+            Assert.Equal(1f, Npc.Sprite.Scale.X);
 
             Play.Run(scene + "30\n1 esc\n1\n");
             Assert.Contains("cutscene skip CS_FactoryOshiroIntro", Trace.Lines);

@@ -399,13 +399,5 @@ namespace AbandonedFactoryHelper.Tests {
             Assert.Equal(Player.StNormal, Host.Player.StateMachine.State);
             Assert.True(Host.Level.InCutscene);
         }
-
-        [Fact]
-        public void OshiroMovesSomewhereFacesRightByDefault() {
-            Play.Run(Start + Room + "spawn 16 168\nentity SolvovanHelper/CustomFactoryNPC 100 160 scene=2\ninput\n60 right\n1500\n");
-            Assert.Contains("cutscene end CS_FactoryOshiroIntro", Trace.Lines);
-            Assert.Equal(new Vector2(280, 96), Npc(2).Position);
-            Assert.Equal(1f, Npc(2).Sprite.Scale.X);
-        }
     }
 }
