@@ -159,16 +159,13 @@ namespace AbandonedFactoryHelper.Tests {
 
         [Fact]
         public void ChapterSelectIconIsCompleteOnceTheASideIsCleared() {
+            // Save and Quit from the pause menu: the Overworld's chapter select shows the plain icon.
+            Play.Run("area factory/LANTEVO/factory normal save\n" + Room + "input\n2\n1 pause\n5\n1 down\n5\n1 confirm\n10\n");
+            Assert.Contains("icon factory/LANTEVO/factory areas/factory/LANTEVO/sitm_icon", Trace.Lines);
             Play.Run("area factory/LANTEVO/factory normal save\n" + Room + "input\n2\n");
-            FieldInfo front = typeof(OuiChapterSelectIcon).GetField("front", BindingFlags.NonPublic | BindingFlags.Instance);
-            int area = AreaData.Get("factory/LANTEVO/factory").ID;
-            OuiChapterSelectIcon icon = new OuiChapterSelectIcon(area, GFX.Gui["areas/null"], GFX.Gui["areas/null"]);
-            icon.Render();
-            Assert.Equal("areas/factory/LANTEVO/sitm_icon", ((MTexture)front.GetValue(icon)).AtlasPath);
-            Host.Level.RegisterAreaComplete();
-            icon = new OuiChapterSelectIcon(area, GFX.Gui["areas/null"], GFX.Gui["areas/null"]);
-            icon.Render();
-            Assert.Equal("areas/factory/LANTEVO/sitm_icon_complete", ((MTexture)front.GetValue(icon)).AtlasPath);
+            Host.Level.CompleteArea();
+            Host.Step(10);
+            Assert.Contains("icon factory/LANTEVO/factory areas/factory/LANTEVO/sitm_icon_complete", Trace.Lines);
         }
 
         [Fact]

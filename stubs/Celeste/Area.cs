@@ -31,6 +31,7 @@ namespace Celeste {
 
         public int ID;
         public string SID;
+        public string Icon = "areas/null";
         public float DarknessAlpha = 0.05f;
         public ModeProperties[] Mode = { new ModeProperties(), new ModeProperties(), new ModeProperties() };
 

@@ -1,4 +1,4 @@
-// Stand-in for Celeste's scene changes around a level: LevelEnter.Go, LevelLoader, LevelExit, OverworldLoader, Overworld, HiresSnow.
+// Stand-in for Celeste's scene changes around a level: LevelEnter.Go, LevelLoader, LevelExit, OverworldLoader, Overworld (its chapter-select icons), HiresSnow.
 using Monocle;
 
 namespace Celeste {
@@ -80,8 +80,20 @@ namespace Celeste {
 
         public HiresSnow Snow;
 
+        // The chapter select: one icon per registered area, with the area's own front and back textures.
         public Overworld(StartMode mode, HiresSnow snow) {
             Snow = snow;
+            foreach (AreaData area in AreaData.Areas) {
+                MTexture front = GFX.Gui[area.Icon];
+                Add(new OuiChapterSelectIcon(area.ID, front, GFX.Gui.Has(area.Icon + "_back") ? GFX.Gui[area.Icon + "_back"] : front));
+            }
+        }
+
+        // Nothing draws, but the icons render every frame while the Overworld is the scene, so their Render hooks run.
+        public override void Update() {
+            base.Update();
+            foreach (Entity icon in Entities)
+                icon.Render();
         }
     }
 
