@@ -9,7 +9,6 @@ namespace Celeste {
         public Collision SquishCallback;
         public bool TreatNaive;
         public bool AllowPushing = true;
-        public bool IgnoreJumpThrus;
         public float LiftSpeedGraceTime = 0.16f;
         public Vector2 ExactPosition => Position + movementCounter;
         protected Vector2 movementCounter;
@@ -73,27 +72,7 @@ namespace Celeste {
 
         public virtual bool IsRiding(Solid solid) => CollideCheck(solid, Position + Vector2.UnitY);
 
-        public virtual bool IsRiding(JumpThru jumpThru) => CollideCheckOutsideOf(jumpThru, Position + Vector2.UnitY);
-
-        public bool OnGround(int downCheck = 1) => OnGround(Position, downCheck);
-
-        public bool OnGround(Vector2 at, int downCheck = 1) {
-            Vector2 below = at + Vector2.UnitY * downCheck;
-            if (CollideCheck<Solid>(below))
-                return true;
-            return !IgnoreJumpThrus && FirstJumpThruOutside(below, at) != null;
-        }
-
-        protected bool CollideCheckOutsideOf(Entity e, Vector2 at) => e.Collidable && CollideCheck(e, at) && !CollideCheck(e);
-
-        private JumpThru FirstJumpThruOutside(Vector2 at, Vector2 from) {
-            if (Scene == null)
-                return null;
-            foreach (Entity e in Scene.Tracker.GetEntities<JumpThru>())
-                if (e.Collidable && CollideCheck(e, at) && !CollideCheck(e, from))
-                    return (JumpThru)e;
-            return null;
-        }
+        public bool OnGround(int downCheck = 1) => CollideCheck<Solid>(Position + Vector2.UnitY * downCheck);
 
         public void NaiveMove(Vector2 amount) {
             movementCounter += amount;
@@ -138,9 +117,7 @@ namespace Celeste {
         public bool MoveVExact(int moveV, Collision onCollide = null, Solid pusher = null) {
             int sign = Math.Sign(moveV);
             while (moveV != 0) {
-                Platform hit = CollideFirst<Solid>(Position + Vector2.UnitY * sign);
-                if (hit == null && sign > 0 && !IgnoreJumpThrus)
-                    hit = FirstJumpThruOutside(Position + Vector2.UnitY, Position);
+                Solid hit = CollideFirst<Solid>(Position + Vector2.UnitY * sign);
                 if (hit != null) {
                     movementCounter.Y = 0f;
                     onCollide?.Invoke(new CollisionData { Direction = Vector2.UnitY * sign, Hit = hit, Pusher = pusher });

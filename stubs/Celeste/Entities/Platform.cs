@@ -1,4 +1,4 @@
-// Stand-in for Celeste's Platform, Solid, JumpThru, StaticMover, CollisionData and DashCollisionResults: moving blocks carry riders and static movers.
+// Stand-in for Celeste's Platform, Solid, StaticMover, CollisionData and DashCollisionResults: moving blocks carry riders and static movers.
 using System;
 using System.Collections.Generic;
 using Microsoft.Xna.Framework;
@@ -240,59 +240,10 @@ namespace Celeste {
         }
     }
 
-    [Tracked(true)]
-    public class JumpThru : Platform {
-        public JumpThru(Vector2 position, int width, bool safe) : base(position, safe) {
-            Collider = new Hitbox(width, 5f);
-        }
-
-        public JumpThru(EntityData data, Vector2 offset) : this(data.Position + offset, data.Width, true) { }
-
-        public override void Awake(Scene scene) {
-            base.Awake(scene);
-            foreach (Component c in scene.Tracker.GetComponents<StaticMover>()) {
-                StaticMover sm = (StaticMover)c;
-                if (sm.Platform == null && sm.IsRiding(this))
-                    AddStaticMover(sm);
-            }
-        }
-
-        private List<Actor> Riders() {
-            List<Actor> list = new List<Actor>();
-            foreach (Entity e in Scene.Tracker.GetEntities<Actor>())
-                if (((Actor)e).IsRiding(this))
-                    list.Add((Actor)e);
-            return list;
-        }
-
-        public override void MoveHExact(int move) {
-            List<Actor> riders = Scene == null ? new List<Actor>() : Riders();
-            X += move;
-            MoveStaticMovers(Vector2.UnitX * move);
-            foreach (Actor actor in riders) {
-                actor.MoveHExact(move, null, null);
-                actor.LiftSpeed = LiftSpeed;
-            }
-        }
-
-        public override void MoveVExact(int move) {
-            List<Actor> riders = Scene == null ? new List<Actor>() : Riders();
-            Collidable = false;
-            Y += move;
-            MoveStaticMovers(Vector2.UnitY * move);
-            foreach (Actor actor in riders) {
-                actor.MoveVExact(move, null, null);
-                actor.LiftSpeed = LiftSpeed;
-            }
-            Collidable = true;
-        }
-    }
-
     // Attaches its entity to a platform it touches when the platform wakes up.
     [Tracked]
     public class StaticMover : Component {
         public Func<Solid, bool> SolidChecker;
-        public Func<JumpThru, bool> JumpThruChecker;
         public Action<Vector2> OnMove;
         public Action<Vector2> OnShake;
         public Action<Platform> OnAttach;
@@ -304,12 +255,6 @@ namespace Celeste {
             if (SolidChecker != null)
                 return SolidChecker(solid);
             return Touches(solid);
-        }
-
-        public bool IsRiding(JumpThru jumpThru) {
-            if (JumpThruChecker != null)
-                return JumpThruChecker(jumpThru);
-            return Touches(jumpThru);
         }
 
         private bool Touches(Entity platform) {
