@@ -67,32 +67,14 @@ namespace Monocle {
         public class Animation {
             public float Delay;
             public MTexture[] Frames;
-            public string[] Goto;
-            public int[] GotoWeights;
-
-            public string ChooseGoto() {
-                if (Goto == null || Goto.Length == 0)
-                    return null;
-                int total = 0;
-                foreach (int w in GotoWeights) total += w;
-                int roll = Calc.Random.Next(total);
-                for (int i = 0; i < Goto.Length; i++) {
-                    if (roll < GotoWeights[i])
-                        return Goto[i];
-                    roll -= GotoWeights[i];
-                }
-                return Goto[Goto.Length - 1];
-            }
+            public string Goto;
         }
 
         public float Rate = 1f;
-        public bool UseRawDeltaTime;
         public Vector2? Justify;
-        public Action<string> OnFinish, OnLoop, OnFrameChange, OnLastFrame;
-        public Action<string, string> OnChange;
+        public Action<string> OnFrameChange, OnLastFrame;
         public bool Animating { get; private set; }
         public string CurrentAnimationID { get; private set; } = "";
-        public string LastAnimationID { get; private set; } = "";
         public int CurrentAnimationFrame { get; private set; }
         public string Path;
         private Atlas atlas;
@@ -113,7 +95,7 @@ namespace Monocle {
         public override void Update() {
             if (!Animating)
                 return;
-            animationTimer += (UseRawDeltaTime ? Engine.RawDeltaTime : Engine.DeltaTime) * Rate;
+            animationTimer += Engine.DeltaTime * Rate;
             if (Math.Abs(animationTimer) < currentAnimation.Delay)
                 return;
             CurrentAnimationFrame += Math.Sign(animationTimer);
@@ -123,20 +105,16 @@ namespace Monocle {
                 OnLastFrame?.Invoke(CurrentAnimationID);
                 if (was != CurrentAnimationID)
                     return;
-                string next = currentAnimation.ChooseGoto();
+                string next = currentAnimation.Goto;
                 if (next != null) {
                     CurrentAnimationID = next;
-                    OnChange?.Invoke(LastAnimationID, CurrentAnimationID);
-                    LastAnimationID = CurrentAnimationID;
                     currentAnimation = GetAnimation(CurrentAnimationID);
                     CurrentAnimationFrame = CurrentAnimationFrame < 0 ? currentAnimation.Frames.Length - 1 : 0;
                     SetFrame(currentAnimation.Frames[CurrentAnimationFrame]);
-                    OnLoop?.Invoke(CurrentAnimationID);
                 } else {
                     CurrentAnimationFrame = CurrentAnimationFrame < 0 ? 0 : currentAnimation.Frames.Length - 1;
                     Animating = false;
                     animationTimer = 0f;
-                    OnFinish?.Invoke(CurrentAnimationID);
                 }
             } else {
                 SetFrame(currentAnimation.Frames[CurrentAnimationFrame]);
@@ -166,18 +144,12 @@ namespace Monocle {
             if (CurrentAnimationID == id && !restart)
                 return;
             Animation anim = GetAnimation(id);
-            OnChange?.Invoke(LastAnimationID, id);
-            LastAnimationID = CurrentAnimationID = id;
+            CurrentAnimationID = id;
             currentAnimation = anim;
             Animating = anim.Delay > 0f;
-            if (randomizeFrame) {
-                animationTimer = Calc.Random.NextFloat(anim.Delay);
-                CurrentAnimationFrame = Calc.Random.Next(anim.Frames.Length);
-            } else {
-                animationTimer = 0f;
-                CurrentAnimationFrame = 0;
-            }
-            SetFrame(anim.Frames[CurrentAnimationFrame]);
+            animationTimer = 0f;
+            CurrentAnimationFrame = 0;
+            SetFrame(anim.Frames[0]);
         }
 
         // Frames are indexes into the textures named <Path><path><number>; a missing texture becomes a placeholder.
@@ -204,26 +176,10 @@ namespace Monocle {
 
         public void Add(string id, string path, float delay, string into, params int[] frames) {
             Add(id, path, delay, frames);
-            SetGoto(animations[id], into);
+            animations[id].Goto = string.IsNullOrEmpty(into) ? null : into;
         }
 
-        public void AddLoop(string id, string path, float delay = 0.1f, params int[] frames) {
-            Add(id, path, delay, frames);
-            SetGoto(animations[id], id);
-        }
-
-        private static void SetGoto(Animation anim, string into) {
-            if (string.IsNullOrEmpty(into))
-                return;
-            string[] parts = into.Split(',');
-            anim.Goto = new string[parts.Length];
-            anim.GotoWeights = new int[parts.Length];
-            for (int i = 0; i < parts.Length; i++) {
-                string[] pw = parts[i].Split(':');
-                anim.Goto[i] = pw[0].Trim();
-                anim.GotoWeights[i] = pw.Length > 1 ? int.Parse(pw[1], CultureInfo.InvariantCulture) : 1;
-            }
-        }
+        public void AddLoop(string id, string path, float delay = 0.1f, params int[] frames) => Add(id, path, delay, id, frames);
     }
 
     // One sprite's XML element in a sprite bank.
@@ -233,7 +189,6 @@ namespace Monocle {
 
     public class SpriteBank {
         public Atlas Atlas;
-        public XmlDocument XML;
         public Dictionary<string, SpriteData> SpriteData = new Dictionary<string, SpriteData>(StringComparer.OrdinalIgnoreCase);
 
         // xmlPath is absolute, or relative to Everest.ModRoot (as the mod's own files are).
@@ -242,9 +197,9 @@ namespace Monocle {
             string file = System.IO.Path.IsPathRooted(xmlPath) || global::Celeste.Mod.Everest.ModRoot == null
                 ? xmlPath
                 : System.IO.Path.Combine(global::Celeste.Mod.Everest.ModRoot, xmlPath);
-            XML = new XmlDocument();
-            XML.Load(file);
-            foreach (XmlNode node in XML["Sprites"].ChildNodes)
+            XmlDocument xml = new XmlDocument();
+            xml.Load(file);
+            foreach (XmlNode node in xml["Sprites"].ChildNodes)
                 if (node is XmlElement e)
                     SpriteData[e.Name] = new SpriteData { Xml = e };
         }
@@ -255,19 +210,11 @@ namespace Monocle {
             if (!SpriteData.TryGetValue(id, out SpriteData data))
                 throw new Exception("Missing animation name in SpriteData: '" + id + "'!");
             Sprite sprite = new Sprite(Atlas, data.Xml.GetAttribute("path"));
-            Apply(sprite, data.Xml, true);
+            Apply(sprite, data.Xml);
             return sprite;
         }
 
-        private void Apply(Sprite sprite, XmlElement xml, bool start) {
-            string copy = xml.GetAttribute("copy");
-            if (copy != "" && SpriteData.TryGetValue(copy, out SpriteData from)) {
-                string path = sprite.Path;
-                if (!xml.HasAttribute("path"))
-                    sprite.Path = path = from.Xml.GetAttribute("path");
-                Apply(sprite, from.Xml, false);
-                sprite.Path = path;
-            }
+        private void Apply(Sprite sprite, XmlElement xml) {
             float defaultDelay = Float(xml, "delay", 0f);
             foreach (XmlNode node in xml.ChildNodes) {
                 if (!(node is XmlElement e))
@@ -281,17 +228,11 @@ namespace Monocle {
                 else if (e.Name == "Loop")
                     sprite.AddLoop(id, path, delay, frames);
             }
-            XmlElement center = xml["Center"], justify = xml["Justify"], origin = xml["Origin"], position = xml["Position"];
-            if (center != null)
-                sprite.Justify = new Vector2(0.5f, 0.5f);
-            else if (justify != null)
+            XmlElement justify = xml["Justify"];
+            if (justify != null)
                 sprite.Justify = new Vector2(Float(justify, "x", 0f), Float(justify, "y", 0f));
-            else if (origin != null)
-                sprite.Origin = new Vector2(Float(origin, "x", 0f), Float(origin, "y", 0f));
-            if (position != null)
-                sprite.Position = new Vector2(Float(position, "x", 0f), Float(position, "y", 0f));
             string startAnim = xml.GetAttribute("start");
-            if (start && startAnim != "")
+            if (startAnim != "")
                 sprite.Play(startAnim);
             if (sprite.Justify.HasValue && sprite.Texture != null)
                 sprite.JustifyOrigin(sprite.Justify.Value);
@@ -300,7 +241,7 @@ namespace Monocle {
         private static float Float(XmlElement e, string name, float defaultValue) =>
             e.HasAttribute(name) ? float.Parse(e.GetAttribute(name), CultureInfo.InvariantCulture) : defaultValue;
 
-        // "0-3,5,7*2": ranges, single frames and repeats.
+        // "0-3,5": ascending ranges and single frames.
         private static int[] ReadFrames(string text) {
             List<int> frames = new List<int>();
             if (string.IsNullOrWhiteSpace(text))
@@ -309,15 +250,10 @@ namespace Monocle {
                 string part = raw.Trim();
                 if (part == "")
                     continue;
-                if (part.Contains("*")) {
-                    string[] ab = part.Split('*');
-                    int value = int.Parse(ab[0], CultureInfo.InvariantCulture), times = int.Parse(ab[1], CultureInfo.InvariantCulture);
-                    for (int i = 0; i < times; i++) frames.Add(value);
-                } else if (part.Contains("-")) {
+                if (part.Contains("-")) {
                     string[] ab = part.Split('-');
                     int a = int.Parse(ab[0], CultureInfo.InvariantCulture), b = int.Parse(ab[1], CultureInfo.InvariantCulture);
-                    if (a <= b) for (int i = a; i <= b; i++) frames.Add(i);
-                    else for (int i = a; i >= b; i--) frames.Add(i);
+                    for (int i = a; i <= b; i++) frames.Add(i);
                 } else {
                     frames.Add(int.Parse(part, CultureInfo.InvariantCulture));
                 }
