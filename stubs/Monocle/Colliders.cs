@@ -112,44 +112,13 @@ namespace Monocle {
                 c.Removed();
         }
 
-        public override float Width { get => Right - Left; set => throw new NotImplementedException(); }
-        public override float Height { get => Bottom - Top; set => throw new NotImplementedException(); }
-
-        public override float Left {
-            get {
-                float v = colliders.Length == 0 ? 0f : colliders[0].Left;
-                foreach (Collider c in colliders) v = Math.Min(v, c.Left);
-                return v;
-            }
-            set { float d = value - Left; foreach (Collider c in colliders) c.Position.X += d; }
-        }
-
-        public override float Right {
-            get {
-                float v = colliders.Length == 0 ? 0f : colliders[0].Right;
-                foreach (Collider c in colliders) v = Math.Max(v, c.Right);
-                return v;
-            }
-            set { float d = value - Right; foreach (Collider c in colliders) c.Position.X += d; }
-        }
-
-        public override float Top {
-            get {
-                float v = colliders.Length == 0 ? 0f : colliders[0].Top;
-                foreach (Collider c in colliders) v = Math.Min(v, c.Top);
-                return v;
-            }
-            set { float d = value - Top; foreach (Collider c in colliders) c.Position.Y += d; }
-        }
-
-        public override float Bottom {
-            get {
-                float v = colliders.Length == 0 ? 0f : colliders[0].Bottom;
-                foreach (Collider c in colliders) v = Math.Max(v, c.Bottom);
-                return v;
-            }
-            set { float d = value - Bottom; foreach (Collider c in colliders) c.Position.Y += d; }
-        }
+        // Nothing reads or moves the bounds of a list; only its collide checks run.
+        public override float Width { get => throw new NotImplementedException(); set => throw new NotImplementedException(); }
+        public override float Height { get => throw new NotImplementedException(); set => throw new NotImplementedException(); }
+        public override float Left { get => throw new NotImplementedException(); set => throw new NotImplementedException(); }
+        public override float Top { get => throw new NotImplementedException(); set => throw new NotImplementedException(); }
+        public override float Right { get => throw new NotImplementedException(); set => throw new NotImplementedException(); }
+        public override float Bottom { get => throw new NotImplementedException(); set => throw new NotImplementedException(); }
         public override bool Collide(Rectangle rect) { foreach (Collider c in colliders) if (c.Collide(rect)) return true; return false; }
         public override bool Collide(Hitbox hitbox) { foreach (Collider c in colliders) if (c.Collide(hitbox)) return true; return false; }
         public override bool Collide(Grid grid) { foreach (Collider c in colliders) if (c.Collide(grid)) return true; return false; }
@@ -208,13 +177,8 @@ namespace Monocle {
 
         public override bool Collide(Hitbox hitbox) => CollideArea(hitbox.AbsoluteLeft, hitbox.AbsoluteTop, hitbox.AbsoluteRight, hitbox.AbsoluteBottom);
 
-        public override bool Collide(Grid grid) {
-            for (int x = 0; x < CellsX; x++)
-                for (int y = 0; y < CellsY; y++)
-                    if (Data[x, y] && grid.CollideArea(AbsoluteLeft + x * CellWidth, AbsoluteTop + y * CellHeight, AbsoluteLeft + (x + 1) * CellWidth, AbsoluteTop + (y + 1) * CellHeight))
-                        return true;
-            return false;
-        }
+        // Grids never meet other grids here (only the room's solid tiles are one).
+        public override bool Collide(Grid grid) => throw new NotImplementedException();
 
         public override bool Collide(Circle circle) {
             Vector2 c = circle.AbsolutePosition;
