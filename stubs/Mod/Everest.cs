@@ -127,24 +127,14 @@ namespace Celeste.Mod {
 
         private static void RegisterCustomEntities(Type type) {
             foreach (CustomEntityAttribute attr in type.GetCustomAttributes<CustomEntityAttribute>(false)) {
-                foreach (string full in attr.IDs) {
-                    string[] parts = full.Split('=');
-                    string id = parts[0].Trim();
-                    EntityLoader loader = parts.Length > 1 ? MethodLoader(type, parts[1].Trim()) : CtorLoader(type);
+                foreach (string id in attr.IDs) {
+                    EntityLoader loader = CtorLoader(type);
                     if (loader == null)
                         Logger.Log(LogLevel.Warn, "Everest", "Found no way to build " + type.FullName + " for " + id);
                     else
                         EntityLoaders[id] = loader;
                 }
             }
-        }
-
-        private static EntityLoader MethodLoader(Type type, string methodName) {
-            MethodInfo m = type.GetMethod(methodName, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static, null,
-                new[] { typeof(Level), typeof(LevelData), typeof(Vector2), typeof(EntityData) }, null);
-            if (m == null)
-                return null;
-            return (level, levelData, offset, data, id) => (Entity)Invoke(() => m.Invoke(null, new object[] { level, levelData, offset, data }));
         }
 
         private static EntityLoader CtorLoader(Type type) {
@@ -154,9 +144,6 @@ namespace Celeste.Mod {
             ConstructorInfo c2 = type.GetConstructor(new[] { typeof(EntityData), typeof(Vector2) });
             if (c2 != null)
                 return (level, levelData, offset, data, id) => (Entity)Invoke(() => c2.Invoke(new object[] { data, offset }));
-            ConstructorInfo c1 = type.GetConstructor(new[] { typeof(Vector2) });
-            if (c1 != null)
-                return (level, levelData, offset, data, id) => (Entity)Invoke(() => c1.Invoke(new object[] { data.Position + offset }));
             ConstructorInfo c0 = type.GetConstructor(Type.EmptyTypes);
             if (c0 != null)
                 return (level, levelData, offset, data, id) => {
