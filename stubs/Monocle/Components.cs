@@ -64,32 +64,27 @@ namespace Monocle {
     }
 
     public class Tween : Component {
-        public enum TweenMode { Persist, Oneshot, Looping, YoyoOneshot, YoyoLooping }
+        // The code only makes one-shot tweens: each runs once, forwards, and removes itself.
+        public enum TweenMode { Oneshot }
 
         public Ease.Easer Easer;
-        public Action<Tween> OnUpdate, OnComplete, OnStart;
-        public bool UseRawDeltaTime;
-        public TweenMode Mode { get; private set; }
+        public Action<Tween> OnUpdate, OnComplete;
         public float Duration { get; private set; }
         public float TimeLeft { get; private set; }
         public float Percent { get; private set; }
         public float Eased { get; private set; }
-        public bool Reverse { get; private set; }
-        private bool startedReversed;
 
         public Tween() : base(false, false) { }
 
         public static Tween Create(TweenMode mode, Ease.Easer easer = null, float duration = 1f, bool start = false) {
             Tween tween = new Tween();
-            tween.Init(mode, easer, duration, start);
+            tween.Init(easer, duration, start);
             return tween;
         }
 
-        private void Init(TweenMode mode, Ease.Easer easer, float duration, bool start) {
+        private void Init(Ease.Easer easer, float duration, bool start) {
             if (duration <= 0f)
                 duration = 1E-06f;
-            UseRawDeltaTime = false;
-            Mode = mode;
             Easer = easer;
             Duration = duration;
             TimeLeft = 0f;
@@ -100,50 +95,22 @@ namespace Monocle {
         }
 
         public override void Update() {
-            TimeLeft -= UseRawDeltaTime ? Engine.RawDeltaTime : Engine.DeltaTime;
-            Percent = Math.Max(0f, TimeLeft) / Duration;
-            if (!Reverse)
-                Percent = 1f - Percent;
+            TimeLeft -= Engine.DeltaTime;
+            Percent = 1f - Math.Max(0f, TimeLeft) / Duration;
             Eased = Easer != null ? Easer(Percent) : Percent;
             OnUpdate?.Invoke(this);
             if (TimeLeft <= 0f) {
                 TimeLeft = 0f;
                 OnComplete?.Invoke(this);
-                switch (Mode) {
-                    case TweenMode.Persist:
-                        Active = false;
-                        break;
-                    case TweenMode.Oneshot:
-                        Active = false;
-                        RemoveSelf();
-                        break;
-                    case TweenMode.Looping:
-                        Start(Reverse);
-                        break;
-                    case TweenMode.YoyoOneshot:
-                        if (Reverse == startedReversed) {
-                            Start(!Reverse);
-                            startedReversed = !Reverse;
-                        } else {
-                            Active = false;
-                            RemoveSelf();
-                        }
-                        break;
-                    case TweenMode.YoyoLooping:
-                        Start(!Reverse);
-                        break;
-                }
+                Active = false;
+                RemoveSelf();
             }
         }
 
-        public void Start() => Start(false);
-
-        public void Start(bool reverse) {
-            startedReversed = Reverse = reverse;
+        public void Start() {
             TimeLeft = Duration;
-            Eased = Percent = Reverse ? 1f : 0f;
+            Eased = Percent = 0f;
             Active = true;
-            OnStart?.Invoke(this);
         }
 
         // Everest's helper: waits (as a coroutine) while the tween runs.
