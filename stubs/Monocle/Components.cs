@@ -9,10 +9,8 @@ namespace Monocle {
     // IEnumerator runs nested to its end first, anything else waits one frame.
     public class Coroutine : Component {
         public bool RemoveOnComplete = true;
-        public bool UseRawDeltaTime;
         private readonly Stack<IEnumerator> enumerators = new Stack<IEnumerator>();
         private float waitTimer;
-        private bool ended;
 
         public Coroutine(IEnumerator functionCall, bool removeOnComplete = true) : base(true, false) {
             enumerators.Push(functionCall);
@@ -24,19 +22,18 @@ namespace Monocle {
         }
 
         public override void Update() {
-            ended = false;
             if (waitTimer > 0f) {
-                waitTimer -= UseRawDeltaTime ? Engine.RawDeltaTime : Engine.DeltaTime;
+                waitTimer -= Engine.DeltaTime;
             } else if (enumerators.Count > 0) {
                 IEnumerator now = enumerators.Peek();
-                if (now.MoveNext() && !ended) {
+                if (now.MoveNext()) {
                     if (now.Current is int i)
                         waitTimer = i;
                     else if (now.Current is float f)
                         waitTimer = f;
                     else if (now.Current is IEnumerator nested)
                         enumerators.Push(nested);
-                } else if (!ended) {
+                } else {
                     enumerators.Pop();
                     if (enumerators.Count == 0) {
                         Active = false;
@@ -45,21 +42,6 @@ namespace Monocle {
                     }
                 }
             }
-        }
-
-        public void Cancel() {
-            Active = false;
-            waitTimer = 0f;
-            enumerators.Clear();
-            ended = true;
-        }
-
-        public void Replace(IEnumerator functionCall) {
-            Active = true;
-            waitTimer = 0f;
-            enumerators.Clear();
-            enumerators.Push(functionCall);
-            ended = true;
         }
     }
 
@@ -154,14 +136,14 @@ namespace Monocle {
         }
     }
 
-    // States are indexes; each may have an update (returns the next state), a coroutine, a begin and an end.
+    // States are indexes; each may have an update (returns the next state), a begin and an end. Nothing gives a
+    // state a coroutine, so none is run; the coroutines array stays because the mod's AddState resizes it through DynData.
     public class StateMachine : Component {
         private int state;
         private Action[] begins;
         private Func<int>[] updates;
         private Action[] ends;
         private Func<IEnumerator>[] coroutines;
-        private readonly Coroutine currentCoroutine;
 
         public bool Locked;
         public int PreviousState { get; private set; }
@@ -172,7 +154,6 @@ namespace Monocle {
             updates = new Func<int>[maxStates];
             ends = new Action[maxStates];
             coroutines = new Func<IEnumerator>[maxStates];
-            currentCoroutine = new Coroutine(false);
         }
 
         public override void Added(Entity entity) {
@@ -205,10 +186,6 @@ namespace Monocle {
                 ends[PreviousState]?.Invoke();
             if (state < begins.Length)
                 begins[state]?.Invoke();
-            if (state < coroutines.Length && coroutines[state] != null)
-                currentCoroutine.Replace(coroutines[state]());
-            else
-                currentCoroutine.Cancel();
         }
 
         public void SetCallbacks(int state, Func<int> onUpdate, Func<IEnumerator> coroutine = null, Action begin = null, Action end = null) {
@@ -221,8 +198,6 @@ namespace Monocle {
         public override void Update() {
             if (state >= 0 && state < updates.Length && updates[state] != null)
                 State = updates[state]();
-            if (currentCoroutine.Active)
-                currentCoroutine.Update();
         }
     }
 }
