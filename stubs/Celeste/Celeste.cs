@@ -3,7 +3,7 @@ using Monocle;
 
 namespace Celeste {
     public class Celeste {
-        public enum PlayModes { Normal, Debug, Event, Speedrun }
+        public enum PlayModes { Normal, Event }
 
         public static PlayModes PlayMode = PlayModes.Normal;
         private static bool initialized;

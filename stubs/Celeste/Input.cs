@@ -2,11 +2,11 @@
 using Monocle;
 
 namespace Celeste {
-    public enum RumbleStrength { Climb, Light, Medium, Strong }
-    public enum RumbleLength { Short, Medium, Long, FullSecond }
+    public enum RumbleStrength { Light, Medium, Strong }
+    public enum RumbleLength { Short, Medium, Long }
 
     public static class Input {
-        public enum PrefixMode { Latest, Attached }
+        public enum PrefixMode { Latest }
 
         public static int Gamepad = 0;
         public static VirtualButton Jump, Dash, Grab, Talk, MenuConfirm, MenuCancel, Pause, ESC;

@@ -33,7 +33,7 @@ namespace Celeste {
     }
 
     public class LevelExit : Scene {
-        public enum Mode { SaveAndQuit, GiveUp, Restart, Completed }
+        public enum Mode { SaveAndQuit, Restart, Completed }
 
         public Mode ExitMode;
         public Session Session;
@@ -76,7 +76,7 @@ namespace Celeste {
     }
 
     public class Overworld : Scene {
-        public enum StartMode { Titlescreen, ReturnFromOptions, AreaComplete, AreaQuit, ReturnFromDebug, MainMenu }
+        public enum StartMode { Titlescreen, AreaComplete, AreaQuit }
 
         public HiresSnow Snow;
 

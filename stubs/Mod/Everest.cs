@@ -10,7 +10,7 @@ using Microsoft.Xna.Framework;
 using Monocle;
 
 namespace Celeste.Mod {
-    public enum LogLevel { Verbose, Debug, Info, Warn, Error }
+    public enum LogLevel { Info, Warn, Error }
 
     public static class Logger {
         public static readonly List<string> Lines = new List<string>();

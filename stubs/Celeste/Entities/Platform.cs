@@ -5,7 +5,7 @@ using Microsoft.Xna.Framework;
 using Monocle;
 
 namespace Celeste {
-    public enum DashCollisionResults { NormalCollision, Rebound, Bounce, Ignore, NormalOverride }
+    public enum DashCollisionResults { NormalCollision, Rebound, Ignore, NormalOverride }
 
     public struct CollisionData {
         public Vector2 Direction;

@@ -8,11 +8,11 @@ using Monocle;
 namespace Celeste {
     public enum Facings { Right = 1, Left = -1 }
 
-    public enum PlayerSpriteMode { Madeline, MadelineNoBackpack, Badeline, MadelineAsBadeline, Playback }
+    public enum PlayerSpriteMode { Madeline }
 
     [Tracked]
     public class Player : Actor {
-        public enum IntroTypes { Transition, Respawn, WalkInRight, WalkInLeft, Jump, WakeUp, Fall, TempleMirrorVoid, None, ThinkForABit }
+        public enum IntroTypes { Transition, Respawn, None }
 
         public const int StNormal = 0, StDash = 2, StPickup = 8, StDreamDash = 9, StDummy = 11, StReflectionFall = 18,
             StCassetteFly = 21;
