@@ -14,6 +14,7 @@ namespace Celeste {
     public class Player : Actor {
         public enum IntroTypes { Transition, Respawn, None }
 
+        // Nothing enters StCassetteFly; src/ only compares the state against it, so it has no callbacks.
         public const int StNormal = 0, StDash = 2, StPickup = 8, StDreamDash = 9, StDummy = 11, StReflectionFall = 18,
             StCassetteFly = 21;
 
@@ -75,7 +76,6 @@ namespace Celeste {
             StateMachine.SetCallbacks(StDreamDash, DreamDashUpdate, null, DreamDashBegin, DreamDashEnd);
             StateMachine.SetCallbacks(StDummy, DummyUpdate, null, DummyBegin, null);
             StateMachine.SetCallbacks(StReflectionFall, ReflectionFallUpdate, null, ReflectionFallBegin, null);
-            StateMachine.SetCallbacks(StCassetteFly, FrozenUpdate);
             Add(StateMachine);
         }
 
@@ -193,7 +193,7 @@ namespace Celeste {
             if (Dead || Scene == null)
                 return;
 
-            if (StateMachine.State != StDreamDash && StateMachine.State != StCassetteFly) {
+            if (StateMachine.State != StDreamDash) {
                 MoveH(Speed.X * dt, onCollideH);
                 MoveV(Speed.Y * dt, onCollideV);
             }
@@ -232,8 +232,6 @@ namespace Celeste {
         }
 
         private void UpdateTriggers() {
-            if (StateMachine.State == StCassetteFly)
-                return;
             foreach (Entity e in new List<Entity>(Scene.Tracker.GetEntities<Trigger>())) {
                 Trigger t = (Trigger)e;
                 if (Scene == null)
@@ -509,9 +507,6 @@ namespace Celeste {
         // Other states
 
         private int PickupUpdate() => StNormal;
-
-        private int FrozenUpdate() => StateMachine.State;
-
 
         private void ReflectionFallBegin() {
             Speed.X = 0f;
