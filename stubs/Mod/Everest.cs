@@ -12,14 +12,11 @@ using Monocle;
 namespace Celeste.Mod {
     public enum LogLevel { Info, Warn, Error }
 
+    // Warnings and errors are printed (unless the trace is silenced); nothing keeps or reads the lower levels.
     public static class Logger {
-        public static readonly List<string> Lines = new List<string>();
-
         public static void Log(LogLevel level, string tag, string message) {
-            string line = "[" + level + "] [" + tag + "] " + message;
-            Lines.Add(line);
             if (level >= LogLevel.Warn && Trace.Echo)
-                Console.WriteLine(line);
+                Console.WriteLine("[" + level + "] [" + tag + "] " + message);
         }
     }
 
@@ -127,13 +124,10 @@ namespace Celeste.Mod {
 
         private static void RegisterCustomEntities(Type type) {
             foreach (CustomEntityAttribute attr in type.GetCustomAttributes<CustomEntityAttribute>(false)) {
-                foreach (string id in attr.IDs) {
-                    EntityLoader loader = CtorLoader(type);
-                    if (loader == null)
-                        Logger.Log(LogLevel.Warn, "Everest", "Found no way to build " + type.FullName + " for " + id);
-                    else
+                EntityLoader loader = CtorLoader(type);
+                if (loader != null)
+                    foreach (string id in attr.IDs)
                         EntityLoaders[id] = loader;
-                }
             }
         }
 
