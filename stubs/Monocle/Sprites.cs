@@ -215,13 +215,12 @@ namespace Monocle {
         }
 
         private void Apply(Sprite sprite, XmlElement xml) {
-            float defaultDelay = Float(xml, "delay", 0f);
             foreach (XmlNode node in xml.ChildNodes) {
                 if (!(node is XmlElement e))
                     continue;
                 string id = e.GetAttribute("id");
                 string path = e.GetAttribute("path");
-                float delay = Float(e, "delay", defaultDelay);
+                float delay = Float(e, "delay", 0f);
                 int[] frames = ReadFrames(e.GetAttribute("frames"));
                 if (e.Name == "Anim")
                     sprite.Add(id, path, delay, e.GetAttribute("goto"), frames);
