@@ -104,9 +104,6 @@ namespace Monocle {
 
     public class SineWave : Component {
         public float Frequency = 1f;
-        public float Rate = 1f;
-        public Action<float> OnUpdate;
-        public bool UseRawDeltaTime;
         public float Value { get; private set; }
         private float counter;
 
@@ -126,8 +123,7 @@ namespace Monocle {
         }
 
         public override void Update() {
-            Counter += MathHelper.TwoPi * Frequency * Rate * (UseRawDeltaTime ? Engine.RawDeltaTime : Engine.DeltaTime);
-            OnUpdate?.Invoke(Value);
+            Counter += MathHelper.TwoPi * Frequency * Engine.DeltaTime;
         }
 
         public SineWave Randomize() {

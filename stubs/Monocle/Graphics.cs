@@ -27,7 +27,6 @@ namespace Monocle {
         public Rectangle ClipRect;
         public string AtlasPath;
         public int Width, Height;
-        public bool IsPlaceholder;
 
         public MTexture(VirtualTexture texture) {
             Texture = texture;
@@ -39,7 +38,6 @@ namespace Monocle {
         public MTexture(MTexture parent, int x, int y, int width, int height) {
             Texture = parent.Texture;
             AtlasPath = parent.AtlasPath;
-            IsPlaceholder = parent.IsPlaceholder;
             ClipRect = new Rectangle(parent.ClipRect.X + x, parent.ClipRect.Y + y, width, height);
             Width = width;
             Height = height;
@@ -113,7 +111,7 @@ namespace Monocle {
                 if (Textures.TryGetValue(key, out MTexture texture))
                     return texture;
                 if (!placeholders.TryGetValue(key, out texture))
-                    placeholders[key] = texture = new MTexture(new VirtualTexture(null, 8, 8, "placeholder")) { AtlasPath = key, IsPlaceholder = true };
+                    placeholders[key] = texture = new MTexture(new VirtualTexture(null, 8, 8, "placeholder")) { AtlasPath = key };
                 return texture;
             }
             set => Textures[Key(path)] = value;

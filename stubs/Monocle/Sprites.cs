@@ -168,7 +168,7 @@ namespace Monocle {
 
         private MTexture Placeholder(string path, int index) {
             string key = Path + path + index.ToString("00");
-            return atlas != null ? atlas[key] : new MTexture(new VirtualTexture(null, 8, 8, "placeholder")) { AtlasPath = key, IsPlaceholder = true };
+            return atlas != null ? atlas[key] : new MTexture(new VirtualTexture(null, 8, 8, "placeholder")) { AtlasPath = key };
         }
 
         public void Add(string id, string path, float delay = 0.1f, params int[] frames) =>
