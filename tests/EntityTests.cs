@@ -1,6 +1,7 @@
 using System.Linq;
 using System.Reflection;
 using Celeste;
+using Celeste.Mod.AbandonedFactoryHelper.Cutscenes;
 using Celeste.Mod.AbandonedFactoryHelper.Entities;
 using Microsoft.Xna.Framework;
 using Monocle;
@@ -52,8 +53,8 @@ namespace AbandonedFactoryHelper.Tests {
         public void CinematicIntroTypesItsTitleOnceAndThenLeaves() {
             Play.Run(Room + Title + "input\n40 right\n60 left\n");
             // Before typing starts, no character of the title is shown.
-            object bars = Host.Level.Entities.Single(e => e.GetType().Name == "BlackBars");
-            FancyText.Text text = (FancyText.Text)bars.GetType().GetField("text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(bars);
+            BlackBars bars = Host.Level.Entities.OfType<BlackBars>().Single();
+            FancyText.Text text = (FancyText.Text)typeof(BlackBars).GetField("text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(bars);
             Assert.All(text.Nodes.OfType<FancyText.Char>(), c => Assert.Equal(0f, c.Fade));
             Host.Step(40, "right");
             Host.Step(1000);
