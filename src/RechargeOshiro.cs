@@ -442,7 +442,7 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities
         {
             // Removes running tweens first so an in-flight move cannot keep changing Position or
             // call FinishMove later.
-            foreach (Tween existing in Components.GetAll<Tween>())
+            foreach (Tween existing in new List<Tween>(Components.GetAll<Tween>()))
                 existing.RemoveSelf();
 
             state = MoveState.Moving;
@@ -494,7 +494,7 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities
             );
             // Cancels any running move tween so its OnComplete cannot restore Oshiro to idle
             // during the zoom.
-            foreach (Tween existing in Components.GetAll<Tween>())
+            foreach (Tween existing in new List<Tween>(Components.GetAll<Tween>()))
                 existing.RemoveSelf();
 
             Audio.Play("event:/char/oshiro/move_04_pace_left", Position);

@@ -133,6 +133,13 @@ namespace AbandonedFactoryHelper.Tests {
             Assert.Equal("h", Get<CollapseRoomEndBarrier>().GroupId);
             Assert.Contains("audio play event:/new_content/game/10_farewell/puffer_splode", Trace.Lines);
             Assert.Equal(1f, Engine.TimeRate);
+
+            // Oshiro is still on his way to his next node when the finale rushes him off.
+            Play.Run(Room + "entity SolvovanHelper/Lightbulb 30 160\nentity SolvovanHelper/RechargeOshiro 60 160 moveTime=3\nnode 100 60\n" +
+                "entity SolvovanHelper/CollapseRoomFinaleTrigger 120 120 width=16 height=48 groupId=g\nnode 200 140\nnode 160 120\nnode 250 100\n" +
+                "input\n70 right\n300\n");
+            Assert.Equal(new Vector2(160, 120), Get<RechargeOshiro>().Position);
+            Assert.Equal(1f, Engine.TimeRate);
         }
 
         [Fact]

@@ -128,13 +128,11 @@ namespace Monocle {
             return null;
         }
 
-        // A copy, so the caller may remove what it finds while going through it.
+        // Goes through the live list, as the engine does: removing what it finds while going through it throws.
         public IEnumerable<T> GetAll<T>() where T : Component {
-            List<T> list = new List<T>();
             foreach (Component c in components)
                 if (c is T t)
-                    list.Add(t);
-            return list;
+                    yield return t;
         }
 
         public IEnumerator<Component> GetEnumerator() => components.GetEnumerator();
