@@ -97,13 +97,13 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities
         }
 
         /// <summary>
-        /// Keys already being used in a door do not count as held.
+        /// Only this cutscene's key counts; keys already being used in a door do not count as held.
         /// </summary>
         private bool playerHasKey(Player player)
         {
             foreach (Follower follower in player.Leader.Followers)
             {
-                if (follower.Entity is Key && !(follower.Entity as Key).StartedUsing)
+                if (follower.Entity is Key && (follower.Entity as Key).ID.Level == "edwin_operations_center_custscene" && !(follower.Entity as Key).StartedUsing)
                 {
                     return true;
                 }

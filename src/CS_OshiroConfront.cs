@@ -121,8 +121,9 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities
         {
             foreach (Follower f in player.Leader.Followers)
             {
-                // Keys already being used on a door are not counted as held.
-                if (f.Entity is Key && !(f.Entity as Key).StartedUsing)
+                // Only this cutscene's key counts; keys already being used on a door are not counted
+                // as held.
+                if (f.Entity is Key && (f.Entity as Key).ID.Level == "oshiro_key_cutscene" && !(f.Entity as Key).StartedUsing)
                 {
                     return true;
                 }

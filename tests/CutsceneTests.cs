@@ -303,6 +303,11 @@ namespace AbandonedFactoryHelper.Tests {
             Assert.Equal(0, Play.Count("audio play event:/game/general/key_get"));
             Assert.Contains(key, Host.Level.Session.Keys);
             Assert.Single(Host.Player.Leader.Followers, f => f.Entity is Key);
+
+            // A key picked up on the way is not this cutscene's: a skip still hands over its key.
+            Play.Run(scene.Replace("input\n", "entity key 120 160\ninput\n") + "10\n1 esc\n2\n");
+            Assert.Contains(key, Host.Level.Session.Keys);
+            Assert.Equal(2, Host.Player.Leader.Followers.Count(f => f.Entity is Key));
         }
 
         [Fact]

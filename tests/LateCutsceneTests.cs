@@ -76,6 +76,10 @@ namespace AbandonedFactoryHelper.Tests {
             Assert.DoesNotContain("audio play event:/game/general/key_get", Trace.Lines);
             Assert.True(HasCutsceneKey());
             Assert.Equal("idle", Npc(17).Sprite.CurrentAnimationID);
+
+            // A key picked up on the way is not this cutscene's: a skip still hands over its key.
+            Play.Run(scene.Replace("input\n", "entity key 120 160\ninput\n") + "60\n1 esc\n1\n");
+            Assert.True(HasCutsceneKey());
         }
 
         [Fact]
