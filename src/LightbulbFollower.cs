@@ -439,7 +439,7 @@ public class LightbulbFollower : Entity {
         Collider = new Circle(40);
         foreach (Entity entity in Scene.Entities) {
             if (!CollideCheck(entity)) { continue; }
-            if (entity.GetType().IsSubclassOf(typeof(DashSwitch))) {
+            if (entity is DashSwitch) {
                 DashSwitch e = ((DashSwitch)entity);
                 DynData<DashSwitch> data = new DynData<DashSwitch>(e);
                 DashSwitch.Sides side = data.Get<DashSwitch.Sides>("side");

@@ -235,6 +235,7 @@ namespace AbandonedFactoryHelper.Tests {
         [Fact]
         public void AnActiveBulbBlastLaunchesThePlayerAndSetsOffWhatIsInRange() {
             Play.Run(BulbRoom + "entity SolvovanHelper/ResizableDashSwitch 56 140 side=Up width=24\nentity switchBlock 110 120 width=16 height=16\n" +
+                "entity dashSwitchV 90 128 ceiling=true\n" +
                 "entity switchBlock 280 40 width=16 height=16\ninput\n60 right\n");
             Vector2 at = Host.Player.Position;
             Blast("right");
