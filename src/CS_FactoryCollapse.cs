@@ -26,6 +26,7 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities {
         bool refillImpactFired;
         LightbulbFollower activatedLightbulb;
         ExplosionPromptUI explosionPrompt;
+        bool? wasDashAssistOn;
 
         public CS_FactoryCollapse() : base(true, false) { }
 
@@ -137,8 +138,8 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities {
             }
 
             // Dash assist would pause the game to let the player pick a direction, so it is turned
-            // off for this forced left dash and restored afterwards.
-            bool wasDashAssistOn = SaveData.Instance.Assists.DashAssist;
+            // off for this forced left dash and restored afterwards, or in OnEnd.
+            wasDashAssistOn = SaveData.Instance.Assists.DashAssist;
             SaveData.Instance.Assists.DashAssist = false;
             Input.Rumble(RumbleStrength.Medium, RumbleLength.Medium);
             MInput.Disabled = true;
@@ -186,7 +187,7 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities {
             if (player.StateMachine.State == Player.StDash) player.StateMachine.State = Player.StDummy;
 
             player.OverrideDashDirection = null;
-            SaveData.Instance.Assists.DashAssist = wasDashAssistOn;
+            SaveData.Instance.Assists.DashAssist = wasDashAssistOn.Value;
             MInput.Disabled = false;
             float idleTime = 0f;
 
@@ -293,6 +294,7 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities {
 
         public override void OnEnd(Level level) {
             Engine.TimeRate = 1f;
+            if (wasDashAssistOn.HasValue) SaveData.Instance.Assists.DashAssist = wasDashAssistOn.Value;
 
             if (explosionPrompt != null) {
                 explosionPrompt.RemoveSelf();
