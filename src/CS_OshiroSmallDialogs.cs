@@ -31,6 +31,7 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities
             // Taken at construction, before Oshiro moves, so every walk target is measured from
             // where he started.
             this.oshiroOriginalPos = oshiro.Position;
+            this.origDepth = oshiro.Depth;
 
         }
 
@@ -127,6 +128,10 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities
         }
         private void EndScene24(bool wasSkipped)
         {
+            if (wasSkipped)
+            {
+                this.player.Position.X = oshiroOriginalPos.X + 64;
+            }
             this.oshiro.oshiroMovesSomewhere(this.oshiro.Position + new Vector2(300f, -300f), 1, rightDirection: true);
         }
 
@@ -178,8 +183,7 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities
             yield return 1f;
             yield return player.DummyWalkToExact((int)this.oshiro.Position.X - 10, false, 0.5f, false);
             yield return 1f;
-            // The depth is saved here and restored in OshiroGetUp. If the scene is skipped between
-            // the two, nothing shown restores it.
+            // The depth is saved here and restored in OshiroGetUp, or in EndScene27 on a skip.
             origDepth = oshiro.Depth;
             // Depth 100 draws Oshiro behind the player during the hug.
             oshiro.Depth = 100;
@@ -221,6 +225,7 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities
             {
                 this.player.Position.X = oshiroOriginalPos.X - 24;
             }
+            this.oshiro.Depth = origDepth;
             this.oshiro.oshiroMovesSomewhere(this.oshiro.Position + new Vector2(400f, -240f), 1, rightDirection: true);
 
         }

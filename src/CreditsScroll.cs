@@ -55,7 +55,7 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities {
                     i++;
                 } else {
                     float leading = groups[i].Closing ? 80f : 0f;
-                    y += EmitGroup(groups[i], 960f, y + leading, 1920f) + 110f;
+                    y += leading + EmitGroup(groups[i], 960f, y + leading, 1920f) + 110f;
                 }
             }
 

@@ -176,7 +176,7 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities
                 case SparkPhase.Falling:
                     if (speedY != 0f)
                     {
-                        level.ParticlesBG.Emit(P_Sparks, 4, CenterLeft + new Vector2(1f, 0f), Vector2.Zero, -(float)Math.PI / 2f);
+                        level.ParticlesBG.Emit(P_Sparks, 4, new Vector2(Left + 1f, Top - 42f), Vector2.Zero, -(float)Math.PI / 2f);
                         level.ParticlesBG.Emit(P_Sparks, 4, new Vector2(Right, Top - 42f), Vector2.Zero, -(float)Math.PI / 2f);
                     }
                     break;

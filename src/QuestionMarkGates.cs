@@ -33,10 +33,12 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities
 		public override void Update()
 		{
 			base.Update();
-			// Eases 5% toward white each frame after the red flash.
+			// Eases 5% toward white each frame after the red flash; once a step rounds to nothing,
+			// it snaps to white.
 			if(this.icon.Color != Color.White) 
 			{
-				this.icon.SetColor(Color.Lerp(this.icon.Color, Color.White, 0.05f));
+				Color next = Color.Lerp(this.icon.Color, Color.White, 0.05f);
+				this.icon.SetColor(next == this.icon.Color ? Color.White : next);
 			}
 		}
 		private IEnumerator SwitchListener()

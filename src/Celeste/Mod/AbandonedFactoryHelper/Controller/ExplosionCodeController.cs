@@ -111,7 +111,7 @@ private bool IsPrefixOfSolution()
                             component.Visible = visible;
 
                         if (component is VertexLight)
-                            component.Visible = false;
+                            component.Visible = visible;
                     }
                 }
         }
