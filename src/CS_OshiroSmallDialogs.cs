@@ -183,8 +183,7 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities
             yield return 1f;
             yield return player.DummyWalkToExact((int)this.oshiro.Position.X - 10, false, 0.5f, false);
             yield return 1f;
-            // The depth is saved here and restored in OshiroGetUp, or in EndScene27 on a skip.
-            origDepth = oshiro.Depth;
+            // The depth saved at construction is restored in OshiroGetUp, or in EndScene27 on a skip.
             // Depth 100 draws Oshiro behind the player during the hug.
             oshiro.Depth = 100;
             // Auto-animation is turned off so the hug animation is not overridden; OshiroGetUp
