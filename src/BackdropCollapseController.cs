@@ -174,7 +174,7 @@ public class BackdropCollapseController : Entity
         float num = ((RampTime > 0f) ? Math.Min(timer / RampTime, 1f) : 1f);
         if (base.Scene.OnInterval(0.04f))
         {
-            shakeOffset = new Vector2(Calc.Range(Calc.Random, -1f, 1f), Calc.Range(Calc.Random, -1f, 1f)) * ShakeAmount * num;
+            shakeOffset = new Vector2(Calc.Random.Range(-1f, 1f), Calc.Random.Range(-1f, 1f)) * ShakeAmount * num;
         }
 
         float num2 = timer - FallDelay;

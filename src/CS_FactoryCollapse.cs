@@ -279,8 +279,8 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities {
             while (t < duration) {
                 float falloff = 1f - t / duration;
                 Vector2 offset = new Vector2(
-                    Calc.Range(Calc.Random, -intensity, intensity) * falloff,
-                    Calc.Range(Calc.Random, -intensity, intensity) * falloff
+                    Calc.Random.Range(-intensity, intensity) * falloff,
+                    Calc.Random.Range(-intensity, intensity) * falloff
                 );
                 // The offset is added for one frame and taken away on the next, so the shake never
                 // moves the camera for good. Stronger impacts last 0.4 s at ±1.5 pixels instead of

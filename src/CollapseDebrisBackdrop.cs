@@ -76,13 +76,13 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities
             // Particles start just below the bottom of the 320x180 view (Y 185 to 195) and from
             // slightly past either side, then get thrown upward.
             var position = new Vector2(
-                camera.X * Scroll.X + Calc.Range(Calc.Random, -8f, 328f),
-                camera.Y * Scroll.Y + Calc.Range(Calc.Random, 185f, 195f)
+                camera.X * Scroll.X + Calc.Random.Range(-8f, 328f),
+                camera.Y * Scroll.Y + Calc.Random.Range(185f, 195f)
             );
             // An upward launch of 70 to 140 against gravity 120 peaks after roughly 0.6 to 1.2
             // seconds, within the 1.5 to 3 second life.
-            var speed = new Vector2(Calc.Range(Calc.Random, -20f, 20f), Calc.Range(Calc.Random, -140f, -70f));
-            AddParticle(position, speed, Calc.Range(Calc.Random, 1.5f, 3f));
+            var speed = new Vector2(Calc.Random.Range(-20f, 20f), Calc.Random.Range(-140f, -70f));
+            AddParticle(position, speed, Calc.Random.Range(1.5f, 3f));
         }
 
         private void AddParticle(Vector2 position, Vector2 speed, float life)
@@ -91,12 +91,12 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities
             {
                 Position      = position,
                 Speed         = speed,
-                Rotation      = Calc.NextFloat(Calc.Random) * (float)(Math.PI * 2),
-                RotationSpeed = Calc.Range(Calc.Random, -4f, 4f),
-                Size          = Calc.Choose(Calc.Random, 1f, 1f, 2f, 2f, 3f),
+                Rotation      = Calc.Random.NextFloat() * (float)(Math.PI * 2),
+                RotationSpeed = Calc.Random.Range(-4f, 4f),
+                Size          = Calc.Random.Choose(1f, 1f, 2f, 2f, 3f),
                 Life          = life,
                 MaxLife       = life,
-                Color         = Calc.Choose(Calc.Random, Colors[0], Colors[1]),
+                Color         = Calc.Random.Choose(Colors[0], Colors[1]),
             });
         }
 

@@ -107,11 +107,11 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities
 
         private void SpawnDebrisAt(Vector2 position, List<MTexture> debrisTextures)
         {
-            float direction = Calc.NextFloat(Calc.Random) * (float)(Math.PI * 2);
-            var speed       = Calc.AngleToVector(direction, Calc.Range(Calc.Random, 140f, 280f));
+            float direction = Calc.Random.NextFloat() * (float)(Math.PI * 2);
+            var speed       = Calc.AngleToVector(direction, Calc.Random.Range(140f, 280f));
             // Extra upward kick so fragments arc up before falling.
-            speed.Y        -= Calc.Range(Calc.Random, 80f, 180f);
-            var texture     = Calc.Choose(Calc.Random, debrisTextures);
+            speed.Y        -= Calc.Random.Range(80f, 180f);
+            var texture     = Calc.Random.Choose(debrisTextures);
             Scene.Add(Engine.Pooler.Create<TankDebris>().Init(position, speed, texture, 500, true));
         }
 
@@ -134,8 +134,8 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities
                         for (int col = 0; col < cols; col++)
                         {
                             // Each cell spawns a chunk with 20% chance.
-                            if (!Calc.Chance(Calc.Random, 0.2f)) continue;
-                            var jitter = new Vector2(Calc.Range(Calc.Random, -3f, 3f), Calc.Range(Calc.Random, -3f, 3f));
+                            if (!Calc.Random.Chance(0.2f)) continue;
+                            var jitter = new Vector2(Calc.Random.Range(-3f, 3f), Calc.Random.Range(-3f, 3f));
                             var pos    = TopLeft + new Vector2(col * 12f + 6f, row * 12f + 6f) + jitter;
                             SpawnDebrisAt(pos, debrisTextures);
                             spawned++;
@@ -145,8 +145,8 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities
                     for (; spawned < 15; spawned++)
                     {
                         var pos = TopLeft + new Vector2(
-                            Calc.Range(Calc.Random, 0f, Width),
-                            Calc.Range(Calc.Random, 0f, Height)
+                            Calc.Random.Range(0f, Width),
+                            Calc.Random.Range(0f, Height)
                         );
                         SpawnDebrisAt(pos, debrisTextures);
                     }

@@ -27,7 +27,7 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities
             image.CenterOrigin();
             image.Position = new Vector2(Width / 2f, Height / 2f);
             // Random tumble direction chosen once per platform.
-            rotationDirection = Calc.Choose(Calc.Random, 1, -1);
+            rotationDirection = Calc.Random.Choose(1, -1);
             Depth = -20000;
         }
 

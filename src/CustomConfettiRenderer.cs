@@ -46,27 +46,27 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities
             {
                 Piece p = new Piece
                 {
-                    Rotation = Calc.NextAngle(Calc.Random),
-                    RotationSpeed = Calc.Range(Calc.Random, -8f, 8f),
-                    SwayPhase = Calc.NextAngle(Calc.Random),
-                    Size = Calc.Choose(Calc.Random, 1f, 2f, 2f, 3f),
+                    Rotation = Calc.Random.NextAngle(),
+                    RotationSpeed = Calc.Random.Range(-8f, 8f),
+                    SwayPhase = Calc.Random.NextAngle(),
+                    Size = Calc.Random.Choose(1f, 2f, 2f, 3f),
                     Color = colors[Calc.Random.Next(colors.Count)]
                 };
                 if (rain)
                 {
                     // Spread along a line so the ten bursts read as a shower rather than a point;
                     // at about 40 px/s the 160 px fall takes roughly four seconds.
-                    p.Position = new Vector2(Calc.Range(Calc.Random, -64f, 64f), Calc.Range(Calc.Random, -8f, 8f));
-                    p.Speed = new Vector2(Calc.Range(Calc.Random, -20f, 20f), Calc.Range(Calc.Random, 0f, 20f));
-                    p.Life = Calc.Range(Calc.Random, 4.5f, 6f);
+                    p.Position = new Vector2(Calc.Random.Range(-64f, 64f), Calc.Random.Range(-8f, 8f));
+                    p.Speed = new Vector2(Calc.Random.Range(-20f, 20f), Calc.Random.Range(0f, 20f));
+                    p.Life = Calc.Random.Range(4.5f, 6f);
                 }
                 else
                 {
                     // Anywhere within 60 degrees of straight up.
-                    float angle = -(float)Math.PI / 2f + Calc.Range(Calc.Random, -1.05f, 1.05f);
+                    float angle = -(float)Math.PI / 2f + Calc.Random.Range(-1.05f, 1.05f);
                     p.Position = Vector2.Zero;
-                    p.Speed = Calc.AngleToVector(angle, Calc.Range(Calc.Random, 120f, 240f));
-                    p.Life = Calc.Range(Calc.Random, 2.5f, 3.5f);
+                    p.Speed = Calc.AngleToVector(angle, Calc.Random.Range(120f, 240f));
+                    p.Life = Calc.Random.Range(2.5f, 3.5f);
                 }
                 p.MaxLife = p.Life;
                 pieces.Add(p);

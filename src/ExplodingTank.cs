@@ -158,7 +158,7 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities
                 {
                     // Sideways shake widens from 0.25px to 0.75px as the buildup advances.
                     float jitter = MathHelper.Lerp(0.25f, 0.75f, progress);
-                    sprite.Position = new Vector2(Calc.Range(Calc.Random, -jitter, jitter), sprite.Height / 2f);
+                    sprite.Position = new Vector2(Calc.Random.Range(-jitter, jitter), sprite.Height / 2f);
                     // Eases each recoil kick back to normal scale at 4 units per second. At 60 fps
                     // that is about 0.067 per frame, which is more than the largest kick of 0.05.
                     sprite.Scale.X = Calc.Approach(sprite.Scale.X, 1f, Engine.DeltaTime * 4f);
@@ -179,16 +179,16 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities
                     // After 30% of the buildup, side vents open pointing left and right.
                     if (progress > 0.3f)
                     {
-                        particles.Emit(P_Smoke, 2, Position + new Vector2(-24f, Calc.Range(Calc.Random, -20f, 8f)), new Vector2(2f, 4f), (float)System.Math.PI);
-                        particles.Emit(P_Smoke, 2, Position + new Vector2(24f, Calc.Range(Calc.Random, -20f, 8f)), new Vector2(2f, 4f), 0f);
+                        particles.Emit(P_Smoke, 2, Position + new Vector2(-24f, Calc.Random.Range(-20f, 8f)), new Vector2(2f, 4f), (float)System.Math.PI);
+                        particles.Emit(P_Smoke, 2, Position + new Vector2(24f, Calc.Random.Range(-20f, 8f)), new Vector2(2f, 4f), 0f);
                     }
                 }
 
                 // After 60%, leaks appear at random points on the body in random directions.
                 if (Scene.OnInterval(0.12f) && progress > 0.6f)
                 {
-                    Vector2 leakPos = Position + new Vector2(Calc.Range(Calc.Random, -22f, 22f), Calc.Range(Calc.Random, -28f, 24f));
-                    float leakDir = Calc.NextAngle(Calc.Random);
+                    Vector2 leakPos = Position + new Vector2(Calc.Random.Range(-22f, 22f), Calc.Random.Range(-28f, 24f));
+                    float leakDir = Calc.Random.NextAngle();
                     particles.Emit(P_Smoke, 2, leakPos, Vector2.One * 2f, leakDir);
                 }
 
@@ -250,12 +250,12 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities
             {
                 for (int i = 0; i < DebrisCount; i++)
                 {
-                    float angle = Calc.NextFloat(Calc.Random, (float)System.Math.PI * 2f);
-                    Vector2 velocity = Calc.AngleToVector(angle, Calc.Range(Calc.Random, 200f, 400f));
+                    float angle = Calc.Random.NextFloat((float)System.Math.PI * 2f);
+                    Vector2 velocity = Calc.AngleToVector(angle, Calc.Random.Range(200f, 400f));
                     // Extra upward push on top of a random 200 to 400 burst, so most pieces are
                     // thrown upward.
-                    velocity.Y -= Calc.Range(Calc.Random, 100f, 250f);
-                    MTexture tex = Calc.Choose(Calc.Random, debrisTextures);
+                    velocity.Y -= Calc.Random.Range(100f, 250f);
+                    MTexture tex = Calc.Random.Choose(debrisTextures);
                     // Pieces come from the pool and take the tank's depth, so they layer with it.
                     Scene.Add(Engine.Pooler.Create<TankDebris>().Init(Center, velocity, tex, Depth, false));
                 }

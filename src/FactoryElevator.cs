@@ -142,7 +142,7 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities
                 }
                 else if (base.Scene.OnInterval(0.04f))
                 {
-                    shakeValue = Calc.ShakeVector(Calc.Random) * 0.7f;
+                    shakeValue = Calc.Random.ShakeVector() * 0.7f;
                 }
             }
             if (speedY != 0f) MoveV(speedY);

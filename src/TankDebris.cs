@@ -55,15 +55,15 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities {
             this.Sprite.Texture = texture;
             this.Sprite.CenterOrigin();
             this.Sprite.Position = Vector2.Zero;
-            this.Sprite.Rotation = Calc.NextAngle(Calc.Random);
-            this.Sprite.Scale = Vector2.One * Calc.Range(Calc.Random, 0.8f, 1.2f);
+            this.Sprite.Rotation = Calc.Random.NextAngle();
+            this.Sprite.Scale = Vector2.One * Calc.Random.Range(0.8f, 1.2f);
             this.Sprite.Color = Color.White;
-            this.Sprite.FlipX = Calc.Chance(Calc.Random, 0.5f);
+            this.Sprite.FlipX = Calc.Random.Chance(0.5f);
             this.alpha = 1f;
             this.restTimer = 0f;
             firstHit = true;
             // Spin is 200 to 600 degrees per second in radians, with a random direction.
-            this.spin = Calc.Range(Calc.Random, 3.4906585f, 10.471975f) * Calc.Choose<int>(Calc.Random, 1, -1);
+            this.spin = Calc.Random.Range(3.4906585f, 10.471975f) * Calc.Random.Choose(1, -1);
             return this;
         }
 

@@ -27,22 +27,22 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Controller
         {
             // Calc.Range on ints excludes the top, so this gives 5 to 9 gears and 7 to 11 debris
             // pieces.
-            int numberOfGears = Calc.Range(Calc.Random, 5, 10);
+            int numberOfGears = Calc.Random.Range(5, 10);
 
             for (int i = 0; i < numberOfGears; i++)
             {
-                Vector2 horizontalOffset = new Vector2(Calc.Range(Calc.Random, -48f, 48f), 0);
+                Vector2 horizontalOffset = new Vector2(Calc.Random.Range(-48f, 48f), 0);
                 Vector2 finalPosition = position + horizontalOffset;
 
                 Vector2 initialVelocity = new Vector2(
-                    Calc.Range(Calc.Random, -60f, 60f),
-                    Calc.Range(Calc.Random, -20f, 40f)
+                    Calc.Random.Range(-60f, 60f),
+                    Calc.Random.Range(-20f, 40f)
                 );
 
-                float angularVelocity = Calc.Range(Calc.Random, -6f, 6f);
+                float angularVelocity = Calc.Random.Range(-6f, 6f);
                 // Delays grow with the index, staggering the spawns. Each step is re-rolled, so
                 // i=4 waits between 0.12 and 0.8 s.
-                float delay = i * Calc.Range(Calc.Random, 0.03f, 0.2f);
+                float delay = i * Calc.Random.Range(0.03f, 0.2f);
 
                 // Picking one texture per piece mixes sizes within a single burst.
                 MTexture gearTexture = GetRandomGearTexture();
@@ -57,20 +57,20 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Controller
 
         public void TriggerDebrisEvent(Vector2 position)
         {
-            int numberOfDebris = Calc.Range(Calc.Random, 7, 12);
+            int numberOfDebris = Calc.Random.Range(7, 12);
 
             for (int i = 0; i < numberOfDebris; i++)
             {
-                Vector2 horizontalOffset = new Vector2(Calc.Range(Calc.Random, -48f, 48f), 0);
+                Vector2 horizontalOffset = new Vector2(Calc.Random.Range(-48f, 48f), 0);
                 Vector2 finalPosition = position + horizontalOffset;
 
                 Vector2 initialVelocity = new Vector2(
-                    Calc.Range(Calc.Random, -60f, 60f),
-                    Calc.Range(Calc.Random, -20f, 40f)
+                    Calc.Random.Range(-60f, 60f),
+                    Calc.Random.Range(-20f, 40f)
                 );
 
-                float angularVelocity = Calc.Range(Calc.Random, -6f, 6f);
-                float delay = i * Calc.Range(Calc.Random, 0.03f, 0.2f);
+                float angularVelocity = Calc.Random.Range(-6f, 6f);
+                float delay = i * Calc.Random.Range(0.03f, 0.2f);
 
                 MTexture debrisTexture = GetRandomDebrisTexture();
 
@@ -144,7 +144,7 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Controller
             };
 
             // Foreground uses the plain gear set and background the bg-prefixed set.
-            string textureChoice = Calc.Choose(Calc.Random, isForeground ? bigGearTextures : smallGearTextures);
+            string textureChoice = Calc.Random.Choose(isForeground ? bigGearTextures : smallGearTextures);
             return GFX.Game[textureChoice];
         }
 
@@ -175,7 +175,7 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Controller
                 "objects/collapseObjects/BZFR/factory/debris/bgDebris_g"
             };
 
-            string textureChoice = Calc.Choose(Calc.Random, isForeground ? debrisFore : debrisBack);
+            string textureChoice = Calc.Random.Choose(isForeground ? debrisFore : debrisBack);
             return GFX.Game[textureChoice];
         }
 

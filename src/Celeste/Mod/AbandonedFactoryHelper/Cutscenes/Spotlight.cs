@@ -28,33 +28,33 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Cutscenes
 
             public void Reset(Vector2 direction)
             {
-                float num = Calc.NextFloat(Calc.Random);
+                float num = Calc.Random.NextFloat();
                 // Raising to the fourth power skews toward 0, so most particles come out small
                 // (scale near 0.05) and only a few reach 0.8.
                 num *= num * num * num;
                 Scale = Calc.Map(num, 0f, 1f, 0.05f, 0.8f);
-                Speed = Scale * (float)Calc.Range(Calc.Random, 500, 1000);
+                Speed = Scale * (float)Calc.Random.Range(500, 1000);
                 // New particles enter from the edge opposite their travel direction, 128 px
                 // offscreen. With a zero direction, Position keeps its old value.
                 if (direction.X < 0f)
                 {
-                    Position = new Vector2(Engine.Width + 128, Calc.NextFloat(Calc.Random, Engine.Height));
+                    Position = new Vector2(Engine.Width + 128, Calc.Random.NextFloat(Engine.Height));
                 }
                 else if (direction.X > 0f)
                 {
-                    Position = new Vector2(-128f, Calc.NextFloat(Calc.Random, Engine.Height));
+                    Position = new Vector2(-128f, Calc.Random.NextFloat(Engine.Height));
                 }
                 else if (direction.Y > 0f)
                 {
-                    Position = new Vector2(Calc.NextFloat(Calc.Random, Engine.Width), -128f);
+                    Position = new Vector2(Calc.Random.NextFloat(Engine.Width), -128f);
                 }
                 else if (direction.Y < 0f)
                 {
-                    Position = new Vector2(Calc.NextFloat(Calc.Random, Engine.Width), Engine.Height + 128);
+                    Position = new Vector2(Calc.Random.NextFloat(Engine.Width), Engine.Height + 128);
                 }
 
-                Sin = Calc.NextFloat(Calc.Random, (float)Math.PI * 2f);
-                Rotation = Calc.NextFloat(Calc.Random, (float)Math.PI * 2f);
+                Sin = Calc.Random.NextFloat((float)Math.PI * 2f);
+                Rotation = Calc.Random.NextFloat((float)Math.PI * 2f);
                 // Larger num means more transparent, so big particles are faint: num 1 gives a
                 // colour 80% of the way to transparent.
                 Color = Color.Lerp(Calc.HexToColor("403b35"), Color.Transparent, num * 0.8f);
@@ -149,8 +149,8 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Cutscenes
                 particles[i].Reset(Direction);
                 // The initial spread is over the whole screen, so the overlay does not start empty
                 // while particles come in from the edges.
-                particles[i].Position.X = Calc.NextFloat(Calc.Random, Engine.Width);
-                particles[i].Position.Y = Calc.NextFloat(Calc.Random, Engine.Height);
+                particles[i].Position.X = Calc.Random.NextFloat(Engine.Width);
+                particles[i].Position.Y = Calc.Random.NextFloat(Engine.Height);
             }
         }
 
@@ -161,11 +161,11 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Cutscenes
         public System.Collections.IEnumerator Flicker()
 {
     hardFlickerAlpha = 0.1f;
-    yield return 0.1f + 0.1f * Calc.NextFloat(Calc.Random);
+    yield return 0.1f + 0.1f * Calc.Random.NextFloat();
     hardFlickerAlpha = 0.5f;
-    yield return 0.1f + 0.1f * Calc.NextFloat(Calc.Random);
+    yield return 0.1f + 0.1f * Calc.Random.NextFloat();
     hardFlickerAlpha = 0.1f;
-    yield return 0.05f + 0.05f * Calc.NextFloat(Calc.Random);
+    yield return 0.05f + 0.05f * Calc.Random.NextFloat();
     hardFlickerAlpha = 1f;
 }
 

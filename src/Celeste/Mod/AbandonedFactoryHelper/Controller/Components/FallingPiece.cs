@@ -44,7 +44,7 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Controller.Components
             : this(position, texture, isForeground)
         {
             Visible = false;
-            Image.Rotation = Calc.NextAngle(Calc.Random);
+            Image.Rotation = Calc.Random.NextAngle();
             Fall(initialVelocity, angularVelocity, delay);
         }
 
