@@ -142,7 +142,7 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities
             //reset palyer state
             if (player != null)
             {
-                player.StateMachine.State = 0;
+                player.StateMachine.State = Player.StNormal;
                 player.Speed.Y = 0f;
 
                 // Leaving the dummy state can leave the player overlapping a solid; push up one

@@ -83,7 +83,7 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities
             //reset palyer state
             if (player != null)
             {
-                player.StateMachine.State = 0;
+                player.StateMachine.State = Player.StNormal;
                 player.Speed.Y = 0f;
 
                 while (player.CollideCheck<Solid>())

@@ -52,7 +52,7 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities
             }
 
             // State 11 is the dummy state, so the cutscene drives the player instead of input.
-            player.StateMachine.State = 11;
+            player.StateMachine.State = Player.StDummy;
             player.ForceCameraUpdate = true;
             player.DummyAutoAnimate = true;
 
@@ -158,7 +158,7 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities
         {
             if (player != null)
             {
-                player.StateMachine.State = 0;
+                player.StateMachine.State = Player.StNormal;
                 player.Speed.Y = 0f;
                 // Pushes the player out of any solid before moving; the later loop then drops them
                 // until grounded.

@@ -63,7 +63,7 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities
                 yield return null;
             }
 
-            player.StateMachine.State = 11;
+            player.StateMachine.State = Player.StDummy;
             player.ForceCameraUpdate = true;
             player.DummyAutoAnimate = true;
 
@@ -138,7 +138,7 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities
                 yield return null;
             }
             player.OverrideDashDirection = null;
-            player.StateMachine.State = 11;
+            player.StateMachine.State = Player.StDummy;
             player.StateMachine.Locked = true;
             MInput.Disabled = false;
             player.DummyAutoAnimate = true;
@@ -218,7 +218,7 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities
                 player.Facing = Facings.Left;
                 // No intro animation, so the replacement appears in place with no respawn effect.
                 player.IntroType = Player.IntroTypes.None;
-                player.StateMachine.State = 0;
+                player.StateMachine.State = Player.StNormal;
                 player.Speed.Y = 0f;
 
                 edwin.Position = edwinEndPos;

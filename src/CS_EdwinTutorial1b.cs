@@ -38,7 +38,7 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities
                 yield return null;
             }
 
-            player.StateMachine.State = 11;
+            player.StateMachine.State = Player.StDummy;
             player.ForceCameraUpdate = true;
             player.DummyAutoAnimate = true;
 
@@ -66,7 +66,7 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities
         {
             if (player != null)
             {
-                player.StateMachine.State = 0;
+                player.StateMachine.State = Player.StNormal;
                 player.Speed.Y = 0f;
                 while (player.CollideCheck<Solid>())
                     player.Y--;

@@ -44,7 +44,7 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities
                 yield return null;
             }
 
-            player.StateMachine.State = 11;
+            player.StateMachine.State = Player.StDummy;
             player.DummyAutoAnimate = true;
             player.ForceCameraUpdate = true;
 
@@ -107,7 +107,7 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities
         {
             if (player != null)
             {
-                player.StateMachine.State = 0;
+                player.StateMachine.State = Player.StNormal;
                 player.Speed.Y = 0f;
                 while (player.CollideCheck<Solid>())
                     player.Y--;

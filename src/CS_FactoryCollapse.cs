@@ -309,7 +309,7 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities {
                 player.AutoJump = false;
                 player.StateMachine.Locked = false;
                 // State 0 hands control back to the player's normal movement state.
-                player.StateMachine.State = 0;
+                player.StateMachine.State = Player.StNormal;
                 player.Speed = Vector2.Zero;
                 while (player.CollideCheck<Solid>()) player.Y--;
                 if (WasSkipped) {

@@ -144,7 +144,7 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities {
             // first.
             if (player == null) return;
 
-            player.StateMachine.State = 0;
+            player.StateMachine.State = Player.StNormal;
             player.Speed.Y = 0;
             while (player.CollideCheck<Solid>()) player.Y--;
             player.ForceCameraUpdate = false;

@@ -44,7 +44,7 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities {
             }
 
             // wait on ground
-            player.StateMachine.State = 11;
+            player.StateMachine.State = Player.StDummy;
             player.ForceCameraUpdate = true;
             player.DummyAutoAnimate = true;
             // Keeps the leftward momentum from the fall so the landing carries on in that
@@ -95,7 +95,7 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities {
 
         public override void OnEnd(Level level) {
             if(player != null) {
-                player.StateMachine.State = 0;
+                player.StateMachine.State = Player.StNormal;
                 player.Speed.Y = 0f;
 
                 // Pushes the player upward one pixel at a time until clear of any solid, so a skip

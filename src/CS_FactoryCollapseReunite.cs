@@ -53,7 +53,7 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities {
             }
 
             // wait on ground
-            player.StateMachine.State = 11;
+            player.StateMachine.State = Player.StDummy;
             player.ForceCameraUpdate = true;
             player.DummyAutoAnimate = true;
 
@@ -200,7 +200,7 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities {
 
         public override void OnEnd(Level level) {
             if(player != null) {
-                player.StateMachine.State = 0;
+                player.StateMachine.State = Player.StNormal;
                 player.Speed.Y = 0f;
 
                 while(player.CollideCheck<Solid>()) {

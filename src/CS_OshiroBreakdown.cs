@@ -46,7 +46,7 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities
             
             // State 11 is Player.StDummy, so the scripted walks and animations drive the player
             // instead of input.
-            player.StateMachine.State = 11;
+            player.StateMachine.State = Player.StDummy;
             player.ForceCameraUpdate = true;
             player.DummyAutoAnimate = true;
             // Waits until the player is grounded and not rising, so the dummy walks start from
@@ -242,7 +242,7 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities
         {
             if (this.player != null)
             {
-                player.StateMachine.State = 0;
+                player.StateMachine.State = Player.StNormal;
                 player.Speed.Y = 0f;
                 // Pushes the player up one pixel at a time until it no longer overlaps a Solid, so
                 // ending the scene, or skipping it, never leaves the player stuck inside one.

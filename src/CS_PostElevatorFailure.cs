@@ -47,7 +47,7 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities
             // cutscene began.
             initPosition = player.Position;
 
-            this.player.StateMachine.State = 11;
+            this.player.StateMachine.State = Player.StDummy;
             // Kept off so the roll and get-up animations are not replaced by automatic idle or
             // walk animations.
             player.DummyAutoAnimate = false;
@@ -124,7 +124,7 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities
         {
             if (player != null)
             {
-                player.StateMachine.State = 0;
+                player.StateMachine.State = Player.StNormal;
                 player.Speed.Y = 0f;
                 while (player.CollideCheck<Solid>())
                 {

@@ -74,7 +74,7 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities
             }
 			// State 11 is the player's dummy state. Movement here is driven by the script, not by
 			// input.
-			player.StateMachine.State = 11;
+			player.StateMachine.State = Player.StDummy;
 			player.ForceCameraUpdate = true;
 			player.DummyAutoAnimate = true;
 			// Wait until the player is standing and not rising, or the walk below would start
@@ -588,7 +588,7 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities
 				// The flag is cleared here as well, so a skip made during a flashback does not
 				// leave the screen hidden.
 				level.Session.SetFlag("SiTM_HideScreen", false);
-				player.StateMachine.State = 0;
+				player.StateMachine.State = Player.StNormal;
 				player.Speed.Y = 0f;
 				// Push the player up until they are clear of solids, since a skip can leave them
 				// inside one.

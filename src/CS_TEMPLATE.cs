@@ -40,7 +40,7 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities
 				yield return null;
 			}
 			// Dummy state, so input is ignored until OnEnd sets it back to 0.
-			player.StateMachine.State = 11;
+			player.StateMachine.State = Player.StDummy;
 			player.ForceCameraUpdate = true;
 			player.DummyAutoAnimate = true;
 			while (!player.OnGround() || player.Speed.Y < 0)
@@ -54,7 +54,7 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities
 		{
 			if (player != null)
 			{
-				player.StateMachine.State = 0;
+				player.StateMachine.State = Player.StNormal;
 				player.Speed.Y = 0f;
 				// Move the player up out of any solid before they get control back.
 				while (player.CollideCheck<Solid>())

@@ -83,7 +83,7 @@ public class TS_EdwinTutorial : CutsceneEntity
     {
         if (player != null)
         {
-            player.StateMachine.State = 0;
+            player.StateMachine.State = Player.StNormal;
             player.Speed.Y = 0f;
 
             // Push the player up out of any solid it may have ended inside.
