@@ -84,7 +84,7 @@ public class BackdropCollapseController : Entity
     {
         // Any intro other than transition (a respawn, load or teleport) resets collapsed backdrops
         // and removes debris layers.
-        if (playerIntro != 0)
+        if (playerIntro != Player.IntroTypes.Transition)
         {
             // Remove any collapse controllers.
             foreach (BackdropCollapseController controller in self.Entities.FindAll<BackdropCollapseController>())

@@ -171,10 +171,10 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities
 
             int amount = 30;
             // 2π radians; with 30 points each ring step is 12 degrees.
-            float direction = 6.2831855f;
+            float fullCircle = MathHelper.TwoPi;
             for (int i = 0; i < amount; i++)
             {
-                float angle = direction * ((float)i / (float)amount);
+                float angle = fullCircle * ((float)i / amount);
                 Vector2 position = center + Calc.AngleToVector(angle, distance);
                 // Direction from each ring point back to the center, so particles converge inward.
                 float num = Calc.Angle(center - position);

@@ -126,7 +126,7 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities {
         /// Also called again from OnEnd so a skip still sets the flag and shows the hearts.
         /// </summary>
         private void RevealHeart() {
-            level.Session.SetFlag("sitm_puzzle_solved");
+            level.Session.SetFlag(ExplosionCodeController.SolvedFlag);
             ExplosionCodeController.SetHeartsVisible(level, true);
         }
 

@@ -213,7 +213,7 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities
 			player.Speed.Y = -120f;
 			player.Play("event:/char/madeline/jump");
 			// -1.5708 radians points straight up.
-			Dust.Burst(player.BottomCenter, -1.57079637f, 4);
+			Dust.Burst(player.BottomCenter, -MathHelper.PiOver2, 4);
 		}
 
 		private IEnumerator OshiroFloatsIn()

@@ -55,8 +55,8 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities
 			for (int i = 0; i < 32; i++)
 			{
 				// 32 sparks set on a 4 px ring, each flying outward along its own angle.
-				float num = Calc.Random.NextFloat(6.28318548f);
-				SceneAs<Level>().ParticlesFG.Emit(TouchSwitch.P_Fire, this.Position + Calc.AngleToVector(num, 4f), num);
+				float angle = Calc.Random.NextFloat(MathHelper.TwoPi);
+				SceneAs<Level>().ParticlesFG.Emit(TouchSwitch.P_Fire, this.Position + Calc.AngleToVector(angle, 4f), angle);
 			}
 			this.icon.SetColor(Calc.HexToColor("ff2642"));
 			yield break;

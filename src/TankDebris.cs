@@ -77,7 +77,7 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities {
 
                 // Per-frame damping scaled by elapsed time, so the loss is 0.99 per 1/60 s at any
                 // frame rate; at 30 fps one frame multiplies by 0.99^2, about 0.98.
-                this.speed *= (float)Math.Pow(0.99000000953674316, (double)(Engine.DeltaTime * 60f));
+                this.speed *= (float)Math.Pow(0.99f, Engine.DeltaTime * 60f);
                 base.MoveH(speed.X * Engine.DeltaTime, onCollideH);
                 base.MoveV(speed.Y * Engine.DeltaTime, onCollideV);
             }
