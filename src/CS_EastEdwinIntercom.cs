@@ -26,7 +26,7 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities
         public override void Added(Scene scene)
         {
             base.Added(scene);
-            this.level = base.SceneAs<Level>();
+            this.level = SceneAs<Level>();
             player = scene.Tracker.GetEntity<Player>();
         }
 

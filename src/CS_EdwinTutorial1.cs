@@ -121,7 +121,7 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities
             // Real input is blocked while the dash is simulated; it stays blocked until the player
             // lands.
             MInput.Disabled = true;
-            player.OverrideDashDirection = new Vector2?(new Vector2(0f, -1f));
+            player.OverrideDashDirection = new Vector2(0f, -1f);
             // The machine is unlocked only so StartDash can change state; it is locked again after
             // landing.
             player.StateMachine.Locked = false;

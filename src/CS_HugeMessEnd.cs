@@ -173,7 +173,7 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities {
             level.Lighting.Alpha = 0.5f;
             // Stored as an offset from base lighting so the session keeps this darkness at 0.5
             // total.
-            level.Session.LightingAlphaAdd = (float) 0.5 - level.BaseLightingAlpha;
+            level.Session.LightingAlphaAdd = 0.5f - level.BaseLightingAlpha;
             level.ResetZoom();
 
             // The NPC is removed even if its walk-off coroutine never finished.

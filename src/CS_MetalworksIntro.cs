@@ -44,7 +44,7 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities {
             while (cmb == null)
             {
                 // Uses the first tracked block, once one is tracked.
-                cmb = ((Scene) level).Tracker.GetEntities<ConnectedMoveBlock>().FirstOrDefault() as ConnectedMoveBlock;
+                cmb = level.Tracker.GetEntities<ConnectedMoveBlock>().FirstOrDefault() as ConnectedMoveBlock;
                 yield return null;
             }
 

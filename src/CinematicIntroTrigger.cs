@@ -18,7 +18,7 @@ public class CinematicIntroTrigger : Trigger {
         flag       = $"BZFR_intro_{id}";
         showTime = data.Float("showTime", 3);
         alpha    = data.Float("alpha",    1);
-        Tag      = (int) Tags.HUD;
+        Tag      = Tags.HUD;
     }
 
     public override void OnEnter(Player player) {

@@ -29,7 +29,7 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities {
         private float alpha = 1f;
 
         public CreditsScroll(string dialogPrefix, int firstIndex, int lastIndex) {
-            Tag = (int) Tags.HUD;
+            Tag = Tags.HUD;
 
             List<Group> groups = new List<Group>();
             // "{2col}" splits a group's body into two columns and "{pair}" sets the group beside

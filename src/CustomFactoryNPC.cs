@@ -569,7 +569,7 @@ public class CustomFactoryNPC : NPC
         // Keeps updating during room transitions so the walk, and the removal at its end, can
         // finish.
         if (removeAtEnd)
-            Tag |= (Tags.TransitionUpdate);
+            Tag |= Tags.TransitionUpdate;
 
         Vector2 vector = (target - Position).SafeNormalize();
         float initialAlpha = fadeIn ? 0 : 1;

@@ -8,7 +8,7 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities
     /// <summary>
     /// Has a collider and is tracked but draws nothing; other code can find it by type.
     /// </summary>
-    [CustomEntity(new string[] { "SolvovanHelper/InvisibleMoveBlockBarrier" })]
+    [CustomEntity("SolvovanHelper/InvisibleMoveBlockBarrier")]
     [Tracked(true)]
     class InvisibleMoveBlockBarrier : Entity
     {

@@ -19,9 +19,9 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities {
 
         public TankDebris()
           : base(Vector2.Zero) {
-            this.Tag = (int)Tags.TransitionUpdate;
-            this.Collider = (Collider)new Hitbox(4f, 4f, -2f, -2f);
-            this.Add((Component)(this.Sprite = new Image((MTexture)null)));
+            this.Tag = Tags.TransitionUpdate;
+            this.Collider = new Hitbox(4f, 4f, -2f, -2f);
+            this.Add(this.Sprite = new Image(null));
             onCollideH = new Collision((CollisionData b) => {
                 speed.X = -speed.X * 0.4f;
             });
@@ -47,7 +47,7 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities {
         public TankDebris Init(Vector2 position, Vector2 initialVelocity, MTexture texture, int depth, bool persistent = false) {
             // Persistent keeps the debris across scene transitions; TransitionUpdate lets it keep
             // moving during them.
-            this.Tag = persistent ? (int)Tags.Persistent | (int)Tags.TransitionUpdate : (int)Tags.TransitionUpdate;
+            this.Tag = persistent ? Tags.Persistent | Tags.TransitionUpdate : Tags.TransitionUpdate;
             this.Collidable = true;
             this.Position = position;
             this.speed = initialVelocity;

@@ -100,7 +100,7 @@ public class AbandonedFactoryHelperModule : EverestModule {
                 // so the room unload neither removes nor duplicates them.
                 foreach (Follower follower in leader.Followers) {
                     if (follower.Entity != null) {
-                        follower.Entity.AddTag((int) Tags.Global);
+                        follower.Entity.AddTag(Tags.Global);
                         level.Session.DoNotLoad.Add(follower.ParentEntityID);
                     }
                 }
@@ -112,7 +112,7 @@ public class AbandonedFactoryHelperModule : EverestModule {
                 level.LoadLevel(Player.IntroTypes.Transition);
 
                 LevelData newLevel = level.Session.LevelData;
-                Vector2 spawn = ((List<Vector2>)level.Session.LevelData.Spawns).ClosestTo(player.Position + newLevel.Position);
+                Vector2 spawn = level.Session.LevelData.Spawns.ClosestTo(player.Position + newLevel.Position);
                 if (nearestSpawn) {
                     player.Position = spawn;
                     level.Camera.Position = player.CameraTarget;
@@ -130,7 +130,7 @@ public class AbandonedFactoryHelperModule : EverestModule {
                 foreach (Follower follower in leader.Followers) {
                     if (follower.Entity != null) {
                         follower.Entity.Position += player.Position - playerPrevPos;
-                        follower.Entity.RemoveTag((int) Tags.Global);
+                        follower.Entity.RemoveTag(Tags.Global);
                         level.Session.DoNotLoad.Remove(follower.ParentEntityID);
                     }
                 }

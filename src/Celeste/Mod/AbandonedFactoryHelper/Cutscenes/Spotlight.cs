@@ -28,12 +28,12 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Cutscenes
 
             public void Reset(Vector2 direction)
             {
-                float num = Calc.Random.NextFloat();
+                float size = Calc.Random.NextFloat();
                 // Raising to the fourth power skews toward 0, so most particles come out small
                 // (scale near 0.05) and only a few reach 0.8.
-                num *= num * num * num;
-                Scale = Calc.Map(num, 0f, 1f, 0.05f, 0.8f);
-                Speed = Scale * (float)Calc.Random.Range(500, 1000);
+                size *= size * size * size;
+                Scale = Calc.Map(size, 0f, 1f, 0.05f, 0.8f);
+                Speed = Scale * Calc.Random.Range(500, 1000);
                 // New particles enter from the edge opposite their travel direction, 128 px
                 // offscreen. With a zero direction, Position keeps its old value.
                 if (direction.X < 0f)
@@ -55,9 +55,9 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Cutscenes
 
                 Sin = Calc.Random.NextFloat((float)Math.PI * 2f);
                 Rotation = Calc.Random.NextFloat((float)Math.PI * 2f);
-                // Larger num means more transparent, so big particles are faint: num 1 gives a
+                // Larger size means more transparent, so big particles are faint: size 1 gives a
                 // colour 80% of the way to transparent.
-                Color = Color.Lerp(Calc.HexToColor("403b35"), Color.Transparent, num * 0.8f);
+                Color = Color.Lerp(Calc.HexToColor("403b35"), Color.Transparent, size * 0.8f);
             }
         }
 
