@@ -5,7 +5,6 @@ using Celeste.Mod.Entities;
 using Monocle;
 using Microsoft.Xna.Framework;
 using Celeste.Mod.AbandonedFactoryHelper;
-using System.Collections;
 
 namespace Celeste.Mod.AbandonedFactoryHelper.Entities
 {

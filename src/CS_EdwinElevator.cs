@@ -4,7 +4,6 @@ using System.Linq;
 using Celeste;
 using Monocle;
 using Microsoft.Xna.Framework;
-using System.Collections;
 
 namespace Celeste.Mod.AbandonedFactoryHelper.Entities
 {

@@ -97,7 +97,7 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities
             buildupDuration = data.Float("buildupDuration", 1.2f);
 
             // Only the exact value "background" puts the tank behind the level; any other variant
-            // string gets foreground depth, particles and buildup loop. The explosion at line 208
+            // string gets foreground depth, particles and buildup loop. The explosion in Sequence
             // instead tests for exactly "foreground", so an unknown variant explodes with the
             // background sound and no shake or rumble.
             Depth = variant == "background" ? 9000 : -14000;
