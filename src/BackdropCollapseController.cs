@@ -103,9 +103,9 @@ public class BackdropCollapseController : Entity
     {
         // Only one controller per tag; a new start replaces the old one.
         Stop(level, tag);
-        BackdropCollapseController component = new BackdropCollapseController(tag, fallSpeed, fallAcceleration, maxFallSpeed, shakeAmount, fallDelay, 12f, audioEvent);
-        level.Add(component);
-        return component;
+        BackdropCollapseController controller = new BackdropCollapseController(tag, fallSpeed, fallAcceleration, maxFallSpeed, shakeAmount, fallDelay, 12f, audioEvent);
+        level.Add(controller);
+        return controller;
     }
 
     public static void Stop(Level level, string tag)
@@ -124,14 +124,14 @@ public class BackdropCollapseController : Entity
         base.Added(scene);
         Level level = scene as Level;
         // Copied into lists because Track inserts debris layers into the same backdrop lists.
-        foreach (Backdrop item in new List<Backdrop>(level.Background.GetEach<Backdrop>(BackdropTag)))
+        foreach (Backdrop backdrop in new List<Backdrop>(level.Background.GetEach<Backdrop>(BackdropTag)))
         {
-            Track(item, level.Background);
+            Track(backdrop, level.Background);
         }
 
-        foreach (Backdrop item2 in new List<Backdrop>(level.Foreground.GetEach<Backdrop>(BackdropTag)))
+        foreach (Backdrop backdrop in new List<Backdrop>(level.Foreground.GetEach<Backdrop>(BackdropTag)))
         {
-            Track(item2, level.Foreground);
+            Track(backdrop, level.Foreground);
         }
 
         if (!string.IsNullOrEmpty(AudioEvent))
@@ -171,31 +171,31 @@ public class BackdropCollapseController : Entity
         timer += Engine.DeltaTime;
         // Shake strength ramps from 0 to 1 over RampTime; a RampTime of zero or less means full
         // strength at once.
-        float num = ((RampTime > 0f) ? Math.Min(timer / RampTime, 1f) : 1f);
+        float shakeRamp = ((RampTime > 0f) ? Math.Min(timer / RampTime, 1f) : 1f);
         if (base.Scene.OnInterval(0.04f))
         {
-            shakeOffset = new Vector2(Calc.Random.Range(-1f, 1f), Calc.Random.Range(-1f, 1f)) * ShakeAmount * num;
+            shakeOffset = new Vector2(Calc.Random.Range(-1f, 1f), Calc.Random.Range(-1f, 1f)) * ShakeAmount * shakeRamp;
         }
 
-        float num2 = timer - FallDelay;
+        float fallTime = timer - FallDelay;
         // Fall strength starts at 0 until FallDelay passes, then ramps the same way.
-        float num3 = ((num2 <= 0f) ? 0f : ((RampTime > 0f) ? Math.Min(num2 / RampTime, 1f) : 1f));
+        float fallRamp = ((fallTime <= 0f) ? 0f : ((RampTime > 0f) ? Math.Min(fallTime / RampTime, 1f) : 1f));
         foreach (CollapseState state in states)
         {
-            if (num3 > 0f)
+            if (fallRamp > 0f)
             {
                 state.FallSpeed = Math.Min(state.FallSpeed + FallAcceleration * Engine.DeltaTime, MaxFallSpeed);
-                state.FallDistance += state.FallSpeed * num3 * Engine.DeltaTime;
+                state.FallDistance += state.FallSpeed * fallRamp * Engine.DeltaTime;
             }
 
-            Vector2 vector = shakeOffset + Vector2.UnitY * state.FallDistance;
+            Vector2 offset = shakeOffset + Vector2.UnitY * state.FallDistance;
             // Only the change in offset is applied, so other changes to the backdrop position are
             // kept.
-            state.Backdrop.Position += vector - state.AppliedOffset;
-            state.AppliedOffset = vector;
+            state.Backdrop.Position += offset - state.AppliedOffset;
+            state.AppliedOffset = offset;
             if (state.Debris != null)
             {
-                state.Debris.Intensity = num3;
+                state.Debris.Intensity = fallRamp;
             }
         }
     }

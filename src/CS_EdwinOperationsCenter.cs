@@ -79,12 +79,12 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities
             // A fixed EntityID lets the DoNotLoad and Keys entries point to this one key across
             // reloads.
             EntityID entityID = new EntityID("edwin_operations_center_custscene", 999999999);
-            Key entity = new Key(player, entityID);
-            Scene.Add(entity);
+            Key key = new Key(player, entityID);
+            Scene.Add(key);
             if (!mute)
             {
-                SceneAs<Level>().Particles.Emit(Key.P_Collect, 10, entity.Position, Vector2.One * 3f);
-                Audio.Play("event:/game/general/key_get", entity.Position);
+                SceneAs<Level>().Particles.Emit(Key.P_Collect, 10, key.Position, Vector2.One * 3f);
+                Audio.Play("event:/game/general/key_get", key.Position);
                 Input.Rumble(RumbleStrength.Medium, RumbleLength.Medium);
 
             }

@@ -177,8 +177,8 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities
                 float angle = fullCircle * ((float)i / amount);
                 Vector2 position = center + Calc.AngleToVector(angle, distance);
                 // Direction from each ring point back to the center, so particles converge inward.
-                float num = Calc.Angle(center - position);
-                level.ParticlesFG.Emit(CS_EdwinTutorial1.P_Lightbulb, position, num);
+                float angleToCenter = Calc.Angle(center - position);
+                level.ParticlesFG.Emit(CS_EdwinTutorial1.P_Lightbulb, position, angleToCenter);
             }
         }
 

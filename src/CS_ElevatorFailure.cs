@@ -62,22 +62,22 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities
                 yield return null;
             }
             // A short flicker: 0.1 s up to 0.5 alpha, then 0.2 s back to 0.25.
-            Tween tween2 = Tween.Create(Tween.TweenMode.Oneshot, Ease.CubeOut, 0.1f, true);
-            tween2.OnUpdate = (Tween t) =>
+            Tween flickerUpTween = Tween.Create(Tween.TweenMode.Oneshot, Ease.CubeOut, 0.1f, true);
+            flickerUpTween.OnUpdate = (Tween t) =>
             {
                 level.Lighting.Alpha = MathHelper.Lerp(0.25f, 0.5f, t.Eased);
             };
-            Add(tween2);
-            yield return tween2.Wait();
+            Add(flickerUpTween);
+            yield return flickerUpTween.Wait();
 
             Audio.Play("event:/BZFR/SFX/lightFlickerFar");
-            Tween tween3 = Tween.Create(Tween.TweenMode.Oneshot, Ease.CubeOut, 0.2f, true);
-            tween3.OnUpdate = (Tween t) =>
+            Tween flickerDownTween = Tween.Create(Tween.TweenMode.Oneshot, Ease.CubeOut, 0.2f, true);
+            flickerDownTween.OnUpdate = (Tween t) =>
             {
                 level.Lighting.Alpha = MathHelper.Lerp(0.5f, 0.25f, t.Eased);
             };
-            Add(tween3);
-            yield return tween3.Wait();
+            Add(flickerDownTween);
+            yield return flickerDownTween.Wait();
 
             yield return 1.5f;
 

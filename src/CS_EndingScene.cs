@@ -28,9 +28,9 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities {
             level.Session.SetFlag("collapse_smoke", true);
             // The two NPCs are told apart by their cutscene number. If no NPC has a matching
             // number, the field stays null and the dialogue triggers that use it would fail.
-            foreach (CustomFactoryNPC f in Scene.Entities.FindAll<CustomFactoryNPC>())
-                if (f.cutscene == 39) oshiro = f;
-                else if (f.cutscene == 38) edwin = f;
+            foreach (CustomFactoryNPC npc in Scene.Entities.FindAll<CustomFactoryNPC>())
+                if (npc.cutscene == 39) oshiro = npc;
+                else if (npc.cutscene == 38) edwin = npc;
         }
 
         public override void OnBegin(Level level) {

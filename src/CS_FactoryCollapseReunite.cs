@@ -120,10 +120,10 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities {
                 level.ParticlesFG.Emit(LightbulbFollower.P_Active, 12, player.Center,
                        new Vector2(8, 8));
 
-                // hy is the gap from the player's top to a barrier's bottom. The bulb stays active
+                // Headroom is the gap from the player's top to a barrier's bottom. The bulb stays active
                 // until the lowest barrier is within 20 px of the player's head. If the barriers
                 // never get that low, this loop never ends.
-                while(collapseRoomEndBarriers.Min(b => hy(b)) > 20) {
+                while(collapseRoomEndBarriers.Min(b => Headroom(b)) > 20) {
                     yield return null;
                 }
 
@@ -159,7 +159,7 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities {
         /// <summary>
         /// Positive while the barrier's bottom is still above the player's top.
         /// </summary>
-        private float hy(CollapseRoomEndBarrier b) => player.Top - b.Bottom;
+        private float Headroom(CollapseRoomEndBarrier b) => player.Top - b.Bottom;
 
         private System.Collections.IEnumerator EdwinIdle() {
             edwin.Sprite.Play("idle");

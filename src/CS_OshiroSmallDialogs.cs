@@ -110,7 +110,7 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities
             {
                 this.player.Position.X = oshiroOriginalPos.X + 64;
             }
-            this.oshiro.oshiroMovesSomewhere(this.oshiro.Position + new Vector2(100f, 180f), 1, rightDirection: true);
+            this.oshiro.oshiroMovesSomewhere(this.oshiro.Position + new Vector2(100f, 180f), 1, removeSelf: true);
         }
 
         private IEnumerator Cutscene24()
@@ -132,7 +132,7 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities
             {
                 this.player.Position.X = oshiroOriginalPos.X + 64;
             }
-            this.oshiro.oshiroMovesSomewhere(this.oshiro.Position + new Vector2(300f, -300f), 1, rightDirection: true);
+            this.oshiro.oshiroMovesSomewhere(this.oshiro.Position + new Vector2(300f, -300f), 1, removeSelf: true);
         }
 
         private IEnumerator Cutscene26()
@@ -154,7 +154,7 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities
             {
                 this.player.Position.X = oshiroOriginalPos.X + 24;
             }
-            this.oshiro.oshiroMovesSomewhere(this.oshiro.Position + new Vector2(400f, -300f), 1, rightDirection: true);
+            this.oshiro.oshiroMovesSomewhere(this.oshiro.Position + new Vector2(400f, -300f), 1, removeSelf: true);
             
         }
 
@@ -225,7 +225,7 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities
                 this.player.Position.X = oshiroOriginalPos.X - 24;
             }
             this.oshiro.Depth = origDepth;
-            this.oshiro.oshiroMovesSomewhere(this.oshiro.Position + new Vector2(400f, -240f), 1, rightDirection: true);
+            this.oshiro.oshiroMovesSomewhere(this.oshiro.Position + new Vector2(400f, -240f), 1, removeSelf: true);
 
         }
 

@@ -82,19 +82,19 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities {
             float offset = group.Split ? slotWidth * 0.12f : 0f;
             float sideWidth = group.Split ? offset * 2f : slotWidth;
 
-            string[] words = GetLines(group.Raw, 1920f);
+            string[] lines = GetLines(group.Raw, 1920f);
 
             float y = startY;
-            rows.Add(new Row { Text = words[0], X = centerX, Y = y, Scale = Fit(words[0], 0.9f, slotWidth), Color = group.Closing ? Color.White : Calc.HexToColor("f0c674") });
+            rows.Add(new Row { Text = lines[0], X = centerX, Y = y, Scale = Fit(lines[0], 0.9f, slotWidth), Color = group.Closing ? Color.White : Calc.HexToColor("f0c674") });
             y += ActiveFont.LineHeight * 0.9f + 20f;
 
-            int bodyCount = words.Length - 1;
+            int bodyCount = lines.Length - 1;
             // An odd body line goes to the left column; for example, 5 lines give 3 left and 2
             // right.
             int leftCount = group.Split ? (bodyCount + 1) / 2 : bodyCount;
             for (int i = 0; i < bodyCount; i++) {
                 bool left = i < leftCount;
-                rows.Add(new Row { Text = words[i + 1], X = centerX + (left ? -offset : offset), Y = y + (left ? i : i - leftCount) * ActiveFont.LineHeight * 0.7f, Scale = Fit(words[i + 1], 0.7f, sideWidth), Color = Color.White });
+                rows.Add(new Row { Text = lines[i + 1], X = centerX + (left ? -offset : offset), Y = y + (left ? i : i - leftCount) * ActiveFont.LineHeight * 0.7f, Scale = Fit(lines[i + 1], 0.7f, sideWidth), Color = Color.White });
             }
 
             return y + leftCount * ActiveFont.LineHeight * 0.7f - startY;

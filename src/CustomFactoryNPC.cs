@@ -501,16 +501,16 @@ public class CustomFactoryNPC : NPC
         {
             Position = Calc.Approach(Position, player.Position + new Vector2(20, 0), Engine.DeltaTime * 100);
             // Face toward the player: +1 scale when left of them.
-            bool faceLeft = Position.X - player.Position.X < 0;
-            Sprite.Scale.X = faceLeft ? 1 : -1;
+            bool leftOfPlayer = Position.X - player.Position.X < 0;
+            Sprite.Scale.X = leftOfPlayer ? 1 : -1;
             yield return null;
         }
         while (player != null && startFollowing)
         {
             Position.X = Calc.Approach(Position.X, player.Position.X + 20, Engine.DeltaTime * 30);
             Position.Y = Calc.Approach(Position.Y, player.Position.Y, Engine.DeltaTime * 100);
-            bool faceLeft = Position.X - player.Position.X < 0;
-            Sprite.Scale.X = faceLeft ? 1 : -1;
+            bool leftOfPlayer = Position.X - player.Position.X < 0;
+            Sprite.Scale.X = leftOfPlayer ? 1 : -1;
             yield return null;
         }
 
@@ -571,9 +571,8 @@ public class CustomFactoryNPC : NPC
         if (removeAtEnd)
             Tag |= Tags.TransitionUpdate;
 
-        Vector2 vector = (target - Position).SafeNormalize();
-        float initialAlpha = fadeIn ? 0 : 1;
-        float alpha = initialAlpha;
+        Vector2 direction = (target - Position).SafeNormalize();
+        float alpha = fadeIn ? 0 : 1;
 
         if (Sprite != null && Sprite.Has(MoveAnim))
         {
@@ -700,16 +699,16 @@ public class CustomFactoryNPC : NPC
             case 28:
                 if(player != null)
                 {
-                    bool turnAtEndTo = Position.X > player.Position.X;
+                    bool faceLeft = Position.X > player.Position.X;
                     if (!noticed && Position.X - player.Position.X > 64)
                     {
-                        turnAtEndTo = false;
+                        faceLeft = false;
                     }
                     else
                     {
                         noticed = true;
                     }
-                    Sprite.Scale.X = turnAtEndTo ? -1 : 1;
+                    Sprite.Scale.X = faceLeft ? -1 : 1;
                 }
                 break;
         }
@@ -878,9 +877,9 @@ public class CustomFactoryNPC : NPC
         yield return MoveTo(Position + new Vector2(300, -150), false, null, true);
     }
 
-    public void oshiroMovesSomewhere(Vector2 pos, int turnAtEndTo = 1, bool rightDirection = false)
+    public void oshiroMovesSomewhere(Vector2 pos, int turnAtEndTo = 1, bool removeSelf = false)
     {
-        Add(new Coroutine(movesSomewhere(pos, turnAtEndTo, rightDirection)));
+        Add(new Coroutine(movesSomewhere(pos, turnAtEndTo, removeSelf)));
     }
 
     private IEnumerator movesSomewhere(Vector2 pos, int turnAtEndTo, bool removeSelf)

@@ -223,13 +223,13 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities
             yield return tween.Wait();
             if (shouldReset)
             {
-                Tween tween2 = Tween.Create(Tween.TweenMode.Oneshot, Ease.CubeOut, duration, start: true);
-                tween2.OnUpdate = delegate (Tween t)
+                Tween resetTween = Tween.Create(Tween.TweenMode.Oneshot, Ease.CubeOut, duration, start: true);
+                resetTween.OnUpdate = delegate (Tween t)
                 {
                     level.Lighting.Alpha = MathHelper.Lerp(endAlpha, beginAlpha, t.Eased);
                 };
-                Add(tween2);
-                yield return tween2.Wait();
+                Add(resetTween);
+                yield return resetTween.Wait();
             }
         }
 

@@ -88,7 +88,7 @@ public class FactoryVignette : Scene
         while (textStart < text.Nodes.Count)
         {
             // Time spent typing this page, compared below against the localization minimum.
-            float chatStartTime = 0.0f;
+            float typingTime = 0.0f;
             
             textLineIndex++;
 
@@ -123,7 +123,7 @@ public class FactoryVignette : Scene
                     {
                         yield return null;
                         
-                        chatStartTime += Engine.DeltaTime;
+                        typingTime += Engine.DeltaTime;
                     }
                     ch.Fade = 1f;
                         
@@ -139,13 +139,13 @@ public class FactoryVignette : Scene
             }
 
             // Adding some wait for localized languages to catch up.
-            float localizationExtraTime;
+            float localizationMinTime;
             // If a translated line typed faster than the minimum, wait out the difference, e.g. a
             // 4.5s minimum after 3.0s of typing adds 1.5s.
             if (textLineIndex > 0 && textLineIndex < LocalizationMinTimeLimits.Length &&
-                (localizationExtraTime = LocalizationMinTimeLimits[textLineIndex]) > chatStartTime)
+                (localizationMinTime = LocalizationMinTimeLimits[textLineIndex]) > typingTime)
             {
-                yield return localizationExtraTime - chatStartTime;
+                yield return localizationMinTime - typingTime;
             }
             
             yield return 2.2f;

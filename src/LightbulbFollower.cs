@@ -80,7 +80,7 @@ public class LightbulbFollower : Entity {
             // it each time, and the last frame sends it back.
             if (sprite == null) {
                 Add(sprite = AbandonedFactoryHelperModule.SpriteBank.Create("bulbShockwave"));
-                sprite.OnLastFrame = delegate (string b) {
+                sprite.OnLastFrame = delegate (string anim) {
                     RemoveSelf();
                 };
             }
@@ -273,11 +273,11 @@ public class LightbulbFollower : Entity {
         MethodInfo pickMethod = player.GetType().GetMethod("Pickup", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, new Type[] { typeof(Holdable) }, null);
         if (Input.GrabCheck && !playerData.Get<bool>("IsTired") && !player.Ducking) {
             foreach (Holdable item in player.Scene.Tracker.GetComponents<Holdable>()) {
-                bool didAnimThing = false;
+                bool pickedUp = false;
                 if (pickMethod != null) {
-                    didAnimThing = (bool)pickMethod.Invoke(player, new object[] { item });
+                    pickedUp = (bool)pickMethod.Invoke(player, new object[] { item });
                 }
-                if (item.Check(player) && didAnimThing) {
+                if (item.Check(player) && pickedUp) {
                     return Player.StPickup;
                 }
             }
@@ -395,28 +395,28 @@ public class LightbulbFollower : Entity {
         player.Speed = prePlayerSpeed;
         DynData<Player> playerData = new DynData<Player>(player);
         Input.Rumble(RumbleStrength.Strong, RumbleLength.Short);
-        Vector2 origin2 = player.Center + getExplosionOffset(new Vector2(Input.MoveX.Value, Input.MoveY.Value));
+        Vector2 launchOrigin = player.Center + getExplosionOffset(new Vector2(Input.MoveX.Value, Input.MoveY.Value));
         playerData.Set<float?>("launchApproachX", null);
         // The vector from origin to player is the held direction itself. Mostly-up snaps to
         // straight up; within the -0.55..0.65 band it becomes a pure left or right sign.
-        Vector2 vector = Calc.SafeNormalize(player.Center - origin2, -Vector2.UnitY);
-        float vectorDotUp = Vector2.Dot(vector, Vector2.UnitY);
-        if (snapUp && vectorDotUp <= -0.7f) {
-            vector.X = 0f;
-            vector.Y = -1f;
+        Vector2 direction = Calc.SafeNormalize(player.Center - launchOrigin, -Vector2.UnitY);
+        float directionDotDown = Vector2.Dot(direction, Vector2.UnitY);
+        if (snapUp && directionDotDown <= -0.7f) {
+            direction.X = 0f;
+            direction.Y = -1f;
         }
-        else if (vectorDotUp <= 0.65f && vectorDotUp >= -0.55f) {
-            vector.Y = 0f;
-            vector.X = Math.Sign(vector.X);
+        else if (directionDotDown <= 0.65f && directionDotDown >= -0.55f) {
+            direction.Y = 0f;
+            direction.X = Math.Sign(direction.X);
         }
-        if (sidesOnly && vector.X != 0) {
-            vector.Y = 0f;
-            vector.X = Math.Sign(vector.X);
+        if (sidesOnly && direction.X != 0) {
+            direction.Y = 0f;
+            direction.X = Math.Sign(direction.X);
         }
-        UpdateExplosionCodeIfNeeded(vector);
+        UpdateExplosionCodeIfNeeded(direction);
         // For example, launching right gives (280,0). Y is then forced to -150, and X is scaled to
         // 336. Launching up stays at (0,-280), and launching down keeps +280.
-        player.Speed = 280f * vector;
+        player.Speed = 280f * direction;
         if (player.Speed.Y <= 50f) {
             player.Speed.Y = Math.Min(-150f, player.Speed.Y);
             player.AutoJump = true;

@@ -211,9 +211,9 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities
         {
             // While the player uses a lookout every segment is shown; otherwise indicatorCount
             // segments from the current waypoint on.
-            int halfWindow = playerUsingLookout ? indicatorAlpha.Length : indicatorCount;
+            int windowSize = playerUsingLookout ? indicatorAlpha.Length : indicatorCount;
             // Depletion hides all indicators, and segments already passed never show again.
-            return !depleted && segment >= currentWaypoint && segment < currentWaypoint + halfWindow;
+            return !depleted && segment >= currentWaypoint && segment < currentWaypoint + windowSize;
         }
 
         private void RenderIndicators()
@@ -265,14 +265,14 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Entities
 
                 for (int i = 0; i < 9; i++)
                 {
-                    // Nine rings spread across half the radius around texRadius; am peaks at 1 for
+                    // Nine rings spread across half the radius around texRadius; edgeFade peaks at 1 for
                     // the middle ring and falls to 1 - 4 * (0.444)^2 ≈ 0.21 at the outer ones,
                     // giving a soft band.
                     float n = (i + 0.5f) / 9f;
                     float layerOffsetFromCenter = (n - 0.5f) * 0.5f * Radius;
                     float circleRadius = texRadius + layerOffsetFromCenter;
-                    float am = 1f - 4f * (n - 0.5f) * (n - 0.5f);
-                    Draw.Circle(Center, circleRadius, GlowColor * gAlpha * am * 0.4f, 16);
+                    float edgeFade = 1f - 4f * (n - 0.5f) * (n - 0.5f);
+                    Draw.Circle(Center, circleRadius, GlowColor * gAlpha * edgeFade * 0.4f, 16);
                 }
             }
 

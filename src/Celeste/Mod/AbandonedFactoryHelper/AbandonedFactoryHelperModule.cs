@@ -178,9 +178,9 @@ public class AbandonedFactoryHelperModule : EverestModule {
     /// unpressed, and this is read before orig changes the pressed state.
     /// </summary>
     private static DashCollisionResults DashSwitchActivateLightbulb(On.Celeste.DashSwitch.orig_OnDashed orig, DashSwitch self, Player player, Vector2 direction) {
-        DynData<DashSwitch> self2 = new DynData<DashSwitch>(self);
-        bool pressed = self2.Get<bool>("pressed");
-        Vector2 pressDirection = self2.Get<Vector2>("pressDirection");
+        DynData<DashSwitch> switchData = new DynData<DashSwitch>(self);
+        bool pressed = switchData.Get<bool>("pressed");
+        Vector2 pressDirection = switchData.Get<Vector2>("pressDirection");
         if (direction == pressDirection && !pressed) {
             foreach (LightbulbFollower lightbulb in self.Scene.Tracker.GetEntities<LightbulbFollower>()) {
                 lightbulb.Activate();
@@ -204,8 +204,7 @@ public class AbandonedFactoryHelperModule : EverestModule {
             snow = (Engine.Scene as Overworld).Snow;
         }
 
-        bool flag = !fromSaveData && session.StartedFromBeginning;
-        if (flag && session.Area.GetSID() == "factory/LANTEVO/factory" && session.Area.Mode == AreaMode.Normal) {
+        if (!fromSaveData && session.StartedFromBeginning && session.Area.GetSID() == "factory/LANTEVO/factory" && session.Area.Mode == AreaMode.Normal) {
             Engine.Scene = new FactoryVignette(session, snow);
         }
     }
@@ -217,20 +216,20 @@ public static class Extensions {
     /// its index.
     /// </summary>
     public static int AddState(this StateMachine machine, Func<int> onUpdate, Func<IEnumerator> coroutine = null, Action begin = null, Action end = null) {
-        DynData<StateMachine> machine2 = new DynData<StateMachine>(machine);
-        Action[] begins = machine2.Get<Action[]>("begins");
-        Func<int>[] updates = machine2.Get<Func<int>[]>("updates");
-        Action[] ends = machine2.Get<Action[]>("ends");
-        Func<IEnumerator>[] coroutines = machine2.Get<Func<IEnumerator>[]>("coroutines");
+        DynData<StateMachine> machineData = new DynData<StateMachine>(machine);
+        Action[] begins = machineData.Get<Action[]>("begins");
+        Func<int>[] updates = machineData.Get<Func<int>[]>("updates");
+        Action[] ends = machineData.Get<Action[]>("ends");
+        Func<IEnumerator>[] coroutines = machineData.Get<Func<IEnumerator>[]>("coroutines");
         int length = begins.Length;
         Array.Resize(ref begins, begins.Length + 1);
         Array.Resize(ref updates, updates.Length + 1);
         Array.Resize(ref ends, ends.Length + 1);
         Array.Resize(ref coroutines, coroutines.Length + 1);
-        machine2.Set("begins", begins);
-        machine2.Set("updates", updates);
-        machine2.Set("ends", ends);
-        machine2.Set("coroutines", coroutines);
+        machineData.Set("begins", begins);
+        machineData.Set("updates", updates);
+        machineData.Set("ends", ends);
+        machineData.Set("coroutines", coroutines);
         machine.SetCallbacks(length, onUpdate, coroutine, begin, end);
         return length;
     }

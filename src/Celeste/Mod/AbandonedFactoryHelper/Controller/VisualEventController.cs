@@ -129,14 +129,14 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Controller
         /// </summary>
         private MTexture GetRandomGearTexture()
         {
-            string[] bigGearTextures = new[]
+            string[] gearFore = new[]
             {
                 "objects/collapseObjects/BZFR/factory/gears/gearBig",
                 "objects/collapseObjects/BZFR/factory/gears/gearMedium",
                 "objects/collapseObjects/BZFR/factory/gears/gearSmall"
             };
 
-            string[] smallGearTextures = new[]
+            string[] gearBack = new[]
             {
                 "objects/collapseObjects/BZFR/factory/gears/bgGearBig",
                 "objects/collapseObjects/BZFR/factory/gears/bgGearMedium",
@@ -144,7 +144,7 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Controller
             };
 
             // Foreground uses the plain gear set and background the bg-prefixed set.
-            string textureChoice = Calc.Random.Choose(isForeground ? bigGearTextures : smallGearTextures);
+            string textureChoice = Calc.Random.Choose(isForeground ? gearFore : gearBack);
             return GFX.Game[textureChoice];
         }
 

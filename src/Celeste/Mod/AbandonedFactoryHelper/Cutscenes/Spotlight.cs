@@ -86,7 +86,7 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Cutscenes
         public Spotlight(float overlayAlpha = 0f) {
             // The field setup runs first, so the corner patch below sees the overlay already
             // assigned.
-            orig_ctor(overlayAlpha);
+            Initialize(overlayAlpha);
 
             MTexture overlay = GFX.Gui["spotlight/factory/spotlight"];
 
@@ -129,7 +129,7 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Cutscenes
             }
         }
 
-        public void orig_ctor(float overlayAlpha = 0f)
+        public void Initialize(float overlayAlpha = 0f)
         {
             Alpha = 1f;
             ParticleAlpha = 1f;
@@ -206,14 +206,14 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Cutscenes
         {
             // Above length 1, particles stretch along Direction: length 20 gives scale (20, 0.2),
             // and length 1 keeps a height of 0.96.
-            float num = Calc.Clamp(Direction.Length(), 0f, 20f);
+            float length = Calc.Clamp(Direction.Length(), 0f, 20f);
             float rotation = 0f;
             Vector2 scale = Vector2.One;
-            bool flag = num > 1f;
-            if (flag)
+            bool stretched = length > 1f;
+            if (stretched)
             {
                 rotation = Calc.Angle(Direction);
-                scale = new Vector2(num, 0.2f + (1f - num / 20f) * 0.8f);
+                scale = new Vector2(length, 0.2f + (1f - length / 20f) * 0.8f);
             }
 
             Draw.SpriteBatch.Begin(
@@ -234,15 +234,15 @@ namespace Celeste.Mod.AbandonedFactoryHelper.Cutscenes
             float alphaOverall = Alpha * ParticleAlpha;
             for (int i = 0; i < particles.Length; i++)
             {
-                Color color2 = particles[i].Color * flickerAlpha * overlayAlpha * Alpha * hardFlickerAlpha;
-                float rotation2 = particles[i].Rotation;
-                // Alpha is already in color2, so at alphaOverall below 1 it is applied twice.
+                Color particleColor = particles[i].Color * flickerAlpha * overlayAlpha * Alpha * hardFlickerAlpha;
+                float particleRotation = particles[i].Rotation;
+                // Alpha is already in particleColor, so at alphaOverall below 1 it is applied twice.
                 if (alphaOverall < 1f)
                 {
-                    color2 *= alphaOverall;
+                    particleColor *= alphaOverall;
                 }
 
-                snow.DrawCentered(particles[i].Position, color2, scale * particles[i].Scale, flag ? rotation : rotation2);
+                snow.DrawCentered(particles[i].Position, particleColor, scale * particles[i].Scale, stretched ? rotation : particleRotation);
             }
 
             Draw.SpriteBatch.End();
